@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace MauiRouteApp.Datatier.Maindefs {
+  
+    /// <summary>
+    /// A timestamp equal to 999999999999999 means that event has not happened yet.
+    /// </summary>
+    public class Stop {
+        public long actualArrivalTimestamp = 999999999999999L;
+        public long actualCompleteTimestamp = 999999999999999L;
+        public long actualDriveDurationMinutes;
+        public long actualDriveStartTimestamp = 999999999999999L;
+        public long actualDepartureTimestamp = 999999999999999L;
+        public long actualOnSiteMinutes;
+        public string cancelReason = "";
+        public long cancelledTimestamp = 999999999999999L;
+        public string customerAddress_id = "99999999-9999-9999-9999-999999999999";
+        public Address customerAddress = new();
+        public string customerName = "";
+        public string customerPhone = "";
+        public long expectedArrivalTimestamp = 999999999999999L;
+        public long expectedDriveDurationMinutes;
+        public long expectedDriveStartTimestamp = 999999999999999L;
+        public long expectedDepartureTimestamp = 999999999999999L;
+        public long expectedOnSiteMinutes;
+        public long paymentAmount;
+        public string _id = "99999999-9999-9999-9999-999999999999";
+        public bool isCanceled;
+        public bool isDisabled;
+        public bool isLocked;
+        public bool isPostponed;
+        public string notes = "";
+        public List<Order> orders = [];
+        public PaymentKind paymentKind = PaymentKind.none;
+        public string paymentReferenceNumber = "";
+        public string postponeReason = "";
+        public long postponedTimestamp = 999999999999999L;
+        public string route_id = "99999999-9999-9999-9999-999999999999";
+        public string signatureName = "";
+        public long sortOrder = 1;
+        public string siteCustomer_id = "99999999-9999-9999-9999-999999999999";
+        public long totalCODAmount;
+        public long totalCost;
+        public long totalDeliveries;
+        public long totalInvoices;
+        public long totalLargeParts;
+        public long totalMiles;
+        public long totalPickups;
+        public long totalSales;
+        public long totalTimeMinutes;
+
+        /// <summary>
+        /// Resets only the actual arrival, departure, complete and drive-start times. The cancel
+        /// and postpone stamps stay.
+        /// </summary>
+        public void ClearActualTimestamps()
+        {
+            this.actualArrivalTimestamp = 999999999999999L;
+            this.actualDepartureTimestamp = 999999999999999L;
+            this.actualCompleteTimestamp = 999999999999999L;
+            this.actualDriveStartTimestamp = 999999999999999L;
+        }
+
+        /// <summary>
+        /// The index runs across all orders without restarting, so orders with 2 and 3 items give
+        /// indices 0 to 4.
+        /// </summary>
+        public void EachItem(Action<Order, OrderItem, int> callback)
+        {
+            int i = 0;
+
+            foreach (var order in orders)
+            {
+                foreach (var orderItem in order.orderItems)
+                {
+                    callback(order, orderItem, i);
+                    i++;
+                }
+            }
+        }
+
+        public List<string> GetCompletedOrderItemIds() => orders.SelectMany(order => order.orderItems, (order, orderItem) => new { order, orderItem }).Where(a => a.orderItem.isComplete).Select(a => a.orderItem._id).ToList();
+        public Order GetOrderById(string id) => this.orders.FirstOrDefault(order => order._id == id);
+        public bool HasArrived => this.actualArrivalTimestamp != 999999999999999L;
+        public bool HasDeparted => this.actualDepartureTimestamp != 999999999999999L;
+        public bool HasCompleted => this.actualCompleteTimestamp != 999999999999999L;
+        public bool IsEnroute => this.actualDriveStartTimestamp != 999999999999999L;
+        /// <summary>
+        /// Needs both arrival and completion. HasCompleted alone does not imply arrival.
+        /// </summary>
+        public bool IsFinished => this.actualArrivalTimestamp != 999999999999999L && this.actualCompleteTimestamp != 999999999999999L;
+        /// <summary>
+        /// Computed from the orders, so it can differ from the stored totalCODAmount.
+        /// </summary>
+        public long TotalCodAmount => this.orders.Sum(order => order.codAmount);
+        public int TotalItems => this.orders.SelectMany(order => order.orderItems).Count();
+    }
+}

@@ -1,0 +1,17 @@
+namespace MauiRouteApp.Datatier.Maindefs {
+    public class SystemSettings
+    {
+        /// <summary>
+        /// One version string per app and platform, left empty until set.
+        /// </summary>
+        public string _id = "99999999-9999-9999-9999-999999999999";
+        public string ezQualityAndroidVersion = "";
+        public string ezQualityIOSVersion = "";
+        public string cylaTroAndroidVersion = "";
+        public string cylaTroIOSVersion = "";
+        public string ezRunnerAndroidVersion = "";
+        public string ezRunnerIOSVersion = "";
+        public string ezRunnerToolsAndroidVersion = "";
+        public string ezRunnerToolsIOSVersion = "";
+    }
+}

@@ -1,0 +1,10 @@
+namespace MauiRouteApp
+{
+    /// <summary>
+    /// Marker only; it carries no data.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public class JsonRequestIgnoreAttribute : Attribute
+    {
+    }
+}
