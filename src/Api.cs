@@ -653,9 +653,9 @@ namespace MauiRouteApp
             // Files are looked up relative to the app data directory. A missing file yields null,
             // which the caller turns into a LocalException.
             string fullPath = Path.Combine(FileSystem.AppDataDirectory, fileName);
-            if (File.Exists(fullPath))
+            if (System.IO.File.Exists(fullPath))
             {
-                return await File.ReadAllBytesAsync(fullPath);
+                return await System.IO.File.ReadAllBytesAsync(fullPath);
             }
             return null;
         }

@@ -11,7 +11,6 @@ namespace MauiRouteApp;
 using MauiRouteApp.Datatier;
 using MauiRouteApp.Datatier.Messages;
 using MauiRouteApp.Datatier.Maindefs;
-using MauiRouteApp.Datatier.Maindefs.SSEEvents;
 using MauiRouteApp.Extensions;
 using MauiRouteApp.Components;
 using MauiRouteApp.Views;
@@ -30,8 +29,6 @@ using Newtonsoft.Json.Linq;
 using MauiRouteApp.Interfaces;
 using Microsoft.Maui.ApplicationModel;
 using System.Threading.Tasks;
-using MauiRouteApp.Authentication.Providers.Driver.Models;
-using MauiRouteApp.Authentication.Providers.Driver;
 using System.Security.Claims;
 using System.IdentityModel.Tokens.Jwt;
 
@@ -63,6 +60,7 @@ public partial class App : Application
     /// </summary>
     public App()
     {
+        _app = this;
         InitializeComponent();
         InitConsole();
         InitGeolocationTracker();
@@ -167,7 +165,6 @@ public partial class App : Application
         }
         if (status == PermissionStatus.Granted) // if we have permission
         {
-            MessagingCenter.Send(Current as App, "ShowRouteMapOverlay");
             await Shell.Current.GoToAsync(("routeSummaryForm"));
             if (_routeSummaryForm == null) // if the form doesn't exist, create it.
             {
@@ -239,7 +236,6 @@ public partial class App : Application
 
                 if (status == PermissionStatus.Granted)
                 {
-                    MessagingCenter.Send(Current as App, "ShowRouteMapOverlay");
                     await Shell.Current.GoToAsync(("routeSummaryForm"));
                 }
                 else
@@ -494,7 +490,7 @@ public partial class App : Application
                     {
                         _id = Utils.RandomString(16),
                         order_id = order._id,
-                        action = Utils.RandomBool() ? OrderItemAction.install : OrderItemAction.pickUp,
+                        action = Utils.RandomBool() ? OrderItemAction.deliver : OrderItemAction.pickup,
                         partDescription = Utils.RandomThing(),
                         notes = Utils.RandomThing()
                     };
@@ -690,7 +686,7 @@ public partial class App : Application
                 var signatureFilePath = Path.Combine(FileSystem.AppDataDirectory, signatureFileName);
 
                 using (var memoryStream = new MemoryStream(e.Signature))
-                using (var fileStream = File.OpenWrite(signatureFilePath))
+                using (var fileStream = System.IO.File.OpenWrite(signatureFilePath))
                 {
                     await memoryStream.CopyToAsync(fileStream);
                 }
@@ -1011,7 +1007,7 @@ public partial class App : Application
         }
     }
 
-    private static async void HandleDestinationFormArrive(object sender, EventArgs e)
+    public static async void HandleDestinationFormArrive(object sender, EventArgs e)
     {
         await (CurrentRoute.currentStop_id == "c08f7465-526d-406e-8a4d-86c92faaa621" ? ArriveAtHome() : ArriveAtStop());
     }
@@ -1414,7 +1410,7 @@ public partial class App : Application
                 RowSpacing = 0,
                 ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star),
                 RowDefinitions = Vtils.RowDefinitions(GridLength.Star, GridLength.Auto, GridLength.Auto),
-                BackgroundColor = Colors.White,
+                BackgroundColor = Microsoft.Maui.Graphics.Colors.White,
                 IsClippedToBounds = true,
             };
             if (_rootGrid != null)
@@ -1898,10 +1894,10 @@ public partial class App : Application
             {
                 string newFile = Path.Combine(FileSystem.Current.CacheDirectory, System.Guid.NewGuid().ToString());
                 using (var stream = await photo.OpenReadAsync())
-                using (var newStream = File.OpenWrite(newFile))
+                using (var newStream = System.IO.File.OpenWrite(newFile))
                     await stream.CopyToAsync(newStream);
-                result = File.ReadAllBytes(newFile);
-                File.Delete(newFile);
+                result = System.IO.File.ReadAllBytes(newFile);
+                System.IO.File.Delete(newFile);
             }
         }
         catch (Exception ex)

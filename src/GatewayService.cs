@@ -6,17 +6,16 @@ using System.Threading.Tasks;
 using MauiRouteApp.Authentication;
 using Newtonsoft.Json;
 using MauiRouteApp.Datatier;
-using MauiRouteApp.DataModel;
+using MauiRouteApp.Datatier.Messages;
 using MauiRouteApp.Datatier.Maindefs;
 using Duende.IdentityModel.Client;
-using MauiRouteApp.Platforms.Android;
 using System.Collections.Generic;
 
 namespace MauiRouteApp
 {
     /// <summary>
     /// Sends JSON requests to the gateway with a bearer token and turns every outcome into a typed
-    /// ServerResponse.
+    /// Response.
     /// </summary>
     public static  class GatewayService
     {
@@ -35,7 +34,7 @@ namespace MauiRouteApp
         /// Never throws: transport and parse errors become a failed response flagged as a network
         /// error.
         /// </summary>
-        private static async Task<MauiRouteApp.DataModel.ServerResponse> SendJsonRequest(MauiRouteApp.DataModel.RequestBody request,
+        private static async Task<Response> SendJsonRequest(Request request,
             RequestOptions requestOptions = null)
         {
             requestOptions ??= RequestOptions.DefaultRequestOptions;
@@ -98,7 +97,7 @@ namespace MauiRouteApp
         /// Processes the server response. Parses success into the request's typed result.
         /// Any other status yields a failed response carrying the raw body as its message.
         /// </summary>
-        private static async Task<ServerResponse> ProcessServerResponse(MauiRouteApp.DataModel.RequestBody request, HttpResponseMessage responseMessage)
+        private static async Task<Response> ProcessServerResponse(Request request, HttpResponseMessage responseMessage)
         {
             using (var stream = await responseMessage.Content.ReadAsStreamAsync())
             using (var reader = new StreamReader(stream))
@@ -109,7 +108,7 @@ namespace MauiRouteApp
                 // body as message.
                 if (responseMessage.StatusCode == HttpStatusCode.OK)
                 {
-                    var response = (ServerResponse) await Task.Factory.StartNew(() =>
+                    var response = (Response) await Task.Factory.StartNew(() =>
                     {
                         return JsonConvert.DeserializeObject(responseContent, request.ResponseType);
                     });
@@ -118,8 +117,8 @@ namespace MauiRouteApp
                 }
 
                 // request.ResponseType must have a parameterless constructor and derive from
-                // ServerResponse.
-                var errorResponse = (ServerResponse) Activator.CreateInstance(request.ResponseType);
+                // Response.
+                var errorResponse = (Response) Activator.CreateInstance(request.ResponseType);
                 errorResponse.Request = request;
                 errorResponse.ok = false;
                 errorResponse.message = responseContent;
@@ -127,9 +126,9 @@ namespace MauiRouteApp
             }
         }
 
-        private static ServerResponse HandleMakeRequestException(Exception e, MauiRouteApp.DataModel.RequestBody request)
+        private static Response HandleMakeRequestException(Exception e, Request request)
         {
-            var response = (ServerResponse) Activator.CreateInstance(request.ResponseType);
+            var response = (Response) Activator.CreateInstance(request.ResponseType);
             response.Request = request;
             response.ok = false;
             response.message = e.Message;
@@ -165,15 +164,15 @@ namespace MauiRouteApp
         /// </summary>
         /// <param name="driverId">The driver ID to get the route for</param>
         /// <param name="mobileVersion">Mobile app version for compatibility (default: "1")</param>
-        /// <returns>GetRouteForDriverServerResponse containing the route data</returns>
-        public static async Task<GetRouteForDriverServerResponse> GetRouteForDriver(string driverId, string mobileVersion = "1")
+        /// <returns>GetRouteForDriverResponse containing the route data</returns>
+        public static async Task<GetRouteForDriverResponse> GetRouteForDriver(string driverId, string mobileVersion = "1")
         {
-            var request = new GetRouteForDriverRequestBody()
+            var request = new GetRouteForDriverRequest()
             {
                 driver_id = driverId,
                 mobileVersion = mobileVersion
             };
-            return (GetRouteForDriverServerResponse)await SendJsonRequest(request);
+            return (GetRouteForDriverResponse)await SendJsonRequest(request);
         }
     }
 }

@@ -10,7 +10,7 @@ public partial class MainPage : ContentPage
     {
 		// Makes the Android window resize when the soft keyboard opens, so focused entries stay
 		// visible above it.
-		Application.Current.On<Microsoft.Maui.Controls.PlatformConfiguration.Android>().UseWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Resize);
+		Microsoft.Maui.Controls.Application.Current.On<Microsoft.Maui.Controls.PlatformConfiguration.Android>().UseWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Resize);
         On<iOS>().SetUseSafeArea(true);
     }
 }

@@ -12,7 +12,7 @@ namespace MauiRouteApp
 {
     public static class Vtils
     {
-        public static T AbsoluteFill<T>(T view)
+        public static T AbsoluteFill<T>(this T view)
         {
             // Values that are not Views pass through unchanged so the helper can wrap any
             // expression.
@@ -52,7 +52,7 @@ namespace MauiRouteApp
             return view;
         }
 
-        public static T FillAndExpand<T>(T view)
+        public static T FillAndExpand<T>(this T view)
         {
             if (!(view is View v))
                 return view;
@@ -97,7 +97,7 @@ namespace MauiRouteApp
             };
         }
 
-        public static void EachView(View view, Action<View> callback)
+        public static void EachView(this View view, Action<View> callback)
         {
             // Adapts a void callback to the stopping form by always returning false, so every
             // reachable view is visited.
@@ -108,7 +108,7 @@ namespace MauiRouteApp
             });
         }
 
-        public static void EachView(View rootView, Func<View, bool> callback)
+        public static void EachView(this View rootView, Func<View, bool> callback)
         {
             var viewStack = new Stack<Stack<View>>();
             // Depth-first walk using a stack of sibling stacks; each inner stack is popped until
@@ -183,7 +183,7 @@ namespace MauiRouteApp
             };
         }
 
-        public static void RotateForever(VisualElement element, uint length = 250, Easing easing = null)
+        public static void RotateForever(this VisualElement element, uint length = 250, Easing easing = null)
         {
             if (easing == null)
                 easing = Easing.Linear;
@@ -256,7 +256,7 @@ namespace MauiRouteApp
             return 10;
         }
 
-        public static T LabelSetCustomFont<T>(T view, string fontName)
+        public static T LabelSetCustomFont<T>(this T view, string fontName)
         {
             if (!(view is Label label))
                 return view;

@@ -74,12 +74,12 @@ public abstract class Dialog : ScrollView
 
 		_negativeLabelContainer.GestureRecognizers.Add(new TapGestureRecognizer
 		{
-			Command = new Command(ReturnNegativeResult)
+			Command = new Microsoft.Maui.Controls.Command(ReturnNegativeResult)
 		});
 		
 		_positiveLabelContainer.GestureRecognizers.Add(new TapGestureRecognizer
 		{
-			Command = new Command(ReturnPositiveResult)
+			Command = new Microsoft.Maui.Controls.Command(ReturnPositiveResult)
 		});
 		
 		// Half-transparent black backdrop that dims the page behind the card.

@@ -1,5 +1,4 @@
 using MauiRouteApp.Datatier;
-using CommunityToolkit.Maui.Converters;
 
 namespace MauiRouteApp.Components;
 

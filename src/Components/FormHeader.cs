@@ -18,7 +18,7 @@ public class FormHeaderSection
 		set
 		{
 			_view = value;
-			_view.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => Tapped?.Invoke(this, null)) });
+			_view.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Microsoft.Maui.Controls.Command(() => Tapped?.Invoke(this, null)) });
 		}
 	}
 

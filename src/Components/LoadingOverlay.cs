@@ -42,16 +42,16 @@ public class LoadingOverlay : AbsoluteLayout {
 	/// </summary>
 	public async Task<T> ShowUntilDone<T>(Func<Task<T>> cb) {
 		try {
-			Console.WriteLine("Entering LoadingOverlay.ShowUntilDone");
+			System.Console.WriteLine("Entering LoadingOverlay.ShowUntilDone");
 			this.IsVisible = true;
 			var result = await cb();
-			Console.WriteLine("After calling callback");
+			System.Console.WriteLine("After calling callback");
 			this.IsVisible = false;
-			Console.WriteLine("Exiting LoadingOverlay.ShowUntilDone");
+			System.Console.WriteLine("Exiting LoadingOverlay.ShowUntilDone");
 			return result;
 		} catch (Exception e) {
-			Console.WriteLine($"Exception in LoadingOverlay.ShowUntilDone: {e.Message}");
-			Console.WriteLine($"Stack Trace: {e.StackTrace}");
+			System.Console.WriteLine($"Exception in LoadingOverlay.ShowUntilDone: {e.Message}");
+			System.Console.WriteLine($"Stack Trace: {e.StackTrace}");
 			this.IsVisible = false;
 			throw;
 		}

@@ -1,13 +1,12 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using MauiRouteApp.Datatier.Extensions;
 namespace MauiRouteApp.Datatier;
 
 /// <summary>
 /// This class shares its name with Microsoft.Maui.Graphics.Colors, so files importing both
 /// namespaces must qualify it.
 /// </summary>
-public class Colors
+public partial class Colors
 {
     public Colors() { }
     /// <summary>

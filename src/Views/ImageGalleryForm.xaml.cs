@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Storage;
 using MauiRouteApp.Datatier.Maindefs;
 using SkiaSharp;
 using System.Collections;
@@ -231,7 +230,7 @@ public partial class ImageGalleryForm : ContentPage
                             using var stream = new MemoryStream(encoded.ToArray());
                             // File.OpenWrite does not truncate, but the GUID name means no earlier
                             // file exists at this path.
-                            using var newStream = File.OpenWrite(filePath);
+                            using var newStream = System.IO.File.OpenWrite(filePath);
                             await stream.CopyToAsync(newStream);
                         }
                     }

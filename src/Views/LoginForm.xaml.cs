@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Maui.Behaviors;
-using CommunityToolkit.Maui.Extensions;
 using Duende.IdentityModel.OidcClient;
 using Microsoft.Maui.Devices;
 using MauiRouteApp.Datatier.Messages;

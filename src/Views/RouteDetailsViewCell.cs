@@ -250,7 +250,7 @@ public partial class RouteDetailsViewCell : ContentView
     private void UpdateOrdersStackLayout(Datatier.Maindefs.Stop stop, Datatier.Maindefs.Address address)
     {
         // A null address shows "Not Set ..." rather than an empty label.
-        string customerAddress = address == null ? "Not Set ..." : Formatters.FormatAddress(address, includeName: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
+        string customerAddress = address == null ? "Not Set ..." : Formatters.FormatAddress(address, twoLine: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
         string customerName = stop.customerName;
         string customerPhone = Formatters.FormatPhone(stop.customerPhone);
 
@@ -364,7 +364,7 @@ public partial class RouteDetailsViewCell : ContentView
     {
         List<string> individualDetails = new();
 
-        string customerAddress = Formatters.FormatAddress(stop.customerAddress, includeName: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
+        string customerAddress = Formatters.FormatAddress(stop.customerAddress, twoLine: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
         string customerPhone = Formatters.FormatPhone(stop.customerPhone);
 
         if (!string.IsNullOrWhiteSpace(stop.customerName))         
@@ -421,7 +421,7 @@ public partial class RouteDetailsViewCell : ContentView
                     _startLabel.TextColor = Datatier.Colors.Primary;
                     _startLabel.IsVisible = true;
                 
-                    CustomerAddressLabel.Text = Formatters.FormatAddress(App.CurrentRoute.startingAddress, includeName: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
+                    CustomerAddressLabel.Text = Formatters.FormatAddress(App.CurrentRoute.startingAddress, twoLine: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
                    
                 }
                 else if (isLastStop)
@@ -431,7 +431,7 @@ public partial class RouteDetailsViewCell : ContentView
                     _startLabel.TextColor = Datatier.Colors.Primary;
                     _startLabel.IsVisible = true;
 
-                    CustomerAddressLabel.Text = Formatters.FormatAddress(App.CurrentRoute.startingAddress, includeName: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
+                    CustomerAddressLabel.Text = Formatters.FormatAddress(App.CurrentRoute.startingAddress, twoLine: true, localeCode: Datatier.Locales.GetCurrentLocaleCode());
                }
                 else
                 {

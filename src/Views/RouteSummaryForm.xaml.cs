@@ -1,13 +1,11 @@
 using MauiRouteApp.Datatier;
 using MauiRouteApp.Datatier.Maindefs;
-using MauiRouteApp.Services;
 using Microsoft.Maui.Controls;
 using System;
-using static MauiRouteApp.Datatier.Maindefs.Lib;
 using MauiRouteApp.Authentication;
 using Duende.IdentityModel.OidcClient.Browser;
 using System.Threading.Tasks;
-using static MauiRouteApp.Services.ActivityIndicatorExtensions;
+using static MauiRouteApp.ActivityIndicatorExtensions;
 
 namespace MauiRouteApp.Views;
 

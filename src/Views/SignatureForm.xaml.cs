@@ -268,6 +268,15 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
         
     }
     
+    /// <summary>
+    /// Keeps PaymentCollected in step with the entry; text that does not parse shows in red.
+    /// </summary>
+    private void OnPaymentCollectedChanged(object sender, TextChangedEventArgs e)
+    {
+        PaymentCollected = GetPaymentCollected();
+        PaymentCollectedColor = PaymentCollected == null ? Microsoft.Maui.Graphics.Colors.Red : Microsoft.Maui.Graphics.Colors.Black;
+    }
+
     private async void HandleBackButtonClicked(object sender, EventArgs e) {
         await Sync(false);
     }

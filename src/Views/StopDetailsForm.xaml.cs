@@ -1,5 +1,4 @@
 using MauiRouteApp.Datatier.Maindefs;
-using MauiRouteApp.Datatier.WebServiceAccess;
 
 namespace MauiRouteApp.Views;
 

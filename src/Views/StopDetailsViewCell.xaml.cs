@@ -1,14 +1,9 @@
 using MauiRouteApp.Datatier.Maindefs;
-using MauiRouteApp.Datatier.Extensions;
-using MauiRouteApp.Serializable;
-using static MauiRouteApp.Views.StopDetailsPage;
 using System;
 using MauiRouteApp.Components;
 using MauiRouteApp.Datatier;
-using MauiRouteApp.Maui.Core;
 
 using Microsoft.Maui.Media;
-using MauiRouteApp.Controls.Alerts;
 
 namespace MauiRouteApp.Views;
 
@@ -65,25 +60,25 @@ public partial class StopDetailsViewCell : ContentView
     private static void DeleteFile(string fileName)
     {
         string filePath = System.IO.Path.Combine(FileSystem.AppDataDirectory, fileName);
-        if (File.Exists(filePath))
+        if (System.IO.File.Exists(filePath))
         {
-            File.Delete(filePath);
+            System.IO.File.Delete(filePath);
         }
     }
 
     public void Update(Stop stop, Order order)
     {
-        Console.WriteLine("Updating StopDetailsViewCell");
+        System.Console.WriteLine("Updating StopDetailsViewCell");
         if (stop == null || order == null)
         {
-            Console.WriteLine("Stop or Order is null");
+            System.Console.WriteLine("Stop or Order is null");
             return;
         }
 
         Order actualOrder = stop.orders.Find(obj => obj._id == order._id);
         if (actualOrder == null)
         {
-            Console.WriteLine("Actual order not found");
+            System.Console.WriteLine("Actual order not found");
             return;
         }
     }

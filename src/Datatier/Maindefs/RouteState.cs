@@ -1,8 +1,8 @@
 namespace MauiRouteApp.Datatier.Maindefs;
 
 /// <summary>
-/// finished is pinned to 5, leaving 4 unused; invalid follows as 6, and numeric values must stay as
-/// they are.
+/// started takes 4 and finished is pinned to 5; invalid follows as 6, and numeric values must stay
+/// as they are.
 /// </summary>
 public enum RouteState
 {
@@ -10,6 +10,7 @@ public enum RouteState
     awaitingCompletion,
     awaitingDeparture,
     awaitingStart,
+    started,
     finished = 5,
     invalid,
 }
