@@ -83,8 +83,10 @@ namespace MauiRouteApp
                 // and does not raise LocationUpdated.
                 _geolocation.LocationChanged += Geolocation_LocationChanged;
 
+#if ANDROID
                 var foregroundServiceIntent = new Android.Content.Intent(Android.App.Application.Context, typeof(Platforms.Android.Location.LocationService));
                 Android.App.Application.Context.StartForegroundService(foregroundServiceIntent);
+#endif
             }
             var locationRequest = new GeolocationRequest()
             {
@@ -155,8 +157,10 @@ namespace MauiRouteApp
                 _geolocation.LocationChanged -= Geolocation_LocationChanged;
                 cts.Cancel();
 
+#if ANDROID
                 var foregroundServiceIntent = new Android.Content.Intent(Android.App.Application.Context, typeof(Platforms.Android.Location.LocationService));
                 Android.App.Application.Context.StopService(foregroundServiceIntent);
+#endif
                 await Task.CompletedTask;
             }
         }
