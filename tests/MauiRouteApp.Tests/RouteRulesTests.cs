@@ -37,4 +37,42 @@ public class RouteRulesTests
         route.status = RouteStatus.finished;
         Assert.Equal(RouteState.finished, route.State);
     }
+
+    [Fact]
+    public void CancelledAndPostponedStopsCountForFinishingTheRoute()
+    {
+        var route = MakeRoute("a", "b", "c");
+        route.stops[0].actualArrivalTimestamp = 1;
+        route.stops[0].actualCompleteTimestamp = 2;
+        route.stops[1].isCanceled = true;
+        route.stops[2].isPostponed = true;
+
+        Assert.Null(route.NextStop);
+        Assert.True(route.AllStopsFinishedOrPostponed);
+        Assert.False(route.AllStopsFinished);
+
+        route.stops[2].isPostponed = false;
+        Assert.Same(route.stops[2], route.NextStop);
+        Assert.False(route.AllStopsFinishedOrPostponed);
+
+        route.stops[2].actualArrivalTimestamp = 3;
+        route.stops[2].actualCompleteTimestamp = 4;
+        Assert.True(route.AllStopsFinished);
+    }
+
+    [Fact]
+    public void ClearingActualTimestampsKeepsCancelAndPostponeStamps()
+    {
+        var stop = new Stop
+        {
+            actualArrivalTimestamp = 1, actualDepartureTimestamp = 2, actualCompleteTimestamp = 3,
+            actualDriveStartTimestamp = 4, postponedTimestamp = 5, cancelledTimestamp = 6,
+        };
+
+        stop.ClearActualTimestamps();
+
+        Assert.False(stop.HasArrived || stop.HasDeparted || stop.HasCompleted || stop.IsEnroute);
+        Assert.Equal(5, stop.postponedTimestamp);
+        Assert.Equal(6, stop.cancelledTimestamp);
+    }
 }

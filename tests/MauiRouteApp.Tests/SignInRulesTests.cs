@@ -1,0 +1,39 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+using MauiRouteApp.Authentication;
+using Xunit;
+
+namespace MauiRouteApp.Tests;
+
+public class SignInRulesTests
+{
+    private static string Token(params (string Type, string Value)[] claims)
+    {
+        var token = new JwtSecurityToken(claims: claims.Select(c => new Claim(c.Type, c.Value)));
+        return new JwtSecurityTokenHandler().WriteToken(token);
+    }
+
+    [Fact]
+    public void DriverComesFromTheIdentityTokenClaims()
+    {
+        var identity = Token(("nickname", "john doe"), ("given_name", "John"), ("family_name", "Doe"),
+            ("ez.delivery/unified_user_id", "1001"));
+
+        var driver = JwtDecoder.DriverFromLoginResult(Token(("sub", "x")), identity);
+
+        Assert.Equal("1001", driver._id);
+        Assert.Equal("John", driver.firstName);
+        Assert.Equal("Doe", driver.lastName);
+        Assert.Equal("John Doe", driver.nickName);
+    }
+
+    [Fact]
+    public void MissingIdClaimGivesAnEmptyIdAndUnreadableTokensThrow()
+    {
+        var driver = JwtDecoder.DriverFromLoginResult(Token(("sub", "x")), Token(("nickname", "jd")));
+        Assert.Equal("", driver._id);
+
+        Assert.Throws<ArgumentException>(() => JwtDecoder.DriverFromLoginResult("not a token", Token(("sub", "x"))));
+        Assert.Throws<ArgumentException>(() => JwtDecoder.DriverFromLoginResult(Token(("sub", "x")), "not a token"));
+    }
+}
