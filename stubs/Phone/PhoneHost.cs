@@ -117,6 +117,14 @@ public sealed class PhoneHost
         return TakeOutput();
     }
 
+    /// <summary>For tests: runs app code on the app's thread and returns its result once it has finished.</summary>
+    public T Call<T>(Func<Task<T>> work)
+    {
+        var task = OnUi(work);
+        WaitIdle();
+        return task.GetAwaiter().GetResult();
+    }
+
     public void Stop()
     {
         if (_stopped) return;

@@ -37,3 +37,23 @@ public class SignInRulesTests
         Assert.Throws<ArgumentException>(() => JwtDecoder.DriverFromLoginResult(Token(("sub", "x")), "not a token"));
     }
 }
+
+public class SummaryFormatRulesTests
+{
+    [Fact]
+    public void SummaryValuesAreFormattedForTheDriver()
+    {
+        Assert.Equal("03 hours, 05 minutes", Formatters.FormatMinutes(185, "{0} hours, {1} minutes"));
+        Assert.Equal("342.75", Datatier.Fixed.Format(3427500L, 2));
+        Assert.Equal("6/12/2025", Formatters.FormatDate("2025-06-12", "en-US"));
+        Assert.Equal("", Formatters.FormatDate("not a date", "en-US"));
+    }
+
+    [Fact]
+    public void PhoneNumbersAreGroupedByTheirLength()
+    {
+        Assert.Equal("(614) 555-0142", Formatters.FormatPhone("6145550142"));
+        Assert.Equal("+1 (614) 555-0142", Formatters.FormatPhone("16145550142"));
+        Assert.Equal("555-0142", Formatters.FormatPhone("555-0142"));
+    }
+}
