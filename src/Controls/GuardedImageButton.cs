@@ -6,32 +6,14 @@ namespace MauiRouteApp.Controls;
 /// </summary>
 public class GuardedImageButton : ImageButton
 {
-    private bool _isRunning;
+    private readonly PressGuard _guard = new();
 
     public Func<Task> PressedAsync { get; set; }
 
     public GuardedImageButton()
     {
-        Pressed += async (sender, e) => await RunGuardedAsync();
+        Pressed += async (sender, e) => await _guard.RunAsync(PressedAsync, RefreshIsEnabledProperty);
     }
 
-    protected override bool IsEnabledCore => base.IsEnabledCore && !_isRunning;
-
-    private async Task RunGuardedAsync()
-    {
-        if (_isRunning || PressedAsync == null) return;
-        _isRunning = true;
-        RefreshIsEnabledProperty();
-        try
-        {
-            // Lets the rest of the press (Released, Clicked) pass while the button is disabled.
-            await Task.Yield();
-            await PressedAsync();
-        }
-        finally
-        {
-            _isRunning = false;
-            RefreshIsEnabledProperty();
-        }
-    }
+    protected override bool IsEnabledCore => base.IsEnabledCore && !_guard.IsRunning;
 }
