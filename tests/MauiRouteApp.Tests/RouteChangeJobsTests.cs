@@ -1,0 +1,115 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MauiRouteApp.Tests;
+
+/// <summary>Jobs 11 to 15, driven through the phone stand-in against the route server stand-in.</summary>
+public class RouteChangeJobsTests
+{
+    private static Session SignedInOnDetails()
+    {
+        var session = new Session();
+        session.Send("tap Sign In");
+        session.Send("tap View Stops");
+        return session;
+    }
+
+    private static string Card(string details, int item) =>
+        details.Split($"item {item}:")[1].Split($"item {item + 1}:")[0];
+
+    [Fact]
+    public void Job11_PostponeAsksToConfirmAndForAReasonThenShowsTheBanner()
+    {
+        using var session = SignedInOnDetails();
+        session.Send("tap Postpone");
+        session.Send("answer NO");
+        session.Send("tap Postpone");
+        Assert.Contains("PROMPT: Why are you postponing this stop?", session.Send("answer YES"));
+        session.Send("answer");
+        Assert.DoesNotContain("postponeStop", session.ServerLog);
+
+        session.Send("tap Postpone");
+        session.Send("answer YES");
+        Assert.Contains("analytics: postponedStop", session.Send("answer running late"));
+
+        Assert.Contains("postponedBanner: Postponed", Card(session.Send("show"), 2));
+        var stop = session.ServerRoute["stops"]![0]!;
+        Assert.True((bool)stop["isPostponed"]);
+        Assert.Equal("running late", (string)stop["postponeReason"]);
+    }
+
+    [Fact]
+    public void Job12_CancelAsksForAReasonThenShowsTheCancelledBanner()
+    {
+        using var session = SignedInOnDetails();
+        Assert.Contains("PROMPT: Confirm Cancel Stop", session.Send("tap Cancel Stop"));
+        session.Send("answer");
+        Assert.DoesNotContain("cancelStop", session.ServerLog);
+
+        session.Send("tap Cancel Stop");
+        session.Send("answer customer closed");
+
+        var card = Card(session.Send("show"), 2);
+        Assert.Contains("cancelledBanner: Cancelled", card);
+        Assert.Contains("UncancelStopButton", card);
+        Assert.DoesNotContain("postponedBanner", card);
+        var stop = session.ServerRoute["stops"]![0]!;
+        Assert.True((bool)stop["isCanceled"]);
+        Assert.True((bool)stop["isPostponed"]);
+    }
+
+    [Fact]
+    public void Job13_UncancelBringsTheStopBack()
+    {
+        using var session = SignedInOnDetails();
+        session.Send("tap Cancel Stop");
+        session.Send("answer customer closed");
+        session.Send("tap Uncancel");
+
+        var card = Card(session.Send("show"), 2);
+        Assert.DoesNotContain("cancelledBanner", card);
+        Assert.Contains("HeadToButton: Head To", card);
+        Assert.Contains("uncancelStop", session.ServerLog);
+        Assert.False((bool)session.ServerRoute["stops"]![0]!["isCanceled"]);
+    }
+
+    [Fact]
+    public void Job14_ArrivingHomeEndsTheRouteAndSignsOut()
+    {
+        using var session = SignedInOnDetails();
+        for (int i = 0; i < 4; i++)
+        {
+            session.Send("tap Cancel Stop");
+            session.Send("answer closed");
+        }
+        session.Send("tap Head To");
+        session.Send("answer YES");
+        Assert.Contains("DestinationNameLabel: Home", session.Send("show"));
+
+        session.Send("tap Arrive");
+        Assert.Contains("ALERT: Route Finished", session.Send("answer YES"));
+        session.Send("answer");
+
+        Assert.Contains("screen: (LoginForm)", session.Send("show"));
+        Assert.Contains("getRouteVersion", session.ServerLog.Split("headToStop")[1]);
+        Assert.Contains("endRoute", session.ServerLog);
+        Assert.Equal(3, (int)session.ServerRoute["status"]);
+    }
+
+    [Fact]
+    public void Job15_RouteChangedOnTheServerStopsTheDepartureAndRefreshesTheRoute()
+    {
+        using var session = SignedInOnDetails();
+        var routes = JObject.Parse(File.ReadAllText(session.RoutesFile));
+        routes["routes"]![0]!["stops"]![0]!["orders"]![0]!["notes"] = "Changed by dispatch";
+        File.WriteAllText(session.RoutesFile, routes.ToString());
+
+        session.Send("tap Head To");
+        Assert.Contains("ALERT: Updated Route", session.Send("answer YES"));
+        session.Send("answer");
+
+        Assert.Contains("NotesLabel: Changed by dispatch", session.Send("show"));
+        Assert.Contains("getRouteForDriver ", session.ServerLog);
+        Assert.DoesNotContain("headToStop", session.ServerLog);
+    }
+}
