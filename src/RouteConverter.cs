@@ -8,14 +8,11 @@ namespace MauiRouteApp
 {
     /// <summary>
     /// Keeps the route's local copy: its stored members, the photo entries of each order item
-    /// (local ones included) and the selected stop, which comes back as the same object as its
-    /// entry in stops. Computed read-only properties are left out, so reading does not add to the
-    /// lists they return.
+    /// (local ones included) and the selected stop with its unsaved edits. Computed read-only
+    /// properties are left out, so reading does not add to the lists they return.
     /// </summary>
     public class RouteConverter : JsonConverter
     {
-        private const string SelectedStopIdKey = "SelectedStop_id";
-
         private static readonly JsonSerializer RouteSerializer = JsonSerializer.Create(new JsonSerializerSettings
         {
             ContractResolver = new StoredMembersContractResolver()
@@ -25,23 +22,12 @@ namespace MauiRouteApp
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            if (reader.TokenType == JsonToken.Null) return null;
-
-            var jObject = JObject.Load(reader);
-            var selectedStopId = (string)jObject[SelectedStopIdKey];
-            jObject.Remove(SelectedStopIdKey);
-
-            var route = jObject.ToObject<Route>(RouteSerializer);
-            route.SelectedStop = selectedStopId == null ? null : route.GetStopById(selectedStopId);
-            return route;
+            return reader.TokenType == JsonToken.Null ? null : JObject.Load(reader).ToObject<Route>(RouteSerializer);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            var route = (Route)value;
-            var jObject = JObject.FromObject(route, RouteSerializer);
-            jObject[SelectedStopIdKey] = route.SelectedStop?._id;
-            jObject.WriteTo(writer);
+            JObject.FromObject(value, RouteSerializer).WriteTo(writer);
         }
 
         private class StoredMembersContractResolver : DefaultContractResolver
@@ -49,7 +35,7 @@ namespace MauiRouteApp
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 var property = base.CreateProperty(member, memberSerialization);
-                property.Ignored |= (member is PropertyInfo && !property.Writable) || member.Name == nameof(Route.SelectedStop);
+                property.Ignored |= member is PropertyInfo && !property.Writable;
                 return property;
             }
         }
