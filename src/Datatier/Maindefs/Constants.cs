@@ -182,9 +182,10 @@ namespace MauiRouteApp.Datatier.Maindefs
 
         /// <summary>
         /// Built from the remote entries in the file store each time it is read, not stored; Order
-        /// = 1 makes it serialize after the fields without an explicit order.
+        /// = 1 makes it serialize after the fields without an explicit order. Replace makes reading
+        /// call the setter instead of filling the copy the getter returns.
         /// </summary>
-        [JsonProperty(Order = 1)]
+        [JsonProperty(Order = 1, ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> photoFile_ids
         {
             get
