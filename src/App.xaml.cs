@@ -91,6 +91,7 @@ public partial class App : Application
         MauiRouteApp.Api.ProcessQueuedRequestCompleted += HandleApiProcessQueuedRequestCompleted;
         MauiRouteApp.Api.ProcessQueueChanged += HandleApiProcessQueueChanged;
         MauiRouteApp.Api.IsThrottlingRequestsChanged += HandleApiThrottlingRequestsChanged;
+        await LoadCurrentRoute();
         await LoadRequestQueue();
     }
 
@@ -1318,7 +1319,7 @@ public partial class App : Application
         }
     }
 
-    private static async void HandleRequestBadgeClicked(object sender, EventArgs e)
+    internal static async void HandleRequestBadgeClicked(object sender, EventArgs e)
     {
         var unsyncedChangesCount = Api.RequestQueue.Count;
         if (Console.IsVisible)
@@ -1465,7 +1466,7 @@ public partial class App : Application
     {
         // A missing saved route yields an empty string, in which case the current route is left as
         // is.
-        var json = await CrossStorage.Secure.GetObject<string>($"App.CurrentRoute", () => "");
+        var json = await SecureStorage.Default.GetAsync($"App.CurrentRoute") ?? "";
         if (json.Length == 0) { return; }
         CurrentRoute = JsonConvert.DeserializeObject<Route>(json, new RouteConverter());
         await UpdateRouteMap();

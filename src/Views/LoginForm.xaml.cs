@@ -119,6 +119,7 @@ namespace MauiRouteApp.Views
 
             Api.ProcessQueueChanged += HandleApiProcessQueueChanged;
             Api.IsThrottlingRequestsChanged += HandleApiThrottlingRequestsChanged;
+            Clicked += App.HandleRequestBadgeClicked;
         }
 
 
