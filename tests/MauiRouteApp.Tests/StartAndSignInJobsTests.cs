@@ -92,6 +92,10 @@ public class StartAndSignInJobsTests
         Assert.Contains("label: RMA # 40117", details);
         Assert.Contains("label: 1 Delivery 1 Pickup for Dana Whitfield", details);
         Assert.Contains("_startLabel: Ending Address", details);
+        var startCard = details.Split("item 1:")[1].Split("item 2:")[0];
+        var endCard = details.Split("item 6:")[1];
+        Assert.DoesNotContain("button", startCard);
+        Assert.Equal(new[] { "HeadToButton" }, endCard.Split('\n').Where(l => l.Contains("button")).Select(l => l.Trim().Split(' ', ':')[1]));
         Assert.Contains("dial: (614) 555-0142", session.Send("tap (614) 555-0142"));
     }
 }
