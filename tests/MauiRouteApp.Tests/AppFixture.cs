@@ -33,6 +33,17 @@ public sealed class AppFixture : IDisposable
     }
 }
 
+internal static class TestProcess
+{
+    /// <summary>
+    /// Session tests block pool threads while they read the phone's output; enough threads keep
+    /// the in-process app's own background work from waiting behind them, which the phone would
+    /// take for the app being idle.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init() => ThreadPool.SetMinThreads(64, 64);
+}
+
 [CollectionDefinition("App")]
 public class AppCollection : ICollectionFixture<AppFixture>
 {

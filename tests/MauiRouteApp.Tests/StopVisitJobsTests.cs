@@ -182,7 +182,7 @@ public class StopVisitJobsTests
     {
         using var session = SignedInOnRouteDetails();
 
-        session.Send("tap Edit 3");
+        session.Send("tap Edit 2");
         Assert.Contains("label: Alternator core return", session.Send("show"));
         session.Send("tap Delivered");
         session.Send("tap Picked Up");
