@@ -1,6 +1,5 @@
 using System.Reflection;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using MauiRouteApp.Datatier.Maindefs;
 
@@ -22,12 +21,12 @@ namespace MauiRouteApp
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            return reader.TokenType == JsonToken.Null ? null : JObject.Load(reader).ToObject<Route>(RouteSerializer);
+            return RouteSerializer.Deserialize<Route>(reader);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            JObject.FromObject(value, RouteSerializer).WriteTo(writer);
+            RouteSerializer.Serialize(writer, value);
         }
 
         private class StoredMembersContractResolver : DefaultContractResolver

@@ -1,8 +1,8 @@
 namespace MauiRouteApp.Datatier;
 
 /// <summary>
-/// Looks up brand colours from the application resources when the type is first used.
-/// Application.Current and the resources must already exist by then, or the cast fails.
+/// Looks up a brand colour from the application resources. Application.Current and the
+/// resources must already exist, or the cast fails.
 /// </summary>
 public partial class Colors
 {
