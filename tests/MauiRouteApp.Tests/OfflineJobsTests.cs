@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using SkiaSharp;
 using Xunit;
 
 namespace MauiRouteApp.Tests;
@@ -10,9 +9,7 @@ public class OfflineJobsTests
     [Fact]
     public void Job16_OfflineWorkIsQueuedAndReplayedInPriorityOrder()
     {
-        using var session = new Session();
-        session.Send("tap Sign In");
-        session.Send("tap View Stops");
+        using var session = Session.OnRouteDetails();
         session.Send("tap Head To");
         session.Send("answer YES");
         session.Send("offline");
@@ -21,10 +18,7 @@ public class OfflineJobsTests
         session.Send("tap Delivered 1");
         session.Send("tap Delivered 2");
         session.Send("tap ImageButton 1");
-        var picture = Path.Combine(session.DataDir, "picture.png");
-        using (var image = SKImage.FromBitmap(new SKBitmap(1600, 1200)))
-            File.WriteAllBytes(picture, image.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-        session.Send("camera " + picture);
+        session.Send("camera " + session.Picture(1600, 1200));
         session.Send("tap Add Photos");
         session.Send("tap Done");
         session.Send("tap NextButton");
@@ -64,9 +58,7 @@ public class OfflineJobsTests
     [Fact]
     public void Job17_PositionFixesBecomeTrackPointsOnTheServer()
     {
-        using var session = new Session();
-        session.Send("tap Sign In");
-        session.Send("tap View Stops");
+        using var session = Session.OnRouteDetails();
         session.Send("tap Head To");
         session.Send("answer YES");
         session.Send("gps 39.95 -82.9 10");
@@ -82,9 +74,7 @@ public class OfflineJobsTests
     [Fact]
     public void Job18_BadgeShowsTheQueueAndTellsOfIt()
     {
-        using var session = new Session();
-        session.Send("tap Sign In");
-        session.Send("tap View Stops");
+        using var session = Session.OnRouteDetails();
         Assert.Contains("toolbar: [icon shield_check_light]", session.Send("show"));
         Assert.Contains("ALERT: All Changes Synced | No changes to sync.", session.Send("tap shield_check_light"));
         session.Send("answer");

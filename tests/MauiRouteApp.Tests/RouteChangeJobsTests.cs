@@ -6,21 +6,10 @@ namespace MauiRouteApp.Tests;
 /// <summary>Jobs 11 to 15, driven through the phone stand-in against the route server stand-in.</summary>
 public class RouteChangeJobsTests
 {
-    private static Session SignedInOnDetails()
-    {
-        var session = new Session();
-        session.Send("tap Sign In");
-        session.Send("tap View Stops");
-        return session;
-    }
-
-    private static string Card(string details, int item) =>
-        details.Split($"item {item}:")[1].Split($"item {item + 1}:")[0];
-
     [Fact]
     public void Job11_PostponeAsksToConfirmAndForAReasonThenShowsTheBanner()
     {
-        using var session = SignedInOnDetails();
+        using var session = Session.OnRouteDetails();
         session.Send("tap Postpone");
         session.Send("answer NO");
         session.Send("tap Postpone");
@@ -32,7 +21,7 @@ public class RouteChangeJobsTests
         session.Send("answer YES");
         Assert.Contains("analytics: postponedStop", session.Send("answer running late"));
 
-        Assert.Contains("postponedBanner: Postponed", Card(session.Send("show"), 2));
+        Assert.Contains("postponedBanner: Postponed", Session.Card(session.Send("show"), 2));
         var stop = session.ServerRoute["stops"]![0]!;
         Assert.True((bool)stop["isPostponed"]);
         Assert.Equal("running late", (string)stop["postponeReason"]);
@@ -41,7 +30,7 @@ public class RouteChangeJobsTests
     [Fact]
     public void Job12_CancelAsksForAReasonThenShowsTheCancelledBanner()
     {
-        using var session = SignedInOnDetails();
+        using var session = Session.OnRouteDetails();
         Assert.Contains("PROMPT: Confirm Cancel Stop", session.Send("tap Cancel Stop"));
         session.Send("answer");
         Assert.DoesNotContain("cancelStop", session.ServerLog);
@@ -49,7 +38,7 @@ public class RouteChangeJobsTests
         session.Send("tap Cancel Stop");
         session.Send("answer customer closed");
 
-        var card = Card(session.Send("show"), 2);
+        var card = Session.Card(session.Send("show"), 2);
         Assert.Contains("cancelledBanner: Cancelled", card);
         Assert.Contains("UncancelStopButton", card);
         Assert.DoesNotContain("postponedBanner", card);
@@ -61,12 +50,12 @@ public class RouteChangeJobsTests
     [Fact]
     public void Job13_UncancelBringsTheStopBack()
     {
-        using var session = SignedInOnDetails();
+        using var session = Session.OnRouteDetails();
         session.Send("tap Cancel Stop");
         session.Send("answer customer closed");
         session.Send("tap Uncancel");
 
-        var card = Card(session.Send("show"), 2);
+        var card = Session.Card(session.Send("show"), 2);
         Assert.DoesNotContain("cancelledBanner", card);
         Assert.Contains("HeadToButton: Head To", card);
         Assert.Contains("uncancelStop", session.ServerLog);
@@ -76,7 +65,7 @@ public class RouteChangeJobsTests
     [Fact]
     public void Job14_ArrivingHomeEndsTheRouteAndSignsOut()
     {
-        using var session = SignedInOnDetails();
+        using var session = Session.OnRouteDetails();
         for (int i = 0; i < 4; i++)
         {
             session.Send("tap Cancel Stop");
@@ -99,7 +88,7 @@ public class RouteChangeJobsTests
     [Fact]
     public void Job15_RouteChangedOnTheServerStopsTheDepartureAndRefreshesTheRoute()
     {
-        using var session = SignedInOnDetails();
+        using var session = Session.OnRouteDetails();
         var routes = JObject.Parse(File.ReadAllText(session.RoutesFile));
         routes["routes"]![0]!["stops"]![0]!["orders"]![0]!["notes"] = "Changed by dispatch";
         File.WriteAllText(session.RoutesFile, routes.ToString());

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
 
 namespace MauiRouteApp.Tests;
 
@@ -48,6 +49,31 @@ public sealed class Session : IDisposable
     }
 
     public string ServerLog { get { lock (_serverLog) return _serverLog.ToString(); } }
+
+    /// <summary>A session whose driver has signed in and opened the route details.</summary>
+    public static Session OnRouteDetails(Action<Session> beforeSignIn = null)
+    {
+        var session = new Session();
+        beforeSignIn?.Invoke(session);
+        session.Send("tap Sign In");
+        session.Send("tap View Stops");
+        return session;
+    }
+
+    /// <summary>Card <paramref name="item"/> of the route details as `show` printed them.</summary>
+    public static string Card(string details, int item) =>
+        details.Split($"item {item}:")[1].Split($"item {item + 1}:")[0];
+
+    /// <summary>A camera picture of the given size, drawn into this session's folder.</summary>
+    public string Picture(int width, int height)
+    {
+        var path = Path.Combine(DataDir, $"picture-{width}x{height}.png");
+        using var bitmap = new SKBitmap(width, height);
+        bitmap.Erase(SKColors.SteelBlue);
+        using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
 
     /// <summary>The route as the server holds it now.</summary>
     public JObject ServerRoute => (JObject)JObject.Parse(File.ReadAllText(Path.Combine(DataDir, "server/state.json")))["routes"]![0];

@@ -8,9 +8,7 @@ public class StartAndSignInJobsTests
     [Fact]
     public void Job1_StartShowsSignInAndReplaysTheSavedQueue()
     {
-        using var session = new Session();
-        session.Send("tap Sign In");
-        session.Send("tap View Stops");
+        using var session = Session.OnRouteDetails();
         session.Send("offline");
         Assert.Contains("PROMPT: Confirm Cancel Stop", session.Send("tap Cancel Stop"));
         session.Send("answer customer closed");
@@ -81,9 +79,7 @@ public class StartAndSignInJobsTests
     [Fact]
     public void Job4_DetailsListTheStopsBetweenTheMarkersAndDialThePhone()
     {
-        using var session = new Session();
-        session.Send("tap Sign In");
-        session.Send("tap View Stops");
+        using var session = Session.OnRouteDetails();
         var details = session.Send("show");
 
         Assert.Contains("list _listView: 6 items", details);
@@ -92,8 +88,8 @@ public class StartAndSignInJobsTests
         Assert.Contains("label: RMA # 40117", details);
         Assert.Contains("label: 1 Delivery 1 Pickup for Dana Whitfield", details);
         Assert.Contains("_startLabel: Ending Address", details);
-        var startCard = details.Split("item 1:")[1].Split("item 2:")[0];
-        var endCard = details.Split("item 6:")[1];
+        var startCard = Session.Card(details, 1);
+        var endCard = Session.Card(details, 6);
         Assert.DoesNotContain("button", startCard);
         Assert.Equal(new[] { "HeadToButton" }, endCard.Split('\n').Where(l => l.Contains("button")).Select(l => l.Trim().Split(' ', ':')[1]));
         Assert.Contains("dial: (614) 555-0142", session.Send("tap (614) 555-0142"));

@@ -7,18 +7,9 @@ namespace MauiRouteApp.Tests;
 /// <summary>Jobs 5 to 10, driven through the phone stand-in against the route server stand-in.</summary>
 public class StopVisitJobsTests
 {
-    private static Session SignedInOnRouteDetails(Action<Session> beforeSignIn = null)
-    {
-        var session = new Session();
-        beforeSignIn?.Invoke(session);
-        session.Send("tap Sign In");
-        session.Send("tap View Stops");
-        return session;
-    }
-
     private static Session AtFirstStop(Action<Session> beforeSignIn = null)
     {
-        var session = SignedInOnRouteDetails(beforeSignIn);
+        var session = Session.OnRouteDetails(beforeSignIn);
         session.Send("tap Head To");
         session.Send("answer YES");
         session.Send("tap Arrive");
@@ -26,22 +17,12 @@ public class StopVisitJobsTests
         return session;
     }
 
-    private static string Picture(Session session, int width, int height)
-    {
-        var path = Path.Combine(session.DataDir, $"picture-{width}x{height}.png");
-        using var bitmap = new SKBitmap(width, height);
-        bitmap.Erase(SKColors.SteelBlue);
-        using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-        File.WriteAllBytes(path, data.ToArray());
-        return path;
-    }
-
     private static JToken FirstStop(Session session) => session.ServerRoute["stops"]![0]!;
 
     [Fact]
     public void Job5_HeadToChecksTheVersionDepartsAndStartsTracking()
     {
-        using var session = SignedInOnRouteDetails();
+        using var session = Session.OnRouteDetails();
         session.Send("gps 39.95 -82.9 10");
 
         Assert.Contains("ALERT: Confirm Departure | Please confirm that you'd like to continue to Eastside Collision Center.", session.Send("tap Head To"));
@@ -61,7 +42,7 @@ public class StopVisitJobsTests
     [Fact]
     public void Job5_HeadingHomeWithUnfinishedStopsIsRefused()
     {
-        using var session = SignedInOnRouteDetails();
+        using var session = Session.OnRouteDetails();
 
         Assert.Contains("ALERT: Unfinished Route", session.Send("tap Head To 2"));
         session.Send("answer OK");
@@ -73,7 +54,7 @@ public class StopVisitJobsTests
     [Fact]
     public void Job6_ArriveConfirmsAndOpensTheStopDetails()
     {
-        using var session = SignedInOnRouteDetails();
+        using var session = Session.OnRouteDetails();
         session.Send("tap Head To");
         session.Send("answer YES");
 
@@ -111,7 +92,7 @@ public class StopVisitJobsTests
     public void Job8_PhotosAreShrunkStoredCountedAndDeleted()
     {
         using var session = AtFirstStop();
-        var picture = Picture(session, 1000, 500);
+        var picture = session.Picture(1000, 500);
 
         session.Send("camera " + picture);
         session.Send("tap ImageButton");
@@ -144,7 +125,7 @@ public class StopVisitJobsTests
         session.Send("tap ImageButton");
         session.Send("tap Delete");
         session.Send("answer YES");
-        session.Send("camera " + Picture(session, 1600, 1200));
+        session.Send("camera " + session.Picture(1600, 1200));
         session.Send("tap Add Photos");
         session.Send("tap Done");
         session.Send("tap Delivered");
@@ -180,7 +161,7 @@ public class StopVisitJobsTests
     [Fact]
     public void Job10_EditingAStopCompletesItAndReturnsTwoScreens()
     {
-        using var session = SignedInOnRouteDetails();
+        using var session = Session.OnRouteDetails();
 
         session.Send("tap Edit 2");
         Assert.Contains("label: Alternator core return", session.Send("show"));
