@@ -25,13 +25,13 @@ public class LoadingOverlay : AbsoluteLayout {
 	}
 
 	/// <summary>
-	/// Visibility is reset in finally, so the overlay hides even if cb throws. After
-	/// ConfigureAwait(false) that reset may run off the UI thread.
+	/// Visibility is reset in finally, so the overlay hides even if cb throws. The await resumes on
+	/// the caller's (UI) context, so the reset runs on the UI thread.
 	/// </summary>
 	public async Task ShowUntilDone(Func<Task> cb) {
 		this.IsVisible = true;
 		try {
-			await cb().ConfigureAwait(false);
+			await cb();
 		} finally {
 			this.IsVisible = false;
 		}

@@ -1,6 +1,8 @@
+using MauiRouteApp.Components;
 using MauiRouteApp.Datatier.Maindefs;
 using MauiRouteApp.Datatier.Messages;
 using MauiRouteApp.Views;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
@@ -66,6 +68,20 @@ public class StopVisitAppRulesTests
             App.CurrentRoute = saved;
             _app.Phone.Call(async () => { await App.PersistCurrentRoute(); return true; });
         }
+    }
+
+    [Fact]
+    public void LoadingOverlayHidesOnTheUiThreadWhenTheWorkEndsOnAnother()
+    {
+        var hiddenOnUi = _app.Phone.Call(async () =>
+        {
+            var overlay = new LoadingOverlay();
+            bool? onUi = null;
+            overlay.PropertyChanged += (s, e) => { if (e.PropertyName == "IsVisible" && !overlay.IsVisible) onUi = MainThread.IsMainThread; };
+            await overlay.ShowUntilDone(() => Task.Run(() => Task.Delay(50)));
+            return onUi;
+        });
+        Assert.True(hiddenOnUi);
     }
 
     [Fact]
