@@ -123,12 +123,12 @@ namespace MauiRouteApp.Components
 
 			var horizontalSep = new Separator(null, true);
 			grid.Children.Add (horizontalSep);
-			grid.SetRow(horizontalSep, 1);
-			grid.SetColumn(horizontalSep, 0);
+			grid.SetRow(horizontalSep, 0);
+			grid.SetColumn(horizontalSep, 1);
 
 			grid.Children.Add (topButtons);
-			grid.SetRow(topButtons, 2);
-			grid.SetColumn(topButtons, 0);
+			grid.SetRow(topButtons, 0);
+			grid.SetColumn(topButtons, 2);
 
 			// 45 is the collapsed height. ToggleConsole switches between this and 200.
 			HeightRequest = 45;

@@ -61,14 +61,9 @@ public class Field<T> where T : View
 		if (HeaderComponent is Label headerComponentLabel) headerComponentLabel.FontSize = fontSize;
 		if (ViewableComponent != null) ViewableComponent.FontSize = fontSize;
 		
-		// The header gets AbsoluteLayout bounds even though the parent is a Grid; its Grid row and
-		// column stay unset, so it lands in cell 0,0.
-		AbsoluteLayout.SetLayoutBounds(headerComponent, new Rect(
-			labelPoint.X,
-			labelPoint.Y,
-			AbsoluteLayout.AutoSize,
-			AbsoluteLayout.AutoSize
-		));
+		// The header goes in the grid cell at labelPoint (X column, Y row).
+		Grid.SetRow(headerComponent, (int)labelPoint.Y);
+		Grid.SetColumn(headerComponent, (int)labelPoint.X);
 		// This dereferences parent before the null checks below, so a null parent throws here.
 		parent.Children.Add(headerComponent);
 
