@@ -100,10 +100,12 @@ namespace MauiRouteApp.Components
 
         private void HandleChoicePropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // In multi-select mode, choices are left as they are and the entry text is not
-            // refreshed here.
+            // In multi-select mode, choices are left as they are; only the entry text is refreshed.
             if (IsMultiSelect)
+            {
+                UpdateSelectedItemsEntry();
                 return;
+            }
 
             var changedChoice = sender as ChoiceListDialogChoice;
             if (changedChoice == null || !changedChoice.Selected)
