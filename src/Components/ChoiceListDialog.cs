@@ -115,6 +115,9 @@ namespace MauiRouteApp.Components
 		{
 			base.Closed();
 
+			// Clear raises a Reset without OldItems, so the choices are unhooked here first.
+			foreach (INotifyPropertyChanged choice in _choices)
+				choice.PropertyChanged -= HandleChoicePropertyChanged;
 			_choices.Clear();
 		}
 
@@ -175,6 +178,14 @@ namespace MauiRouteApp.Components
 			_choices = new ObservableCollection<ChoiceListDialogChoice>(choices.ToList());
 			_choices.CollectionChanged += HandleChoicesChanged;
 
+			// The constructor raises no CollectionChanged, so the given choices are hooked here, and
+			// their selections are kept once for Cancelled to restore.
+			foreach (var choice in _choices)
+			{
+				choice.PreviousSelected = choice.Selected;
+				((INotifyPropertyChanged)choice).PropertyChanged += HandleChoicePropertyChanged;
+			}
+
 			foreach (var cell in _viewCells)
 				cell.ShowSwitch(options.IsMultiSelect);
 
@@ -196,7 +207,7 @@ namespace MauiRouteApp.Components
 					{
 						// Within a group, texts compare ordinally, and a choice with empty text
 						// sorts ahead of the others.
-						if (a.GroupName == b.GroupName) return (a.Text != "" && b.Text != "" ? String.CompareOrdinal(a.Text, b.Text) : (a.Text != "" ? 1 : -1));
+						if (a.GroupName == b.GroupName) return String.CompareOrdinal(a.Text, b.Text);
                         return String.CompareOrdinal(a.GroupName, b.GroupName);
 					});
 
@@ -213,9 +224,6 @@ namespace MauiRouteApp.Components
 
 			foreach (var choice in filteredChoices)
 			{
-				// Snapshot taken on every rebuild; Cancelled restores selections from it.
-				choice.PreviousSelected = choice.Selected;
-
 				// Groups keep the order in which their first choice appears.
 				var group = groups.Find(g => g.GroupName == choice.GroupName);
 
@@ -253,7 +261,7 @@ namespace MauiRouteApp.Components
 
 			// Resize the list view based on number of rows
 
-			int allRows = _choices.Count + (groups.Count > 1 ? groups.Count : 0);
+			int allRows = filteredChoices.Count + (groups.Count > 1 ? groups.Count : 0);
 			int maxRows = Utils.IsLargeDevice() ? 14 : 10;
 
 			// Rows are capped at 10 or 14, plus a quarter-row of padding. E.g. 11 rows on a small
