@@ -47,11 +47,11 @@ namespace MauiRouteApp.Components
                 var imageSource = await (Task<ImageSource>)toImageSourceMethod.Invoke(_signaturePad, null);
                 if (imageSource is IStreamImageSource streamImageSource)
                 {
-                    var stream = await streamImageSource.GetStreamAsync();
-                    // Sizing by Length needs a seekable stream, and a single ReadAsync may return
-                    // fewer bytes than asked, which leaves the rest zero.
+                    using var stream = await streamImageSource.GetStreamAsync();
+                    // Sizing by Length needs a seekable stream; ReadExactlyAsync reads on until the
+                    // array is full, however many chunks the stream delivers.
                     var bytes = new byte[stream.Length];
-                    await stream.ReadAsync(bytes, 0, bytes.Length);
+                    await stream.ReadExactlyAsync(bytes, 0, bytes.Length);
                     return bytes;
                 }
                 else
