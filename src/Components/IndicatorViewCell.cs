@@ -100,9 +100,12 @@ public class IndicatorViewCell : ViewCell {
 
 			var indicatorView = this._indicatorViewFactory.Get();
 
-			// A pooled view keeps any font set by an earlier indicator when this one names none.
+			// A pooled view may carry the font of an earlier indicator, so one that names none
+			// gets the default font back.
 			if (!string.IsNullOrEmpty(indicator.FontName)) {
 				indicatorView.FontName = indicator.FontName;
+			} else {
+				((Label)indicatorView.Content).FontFamily = null;
 			}
 
 			indicatorView.Text = indicator.Text;
