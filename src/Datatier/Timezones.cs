@@ -224,14 +224,15 @@ public static class Timezones {
 	}
 
 	/// <summary>
-	/// The start and end are both inclusive; Dst is dereferenced without a check, so callers must
-	/// pass a zone that has a Dst.
+	/// Takes a UTC timestamp. The start and end are both inclusive; Dst is dereferenced without a
+	/// check, so callers must pass a zone that has a Dst.
 	/// </summary>
 	public static bool IsDst(string timezoneCode, long timestamp) {
 		var timezone = GetTimezone(timezoneCode);
 		var year = Utils.TimestampToDateTime(timestamp).Year;
-		var startTimestamp = GetTimestampFromDstDate(year, timezone.Dst!.StartDstDate);
-		var endTimesamp = GetTimestampFromDstDate(year, timezone.Dst!.EndDstDate);
+		// The rules give wall-clock times: the start on standard time, the end on summer time.
+		var startTimestamp = GetTimestampFromDstDate(year, timezone.Dst!.StartDstDate) - timezone.UtcOffsetMilliseconds;
+		var endTimesamp = GetTimestampFromDstDate(year, timezone.Dst!.EndDstDate) - timezone.UtcOffsetMilliseconds - timezone.Dst!.AdjustmentMilliseconds;
 		// A start after the end in the same year would make this always false, so rules must not
 		// span the new year.
 		return (startTimestamp <= timestamp &&
@@ -308,10 +309,10 @@ public static class Timezones {
 		/// Adjust a timestamp that is in this timezone to UTC.
 		/// </summary>
 		public long GetUtcTime(long timestamp) {
-			// Here the DST test runs on the local timestamp, so inside the switching hour this can
-			// differ from the inverse of GetLocalizedTime.
+			// Here the DST test runs on the local timestamp read as standard time, so inside the
+			// switching hour this can differ from the inverse of GetLocalizedTime.
 			return timestamp - UtcOffsetMilliseconds - (
-				Dst != null && Timezones.IsDst(Code, timestamp)
+				Dst != null && Timezones.IsDst(Code, timestamp - UtcOffsetMilliseconds)
 					? Dst.AdjustmentMilliseconds
 					: 0
 			);

@@ -50,6 +50,20 @@ public class SummaryFormatRulesTests
     }
 
     [Fact]
+    public void LocalTimeChangesAtTheZonesOwnDaylightSavingInstants()
+    {
+        var eastern = Datatier.Timezones.GetTimezone("ET");
+        long Utc(int month, int day, int hour, int minute) => Utils.DateTimeToTimestamp(new DateTime(2025, month, day, hour, minute, 0));
+        string Local(long utc) => Utils.TimestampToDateTime(eastern.GetLocalizedTime(utc)).ToString("MM-dd HH:mm");
+
+        Assert.Equal("03-09 00:00", Local(Utc(3, 9, 5, 0)));
+        Assert.Equal("03-09 03:30", Local(Utc(3, 9, 7, 30)));
+        Assert.Equal("11-02 01:30", Local(Utc(11, 2, 5, 30)));
+        Assert.Equal("11-02 01:30", Local(Utc(11, 2, 6, 30)));
+        Assert.Equal(Utc(7, 1, 16, 0), eastern.GetUtcTime(Utc(7, 1, 12, 0)));
+    }
+
+    [Fact]
     public void PhoneNumbersAreGroupedByTheirLength()
     {
         Assert.Equal("(614) 555-0142", Formatters.FormatPhone("6145550142"));
