@@ -198,13 +198,13 @@ namespace MauiRouteApp.Datatier.Maindefs
             set
             {
                 // Adds the incoming ids as remote entries first, then drops remote entries not in
-                // the current remote set. Local entries are left alone, so photos still waiting to
+                // the incoming list. Local entries are left alone, so photos still waiting to
                 // upload survive a refresh from the server.
                 TransientFileStore.AddMany(value, TransientFileState.Remote);
                 
                 foreach (var tf in TransientFileStore.Items)
                 {
-                    if (tf.State == TransientFileState.Remote && !photoFile_ids.Contains(tf.Identifier))
+                    if (tf.State == TransientFileState.Remote && !value.Contains(tf.Identifier))
                     {
                         TransientFileStore.Delete(tf);
                     }
