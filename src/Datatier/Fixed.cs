@@ -75,7 +75,7 @@ public static class Fixed {
 
 	/// <summary>
 	/// Sign, integer and fraction parts of a fixed value, with the fraction padded to the
-	/// four-digit scale when printed.
+	/// four-digit scale and printed after a '.'.
 	/// </summary>
 	public class IntFrac {
 		public bool Neg = false;
@@ -83,7 +83,7 @@ public static class Fixed {
 		public double? Frac = 0;
 
 		public override bool Equals(object? other) {
-			var otherIntFrac = (IntFrac?)other;
+			var otherIntFrac = other as IntFrac;
 			if(otherIntFrac == null)
 				return false;
 			return (
@@ -102,6 +102,6 @@ public static class Fixed {
 		public override string ToString() =>
 			((Neg) ? "-" : "") +
 			(Int?.ToString() ?? null) +
-			(Frac?.ToString().PadLeft(ScaleLength, '0') ?? null);
+			(Frac?.ToString().PadLeft(ScaleLength, '0').Insert(0, ".") ?? null);
 	}
 }
