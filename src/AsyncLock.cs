@@ -27,8 +27,9 @@ namespace MauiRouteApp
                     return;
 
                 // Waiters complete with true, while an already unlocked lock yields false, so
-                // callers can tell whether they actually waited.
-                while (_awaiters.Count > 0)
+                // callers can tell whether they actually waited. A released waiter that locks again
+                // stops the release.
+                while (!_locked && _awaiters.Count > 0)
                     _awaiters.Dequeue().SetResult(true);
             }
         }

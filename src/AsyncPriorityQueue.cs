@@ -57,7 +57,9 @@ namespace MauiRouteApp
 
                     _linkedList.RemoveFirst();
 
-                    _priorityDictionary.Remove(value);
+                    // A copy still queued keeps the shared priority entry.
+                    if (!_linkedList.Contains(value))
+                        _priorityDictionary.Remove(value);
 
                     completionSource.SetResult(value);
                 }
@@ -189,16 +191,19 @@ namespace MauiRouteApp
         }
 
         /// <summary>
-        /// Reads the dictionary without the lock.
+        /// Reads the dictionary under the lock, as writers change it from other threads.
         /// </summary>
         public int GetCountWithPriority(int priority)
         {
             var count = 0;
 
-            foreach (var keyValuePair in _priorityDictionary)
+            lock (_lock)
             {
-                if (keyValuePair.Value == priority)
-                    count += 1;
+                foreach (var keyValuePair in _priorityDictionary)
+                {
+                    if (keyValuePair.Value == priority)
+                        count += 1;
+                }
             }
 
             return count;
@@ -220,7 +225,8 @@ namespace MauiRouteApp
 
         public int GetPriority(T item)
         {
-            return _priorityDictionary[item];
+            lock (_lock)
+                return _priorityDictionary[item];
         }
 
         /// <summary>
@@ -273,9 +279,12 @@ namespace MauiRouteApp
         {
             lock (_lock)
             {
-                _priorityDictionary.Remove(item);
+                var removed = _linkedList.Remove(item);
 
-                return _linkedList.Remove(item);
+                if (!_linkedList.Contains(item))
+                    _priorityDictionary.Remove(item);
+
+                return removed;
             }
         }
 

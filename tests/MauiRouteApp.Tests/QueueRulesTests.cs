@@ -35,6 +35,34 @@ public class QueueRulesTests
     }
 
     [Fact]
+    public async Task AnItemQueuedTwiceKeepsItsPriorityUntilItsLastCopyLeaves()
+    {
+        var queue = new AsyncPriorityQueue<string>();
+        for (var i = 0; i < 3; i++) queue.Enqueue("twice", 5);
+        Assert.True(queue.Remove("twice"));
+        Assert.Equal("twice", await queue.Dequeue());
+
+        queue.Enqueue("next", 0);
+
+        Assert.Equal(new[] { "twice", "next" }, queue.ToArray());
+        Assert.Equal(5, queue.GetPriority("twice"));
+    }
+
+    [Fact]
+    public void PriorityCountsCanBeReadWhileAnotherThreadQueues()
+    {
+        var queue = new AsyncPriorityQueue<int>();
+        for (var i = 0; i < 1000; i++) queue.Enqueue(i, 1);
+        var writer = Task.Run(() =>
+        {
+            for (var i = 1000; i < 50000; i++) { queue.Enqueue(i, 0); queue.Remove(i); }
+        });
+
+        while (!writer.IsCompleted) Assert.Equal(1000, queue.GetCountWithPriority(1));
+        writer.Wait();
+    }
+
+    [Fact]
     public void RequestsRoundTripThroughJsonWithTheirTypesAndPriorities()
     {
         var queue = new AsyncPriorityQueue<Request>();
