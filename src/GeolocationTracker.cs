@@ -102,7 +102,16 @@ namespace MauiRouteApp
 
                 while (!cts.Token.IsCancellationRequested)
                 {
-                    var location = await _geolocation.GetLocationAsync(locationRequest);
+                    Location location = null;
+                    try
+                    {
+                        location = await _geolocation.GetLocationAsync(locationRequest);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed read, e.g. GPS off, is logged and the polling goes on.
+                        Console.WriteLine(ex);
+                    }
                     if (location != null)
                     {
                         Location currentLocation = location;
@@ -155,6 +164,7 @@ namespace MauiRouteApp
             if (cts != null && _geolocation.IsListeningForeground)
             {
                 _geolocation.LocationChanged -= Geolocation_LocationChanged;
+                _geolocation.StopListeningForeground();
                 cts.Cancel();
 
 #if ANDROID

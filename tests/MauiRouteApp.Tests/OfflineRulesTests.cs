@@ -201,6 +201,45 @@ public class OfflineRulesTests
         }
     }
 
+    /// <summary>A location service whose reads fail while it is off, as with GPS disabled.</summary>
+    private sealed class SwitchedGeolocation : IGeolocation
+    {
+        public volatile bool On;
+        public int FailedReads;
+        public bool IsListeningForeground { get; private set; }
+        public bool IsEnabled => true;
+        public event EventHandler<GeolocationLocationChangedEventArgs> LocationChanged { add { } remove { } }
+        public event EventHandler<GeolocationListeningFailedEventArgs> ListeningFailed { add { } remove { } }
+        public Task<Location> GetLastKnownLocationAsync() => Task.FromResult<Location>(null);
+        public Task<Location> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken) => On
+            ? Task.FromResult(new Location(39.9, -82.9))
+            : Task.FromException<Location>(new FeatureNotEnabledException($"read {Interlocked.Increment(ref FailedReads)} failed"));
+        public Task<bool> StartListeningForegroundAsync(GeolocationListeningRequest request) => Task.FromResult(IsListeningForeground = true);
+        public void StopListeningForeground() => IsListeningForeground = false;
+    }
+
+    [Fact]
+    public async Task TrackingOutlastsAFailedReadAndUpdateStopsListeningAtItsFirstFix()
+    {
+        static void Install(IGeolocation g) => typeof(Geolocation).GetMethod("SetDefault", Private)!.Invoke(null, new object[] { g });
+        var device = Geolocation.Default;
+        var gps = new SwitchedGeolocation();
+        Install(gps);
+        try
+        {
+            var update = new GeolocationTracker().Update();
+            WaitFor(() => gps.FailedReads > 0, 5);
+            gps.On = true;
+
+            Assert.True(await update.WaitAsync(TimeSpan.FromSeconds(20)));
+            Assert.False(gps.IsListeningForeground);
+        }
+        finally
+        {
+            Install(device);
+        }
+    }
+
     [Fact]
     public async Task ReplayKeepsARefusedRequestAtTheHeadAndSlowsDownAfterFiveFailures()
     {
