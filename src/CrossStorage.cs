@@ -15,7 +15,7 @@ public class CrossStorage
     public CrossStorageLocalMachine LocalMachine { get; private set; }
 
     /// <summary>
-    /// Deletes from the app data directory, not the preferences store that SaveFile writes to.
+    /// Deletes from the app data directory and from the preferences store that SaveFile writes to.
     /// </summary>
     public Task DeleteFile(string name)
     {
@@ -23,6 +23,8 @@ public class CrossStorage
 
         if (File.Exists(path))
             File.Delete(path);
+
+        App.CrossStorage.LocalMachine.InvalidateObject<byte[]?>("Files." + name);
 
         return Task.CompletedTask;
     }
@@ -34,9 +36,9 @@ public class CrossStorage
 
     public async Task Log(string message)
     {
-        // Each log entry gets its own key from the current local time; two messages with the same
-        // timestamp text overwrite each other.
-        await App.CrossStorage.LocalMachine.InsertObject($"Log.{DateTime.Now}", message);
+        // Each log entry gets its own key from the current local time, to the tick, so messages
+        // of the same second do not overwrite each other.
+        await App.CrossStorage.LocalMachine.InsertObject($"Log.{DateTime.Now:o}", message);
     }
 
     /// <summary>
@@ -86,8 +88,8 @@ public class CrossStorageImageSource : StreamImageSource
 
     public async Task<Stream> GetBytes(CancellationToken userToken)
     {
-        var tokenSource = new CancellationTokenSource();
-        userToken.Register(tokenSource.Cancel);
+        using var tokenSource = new CancellationTokenSource();
+        using var registration = userToken.Register(tokenSource.Cancel);
 
         var data = await App.CrossStorage.LoadFile(FileName);
         if (data == null) throw new Exception("Missing file");

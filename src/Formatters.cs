@@ -37,11 +37,11 @@ namespace MauiRouteApp
 				if (!string.IsNullOrWhiteSpace(address.postalCode))
 					combinedCityStateZip.Add(address.postalCode); //zip
 
-				// One-line output puts ", " after the second street part, so "12", "Main St" joins
-				// as "12 Main St, Springfield IL 62701"; two-line output puts the comma after the
-				// city instead.
-				if (!twoLine && addressLines.Count == 2)
-					addressLines[1] += ", ";
+				// One-line output puts ", " after the last street part when a city line follows, so
+				// "12", "Main St" joins as "12 Main St, Springfield IL 62701"; two-line output puts
+				// the comma after the city instead.
+				if (!twoLine && addressLines.Count > 0 && combinedCityStateZip.Count > 0)
+					addressLines[addressLines.Count - 1] += ", ";
 				else if (twoLine && combinedCityStateZip.Count > 0)
 					combinedCityStateZip[0] += ",";
 
@@ -179,16 +179,14 @@ namespace MauiRouteApp
 
 			if (split.Length == 1)
 				//no cents
-				return "$" + split[0];
+				return Locales.GetCurrentLocale().CurrencySymbol + split[0];
 
 			if (split[1].Length == 0)
-				return "$" + split[0];
+				return Locales.GetCurrentLocale().CurrencySymbol + split[0];
 
 			if (split[1].Length == 1)
-				return $"${split[0]}.{split[1]}0";
+				return $"{Locales.GetCurrentLocale().CurrencySymbol}{split[0]}.{split[1]}0";
 
-			// Only this branch uses the locale's currency symbol; the shorter forms above always
-			// use "$".
 			return Locales.GetCurrentLocale().CurrencySymbol + split[0] + "." + split[1].Substring(0, 2);
 		}
 

@@ -147,6 +147,7 @@ public class StopVisitAppRulesTests
         var before = Api.RequestQueue.ToArray();
         var localDeletedFile = Path.Combine(_app.Phone.Call(() => Task.FromResult(FileSystem.AppDataDirectory)), "local-deleted");
         System.IO.File.WriteAllText(localDeletedFile, "jpeg");
+        _app.Phone.Call(async () => { await App.CrossStorage.SaveFile("local-deleted", new byte[] { 1 }); return true; });
 
         _app.Phone.Run("offline");
         WithScreen(stop, () => new ContentPage(), () =>
@@ -170,6 +171,7 @@ public class StopVisitAppRulesTests
 
                 Assert.True(local.IsQueued);
                 Assert.False(System.IO.File.Exists(localDeletedFile));
+                Assert.Null(_app.Phone.Call(() => App.CrossStorage.LoadFile("local-deleted")));
                 Assert.Equal(new[] { "local", "remote-deleted", "remote" }, item.TransientFileStore.Items.Select(p => p.Identifier));
                 Assert.True(stop.HasCompleted);
             }

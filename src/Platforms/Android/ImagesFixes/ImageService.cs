@@ -61,6 +61,9 @@ public class ImageService : IImageService
             // With a 90 or -90 rotation the output swaps width and height, for example 4000x3000
             // becomes 3000x4000.
             var bmp = Bitmap.CreateBitmap(tempBitmap, 0, 0, tempBitmap.Width, tempBitmap.Height, matrix, true);
+            // CreateBitmap hands back the source itself when nothing is rotated.
+            if (bmp != tempBitmap)
+                tempBitmap.Recycle();
             tempBitmap = null;
 
             using (var outStream = new MemoryStream())
@@ -69,6 +72,7 @@ public class ImageService : IImageService
                 // Quality is 100. The compressed output carries no EXIF orientation, so viewers
                 // will not rotate the image a second time.
                 await bmp.CompressAsync(Bitmap.CompressFormat.Jpeg, 100, outStream); // jpeg bitmap to outStream
+                bmp.Recycle();
                 Console.WriteLine("COMPRESSED AND WROTE BYTES TO OUT STREAM");
                 outStream.Position = 0;
                 
