@@ -256,8 +256,8 @@ namespace MauiRouteApp
                 stop_id = stopId
             };
 
-            // Queue = true means that if there is no network (or fake disconnection is on), or a
-            // WebException is caught, the request is kept for background replay. The caller then
+            // Queue = true means that if there is no network (or fake disconnection is on), or the
+            // server cannot be reached, the request is kept for background replay. The caller then
             // gets a response with IsQueued set and ok false.
             RequestOptions options = new()
             {
@@ -629,8 +629,9 @@ namespace MauiRouteApp
         }
 
         /// <summary>
-        /// Only a WebException can lead to queueing here. Other exceptions return a plain failure
-        /// without queueing.
+        /// Only a failure to reach the server (WebException, HttpRequestException, or a timeout's
+        /// TaskCanceledException) can lead to queueing here. Other exceptions return a plain
+        /// failure without queueing.
         /// </summary>
         private static async Task<Response> HandleMakeRequestWebException(Exception e, Request request, bool queueIfNoNetwork)
         {
@@ -745,7 +746,7 @@ namespace MauiRouteApp
                     return response;
                 }
             }
-            catch (WebException e)
+            catch (Exception e) when (e is WebException || e is HttpRequestException || e is TaskCanceledException)
             {
                 return await HandleMakeRequestWebException(e, request, requestOptions.Queue);
             }
@@ -825,7 +826,7 @@ namespace MauiRouteApp
                     return await ProcessResponseMessage(request, responseMessage);
                 }
             }
-            catch (WebException e)
+            catch (Exception e) when (e is WebException || e is HttpRequestException || e is TaskCanceledException)
             {
                 return await HandleMakeRequestWebException(e, request, requestOptions.Queue);
             }

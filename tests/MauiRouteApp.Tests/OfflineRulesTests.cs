@@ -147,6 +147,29 @@ public class OfflineRulesTests
     }
 
     [Fact]
+    public void ARequestThatCannotReachTheServerIsQueuedWhenAskedWhileOnline()
+    {
+        var gateway = GatewayService.GatewayAddress;
+        HoldReplay();
+        try
+        {
+            var (cancel, queued) = _app.Phone.Call(async () =>
+            {
+                GatewayService.GatewayAddress = "http://127.0.0.1:9";
+                return (await Api.CancelStop("s1", 1, "closed"), Contents(Api.RequestQueue));
+            });
+
+            Assert.True(cancel.IsQueued && cancel.IsNetworkError);
+            Assert.Equal(new[] { "cancelStop:0" }, queued);
+        }
+        finally
+        {
+            GatewayService.GatewayAddress = gateway;
+            ReleaseReplay();
+        }
+    }
+
+    [Fact]
     public void An401WithWwwAuthenticateIsRetriedOnceWithARefreshedToken()
     {
         static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
