@@ -819,9 +819,10 @@ namespace MauiRouteApp
                     }
 
                     // This reads the body for logging. ProcessResponseMessage reads the content
-                    // again to build the response.
+                    // again to build the response. A sign-in answer carries the session token, so
+                    // its body stays out of the log.
                     var responseContent = await responseMessage.Content.ReadAsStringAsync();
-                    Console.WriteLine("Raw API response: " + responseContent);
+                    Console.WriteLine("Raw API response: " + (request is SignInDriverRequest ? "(sign-in answer withheld)" : responseContent));
 
                     return await ProcessResponseMessage(request, responseMessage);
                 }

@@ -196,7 +196,7 @@ public partial class App : Application
             var loginResponse = await Api.Login(e.Username, e.Password);
             bool hasShownAlert = false;
             bool wasDenied = false;
-            System.Console.WriteLine("Login response: " + JsonConvert.SerializeObject(loginResponse));
+            System.Console.WriteLine("Login response: ok " + loginResponse.ok + ", message: " + loginResponse.message);
 
             string titleText = "Location Required";
 
