@@ -824,7 +824,7 @@ public partial class App : Application
                                 {
                                     orderItemPhoto.IsQueued = true;
                                 }
-                                else
+                                else if (uploadPhotoResponse.ok)
                                 {
                                     orderItemPhoto.IsRemote = true;
                                     orderItemPhoto.Identifier = uploadPhotoResponse.file_id;

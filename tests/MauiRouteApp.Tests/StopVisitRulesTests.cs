@@ -1,3 +1,4 @@
+using MauiRouteApp.Authentication;
 using MauiRouteApp.Datatier.Maindefs;
 using MauiRouteApp.Datatier.Messages;
 using MauiRouteApp.Views;
@@ -182,6 +183,32 @@ public class StopVisitAppRulesTests
                 });
                 _app.Phone.Run("online");
             }
+        });
+    }
+
+    [Fact]
+    public void APhotoUploadThatTheServerRefusesLeavesThePhotoLocal()
+    {
+        var item = Item("no-such-item", OrderItemAction.deliver);
+        var photo = new OrderItemPhoto { Identifier = "refused", IsLocal = true, OrderItemId = "no-such-item" };
+        item.TransientFileStore.AddMany(new List<OrderItemPhoto> { photo });
+        var stop = new Stop { _id = "0a190e04-9c8d-4f1e-91d2-44901e9c9c35", orders = { new Order { _id = "o", orderItems = { item } } } };
+        System.IO.File.WriteAllText(Path.Combine(_app.Phone.Call(() => Task.FromResult(FileSystem.AppDataDirectory)), "refused"), "jpeg");
+
+        WithScreen(stop, () => new ContentPage(), () =>
+        {
+            var completing = _app.Phone.Call(async () =>
+            {
+                await Auth.Client.LoginAsync();
+                App.CurrentRoute.version = (await Api.GetRouteVersion("7d530131-41cf-43a0-8921-e622c702cb84")).version;
+                await Shell.Current.Navigation.PushAsync(new ContentPage());
+                return App.HandleSignatureFormComplete(null, new SignatureForm.CompleteEventArgs { IsEditing = true });
+            });
+            Assert.Contains("ALERT: Photo Upload Failed | Unknown order item no-such-item", _app.Phone.Run("answer OK"));
+            completing.Wait();
+
+            Assert.True(photo.IsLocal && !photo.IsRemote);
+            Assert.Equal("refused", photo.Identifier);
         });
     }
 }
