@@ -701,6 +701,7 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
+                await Application.Current.MainPage.DisplayAlert("Failed to upload signature", ex.Message, buttonText);
             }
         }
 
