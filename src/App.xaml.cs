@@ -855,7 +855,7 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
-
+                await Application.Current.MainPage.DisplayAlert("Failed to Complete Stop", ex.Message, buttonText);
             }
         });
     }
