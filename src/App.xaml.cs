@@ -1246,8 +1246,8 @@ public partial class App : Application
             altitude = altitude,
             bearing = bearing,
             clientTimestamp = Utils.NowMilliseconds(),
-            lat = e.Location.Latitude.ToString(),
-            lng = e.Location.Longitude.ToString(),
+            lat = e.Location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            lng = e.Location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture),
             speed = speed
         };
 
@@ -1961,7 +1961,7 @@ public partial class App : Application
                     ok = false
                 };
             }
-            return await Api.UpdateSiteCustomerLatLng(stop.siteCustomer_id, location.Latitude.ToString(), location.Longitude.ToString());
+            return await Api.UpdateSiteCustomerLatLng(stop.siteCustomer_id, location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture), location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture));
         });
 
         if (!response.IsQueued)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -196,8 +197,9 @@ public class OfflineRulesTests
         HoldReplay();
         try
         {
-            var speeds = _app.Phone.Call(async () =>
+            var points = _app.Phone.Call(async () =>
             {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 App.CurrentRoute = new Route { _id = "fixes" };
                 Field("lastTrackPoint").SetValue(null, null);
                 Field("stillStopped").SetValue(null, false);
@@ -210,10 +212,11 @@ public class OfflineRulesTests
                 TenSecondsPass();
                 Fix(0);             // still stopped: none
                 Fix(5);             // moving, 10 s on: a point
-                return Api.RequestQueue.OfType<SubmitTrackPointsRequest>().Single(r => r.route_id == "fixes").trackPoints.Select(p => p.speed).ToArray();
+                return Api.RequestQueue.OfType<SubmitTrackPointsRequest>().Single(r => r.route_id == "fixes").trackPoints;
             });
 
-            Assert.Equal(new long[] { 0, 50000 }, speeds);
+            Assert.Equal(new long[] { 0, 50000 }, points.Select(p => p.speed));
+            Assert.All(points, p => Assert.Equal(("39.9", "-82.9"), (p.lat, p.lng)));
         }
         finally
         {
