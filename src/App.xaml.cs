@@ -1756,7 +1756,7 @@ public partial class App : Application
     }
     public static async Task HandleCancelStopButtonClickedAsync(string stopId)
     {
-        await CancelStop(CurrentRoute.CurrentStop?._id);
+        await CancelStop(stopId);
     }
 
     public static async Task HandlePostponeStopButtonClickedAsync(object sender)
