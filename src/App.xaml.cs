@@ -1815,16 +1815,12 @@ public partial class App : Application
                         : response.message;
 
 
-                    bool Confirm = await DisplayAlert(
+                    await Application.Current.MainPage.DisplayAlert(
                         title: "Uncancel Stop Failed",
                         message: message,
-                        accept: "OK",
-                        cancel: ""
+                        cancel: buttonText
                     );
-                    if (!Confirm)
-                    {   
-                        return;
-                    }
+                    return;
 
                 }
             }
