@@ -166,12 +166,12 @@ public partial class App : Application
         }
         if (status == PermissionStatus.Granted) // if we have permission
         {
-            await Shell.Current.GoToAsync(("routeSummaryForm"));
-            if (_routeSummaryForm == null) // if the form doesn't exist, create it.
+            if (Shell.Current.CurrentPage is not RouteSummaryForm) // the sign-in may have opened it already
             {
-                _routeSummaryForm = new RouteSummaryForm();
+                await Shell.Current.GoToAsync(("routeSummaryForm"));
             }
-            _routeSummaryForm.Update();
+            _routeSummaryForm = Shell.Current.CurrentPage as RouteSummaryForm; // the form shown, not an off-screen one
+            _routeSummaryForm?.Update();
         }
         else
         {
