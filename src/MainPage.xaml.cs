@@ -8,6 +8,7 @@ public partial class MainPage : ContentPage
 {
 	public MainPage()
     {
+		InitializeComponent();
 		// Makes the Android window resize when the soft keyboard opens, so focused entries stay
 		// visible above it.
 		Microsoft.Maui.Controls.Application.Current.On<Microsoft.Maui.Controls.PlatformConfiguration.Android>().UseWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Resize);
