@@ -166,12 +166,12 @@ public partial class App : Application
         }
         if (status == PermissionStatus.Granted) // if we have permission
         {
-            await Shell.Current.GoToAsync(("routeSummaryForm"));
-            if (_routeSummaryForm == null) // if the form doesn't exist, create it.
+            if (Shell.Current.CurrentPage is not RouteSummaryForm) // the sign-in may have opened it already
             {
-                _routeSummaryForm = new RouteSummaryForm();
+                await Shell.Current.GoToAsync(("routeSummaryForm"));
             }
-            _routeSummaryForm.Update();
+            _routeSummaryForm = Shell.Current.CurrentPage as RouteSummaryForm; // the form shown, not an off-screen one
+            _routeSummaryForm?.Update();
         }
         else
         {
@@ -196,7 +196,7 @@ public partial class App : Application
             var loginResponse = await Api.Login(e.Username, e.Password);
             bool hasShownAlert = false;
             bool wasDenied = false;
-            System.Console.WriteLine("Login response: " + JsonConvert.SerializeObject(loginResponse));
+            System.Console.WriteLine("Login response: ok " + loginResponse.ok + ", message: " + loginResponse.message);
 
             string titleText = "Location Required";
 
@@ -701,6 +701,7 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
+                await Application.Current.MainPage.DisplayAlert("Failed to upload signature", ex.Message, buttonText);
             }
         }
 
@@ -824,7 +825,7 @@ public partial class App : Application
                                 {
                                     orderItemPhoto.IsQueued = true;
                                 }
-                                else
+                                else if (uploadPhotoResponse.ok)
                                 {
                                     orderItemPhoto.IsRemote = true;
                                     orderItemPhoto.Identifier = uploadPhotoResponse.file_id;
@@ -854,7 +855,7 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
-
+                await Application.Current.MainPage.DisplayAlert("Failed to Complete Stop", ex.Message, buttonText);
             }
         });
     }
@@ -1245,8 +1246,8 @@ public partial class App : Application
             altitude = altitude,
             bearing = bearing,
             clientTimestamp = Utils.NowMilliseconds(),
-            lat = e.Location.Latitude.ToString(),
-            lng = e.Location.Longitude.ToString(),
+            lat = e.Location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            lng = e.Location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture),
             speed = speed
         };
 
@@ -1755,7 +1756,7 @@ public partial class App : Application
     }
     public static async Task HandleCancelStopButtonClickedAsync(string stopId)
     {
-        await CancelStop(CurrentRoute.CurrentStop?._id);
+        await CancelStop(stopId);
     }
 
     public static async Task HandlePostponeStopButtonClickedAsync(object sender)
@@ -1814,16 +1815,12 @@ public partial class App : Application
                         : response.message;
 
 
-                    bool Confirm = await DisplayAlert(
+                    await Application.Current.MainPage.DisplayAlert(
                         title: "Uncancel Stop Failed",
                         message: message,
-                        accept: "OK",
-                        cancel: ""
+                        cancel: buttonText
                     );
-                    if (!Confirm)
-                    {   
-                        return;
-                    }
+                    return;
 
                 }
             }
@@ -1960,7 +1957,7 @@ public partial class App : Application
                     ok = false
                 };
             }
-            return await Api.UpdateSiteCustomerLatLng(stop.siteCustomer_id, location.Latitude.ToString(), location.Longitude.ToString());
+            return await Api.UpdateSiteCustomerLatLng(stop.siteCustomer_id, location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture), location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture));
         });
 
         if (!response.IsQueued)
