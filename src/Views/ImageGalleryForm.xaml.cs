@@ -105,12 +105,12 @@ public partial class ImageGalleryForm : ContentPage
         if (sender is CarouselView cv)
         {
             // Clamps the position to the item range, which can be exceeded right after a deletion
-            // shrinks the list; an empty list gives -1.
+            // shrinks the list; an empty list gives -1, and its position stays at 0.
             int maxPosition = CarouselMaxIndex;
 
             if (e.CurrentPosition > maxPosition)
             {
-               cv.Position = maxPosition;
+               cv.Position = Math.Max(maxPosition, 0);
             }
 
             if (e.CurrentPosition < 0)

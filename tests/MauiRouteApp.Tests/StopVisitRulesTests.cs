@@ -99,6 +99,19 @@ public class StopVisitAppRulesTests
     }
 
     [Fact]
+    public void GalleryLeftWithoutPhotosSettlesItsCarouselAtTheStart()
+    {
+        var position = _app.Phone.Call(() =>
+        {
+            var carousel = new ImageGalleryForm { Images = new() }.FindByName<CarouselView>("_carousel");
+            carousel.Position = -1;
+            return Task.FromResult(carousel.Position);
+        });
+
+        Assert.Equal(0, position);
+    }
+
+    [Fact]
     public void SignatureFormListsTheMissingFieldsOfEachPaymentKindAndCutsTheAmountToTwoDecimals()
     {
         var stop = new Stop { _id = "s", totalDeliveries = 1, orders = { new Order { _id = "o", orderItems = { Item("d1", OrderItemAction.deliver) } } } };
