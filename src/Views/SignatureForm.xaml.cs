@@ -509,7 +509,9 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
         currentStop.signatureName = _signatureNameField.Text;
         currentStop.paymentReferenceNumber = _paymentReferenceNumberField.Text;
 
-        currentStop.paymentAmount = PaymentCollected.Value;
+        // Only the kinds checked above need a readable amount; with payment kind none, text that
+        // does not parse stores 0.
+        currentStop.paymentAmount = PaymentCollected ?? 0;
 
         await App.PersistCurrentRoute();
         

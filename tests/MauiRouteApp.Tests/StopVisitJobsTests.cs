@@ -159,6 +159,23 @@ public class StopVisitJobsTests
     }
 
     [Fact]
+    public void Job9_NoPaymentCompletesThoughTheAmountEntryIsUnreadable()
+    {
+        using var session = AtFirstStop();
+        session.Send("tap Delivered");
+        session.Send("tap Delivered 2");
+        session.Send("tap Next");
+        session.Send("pick _paymentKindPicker None");
+        session.Send("type _paymentCollectedField 1O");
+        session.Send("type _signatureNameField Tony");
+        session.Send("draw _signaturePad 10,10 50,40");
+        session.Send("tap Complete Stop");
+
+        Assert.Contains("screen: Route Details", session.Send("show"));
+        Assert.Equal(0, (long)FirstStop(session)["paymentAmount"]);
+    }
+
+    [Fact]
     public void Job10_EditingAStopCompletesItAndReturnsTwoScreens()
     {
         using var session = Session.OnRouteDetails();
