@@ -56,7 +56,7 @@ public partial class StopDetailsForm : ContentPage, IQueryAttributable
 		BindingContext = this;
 
         // This runs in the constructor, before query attributes arrive, so the rows are built with
-        // _isEditing and isSubsequentViewing both false.
+        // _isEditing and isSubsequentViewing both false; an "isEditing" query builds them again.
         Update();
     }
 
@@ -141,13 +141,14 @@ public partial class StopDetailsForm : ContentPage, IQueryAttributable
 
     void IQueryAttributable.ApplyQueryAttributes(IDictionary<string, object> query)
     {
-        // Only a boolean value changes _isEditing. A missing or non-boolean value leaves it as it
-        // was.
+        // Only a boolean value changes _isEditing and rebuilds the rows with it. A missing or
+        // non-boolean value leaves it as it was.
         if (query.ContainsKey("isEditing") &&
             query.TryGetValue("isEditing", out var o) &&
             o is bool isEditingBoolean)
         {
 			_isEditing = isEditingBoolean;
+			Update();
         }
     }
 

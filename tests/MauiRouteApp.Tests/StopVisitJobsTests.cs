@@ -181,7 +181,9 @@ public class StopVisitJobsTests
         using var session = Session.OnRouteDetails();
 
         session.Send("tap Edit 2");
-        Assert.Contains("label: Alternator core return", session.Send("show"));
+        var screen = session.Send("show");
+        Assert.Contains("label: Alternator core return", screen);
+        Assert.Contains("label: Not Picked Up", screen);
         session.Send("tap Delivered");
         session.Send("tap Picked Up");
         session.Send("tap Next");
