@@ -56,8 +56,8 @@ public partial class RouteSummaryForm : ContentPage
     }
 
     /// <summary>
-    /// This only hides the value labels; their text is left unchanged. Nothing in this class sets
-    /// IsVisible back to true when a route appears later.
+    /// This only hides the value labels; their text is left unchanged. Update shows them again when
+    /// a route appears later.
     /// </summary>
     private void ClearLabels()
     {
@@ -100,6 +100,10 @@ public partial class RouteSummaryForm : ContentPage
                 }
                 else
                 {
+                    NoRouteLabel.IsVisible = false;
+                    RouteDataSection.IsVisible = true;
+                    ShowDetailsButton.IsVisible = true;
+                    foreach (var label in RouteDataSection.Children.OfType<Label>()) label.IsVisible = true;
 
                     Console.WriteLine("Updating UI elements");
                     _truckNameLabel.Text = currentRoute.truckName;

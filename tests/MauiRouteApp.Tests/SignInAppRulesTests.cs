@@ -1,6 +1,7 @@
 using MauiRouteApp.Authentication;
 using MauiRouteApp.Datatier.Maindefs;
 using MauiRouteApp.Views;
+using Microsoft.Maui.Controls;
 using Xunit;
 
 namespace MauiRouteApp.Tests;
@@ -49,6 +50,31 @@ public class SignInAppRulesTests
         });
 
         Assert.Equal("No refresh token available", error);
+    }
+
+    [Fact]
+    public void SummaryShowsARouteThatComesAfterItShowedNone()
+    {
+        var saved = App.CurrentRoute;
+        App.CurrentRoute = null;
+        try
+        {
+            var summary = new RouteSummaryForm();
+            _app.Phone.Call(async () => { await Shell.Current.Navigation.PushAsync(summary); return true; });
+            Assert.Contains("No published route", _app.Phone.Run("show"));
+
+            App.CurrentRoute = new Route { truckName = "Truck 9", stops = { new Stop { _id = "a" } } };
+            _app.Phone.Call(() => { summary.Update(); return Task.FromResult(true); });
+            var screen = _app.Phone.Run("show");
+            Assert.DoesNotContain("No published route", screen);
+            Assert.Contains("TotalStopsFieldLabel: 1", screen);
+            Assert.Contains("ShowDetailsButton", screen);
+        }
+        finally
+        {
+            _app.Phone.Call(async () => { await Shell.Current.Navigation.PopToRootAsync(); return true; });
+            App.CurrentRoute = saved;
+        }
     }
 
     [Fact]
