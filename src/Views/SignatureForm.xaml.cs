@@ -330,7 +330,7 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
                 var lines = _signaturePad.Lines;
                 var size = _signaturePad.Bounds.Size;
                 // Renders the whole canvas at the pad's current laid-out size.
-                Stream signatureStream = await _signaturePad.GetImageStream(size.Width, size.Height, DrawingViewOutputOption.FullCanvas);
+                using Stream signatureStream = await _signaturePad.GetImageStream(size.Width, size.Height, DrawingViewOutputOption.FullCanvas);
                 if (signatureStream is Stream stream)
                 {
                     // Copy to byte array before we exit this method or the stream will be disposed
@@ -394,7 +394,7 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
         
                 var lines = _signaturePad.Lines;
                 var size = _signaturePad.Bounds.Size;
-                Stream signatureStream = await _signaturePad.GetImageStream(size.Width, size.Height, DrawingViewOutputOption.FullCanvas);
+                using Stream signatureStream = await _signaturePad.GetImageStream(size.Width, size.Height, DrawingViewOutputOption.FullCanvas);
                 if (signatureStream is Stream stream)
                 {
                     // Copy to byte array before we exit this method or the stream will be disposed
