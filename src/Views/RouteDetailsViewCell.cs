@@ -258,24 +258,23 @@ public partial class RouteDetailsViewCell : ContentView
         CustomerAddressLabel.Text = customerAddress;
         _customerPhoneLabel.Text = customerPhone;
 
-        // Clearing the layout removes the phone label that the XAML places in this layout as well.
-        // After this the phone text is still set but the label is no longer shown. Every row below
-        // is rebuilt from scratch each time, so repeated updates don't pile up rows.
+        // The phone label sits in _orderLayout, so clearing this layout leaves it in place. Every
+        // row below is rebuilt from scratch each time, so repeated updates don't pile up rows.
         _ordersStackLayout.Children.Clear();
 
         // Separate the orders by type
-        var orderOrders = stop.orders.FirstOrDefault(o => !string.IsNullOrWhiteSpace(o.orderNumber));
-        var invoiceOrders = stop.orders.FirstOrDefault(o => !string.IsNullOrWhiteSpace(o.invoiceNumber));
-        var rmaOrders = stop.orders.FirstOrDefault(o => !string.IsNullOrWhiteSpace(o.rmaNumber));
+        var orderOrders = stop.orders.Where(o => !string.IsNullOrWhiteSpace(o.orderNumber)).ToList();
+        var invoiceOrders = stop.orders.Where(o => !string.IsNullOrWhiteSpace(o.invoiceNumber)).ToList();
+        var rmaOrders = stop.orders.Where(o => !string.IsNullOrWhiteSpace(o.rmaNumber)).ToList();
         // Spacer
         var spacer1 = new BoxView { HeightRequest = 1, BackgroundColor = (Color)Application.Current.Resources["Primary"], Margin = new Thickness(0, 12, 0, 12) };
         _ordersStackLayout.Children.Add(spacer1);
 
-        if (orderOrders != null)
+        if (orderOrders.Any())
         {
             var orderOrdersLabel = new Label
             {
-                Text = $"Order # {orderOrders.orderNumber}",
+                Text = $"Order # {string.Join(", ", orderOrders.Select(o => o.orderNumber))}",
                 FontSize = 16,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = (Color)Application.Current.Resources["Primary"]
@@ -283,11 +282,11 @@ public partial class RouteDetailsViewCell : ContentView
             _ordersStackLayout.Children.Add(orderOrdersLabel);
         }
 
-        if (invoiceOrders != null)
+        if (invoiceOrders.Any())
         {
             var invoiceOrdersLabel = new Label
             {
-                Text = $"Invoice # {invoiceOrders.invoiceNumber}",
+                Text = $"Invoice # {string.Join(", ", invoiceOrders.Select(o => o.invoiceNumber))}",
                 FontSize = 16,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = (Color)Application.Current.Resources["Primary"]
@@ -295,11 +294,11 @@ public partial class RouteDetailsViewCell : ContentView
             _ordersStackLayout.Children.Add(invoiceOrdersLabel);
         }
 
-        if (rmaOrders != null)
+        if (rmaOrders.Any())
         {
             var rmaOrdersLabel = new Label
             {
-                Text = $"RMA # {rmaOrders.rmaNumber}",
+                Text = $"RMA # {string.Join(", ", rmaOrders.Select(o => o.rmaNumber))}",
                 FontSize = 16,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = (Color)Application.Current.Resources["Primary"]
@@ -308,7 +307,7 @@ public partial class RouteDetailsViewCell : ContentView
         }
         // The closing divider is added only when at least one number row was added. Without this
         // rule two dividers would sit right next to each other.
-        if (rmaOrders != null || invoiceOrders != null || orderOrders != null)
+        if (rmaOrders.Any() || invoiceOrders.Any() || orderOrders.Any())
         {
             // Spacer
             var spacer2 = new BoxView { HeightRequest = 1, BackgroundColor = (Color)Application.Current.Resources["Primary"], Margin = new Thickness(0, 12, 0, 12) };
