@@ -159,12 +159,31 @@ public class StopVisitJobsTests
     }
 
     [Fact]
+    public void Job9_NoPaymentCompletesThoughTheAmountEntryIsUnreadable()
+    {
+        using var session = AtFirstStop();
+        session.Send("tap Delivered");
+        session.Send("tap Delivered 2");
+        session.Send("tap Next");
+        session.Send("pick _paymentKindPicker None");
+        session.Send("type _paymentCollectedField 1O");
+        session.Send("type _signatureNameField Tony");
+        session.Send("draw _signaturePad 10,10 50,40");
+        session.Send("tap Complete Stop");
+
+        Assert.Contains("screen: Route Details", session.Send("show"));
+        Assert.Equal(0, (long)FirstStop(session)["paymentAmount"]);
+    }
+
+    [Fact]
     public void Job10_EditingAStopCompletesItAndReturnsTwoScreens()
     {
         using var session = Session.OnRouteDetails();
 
         session.Send("tap Edit 2");
-        Assert.Contains("label: Alternator core return", session.Send("show"));
+        var screen = session.Send("show");
+        Assert.Contains("label: Alternator core return", screen);
+        Assert.Contains("label: Not Picked Up", screen);
         session.Send("tap Delivered");
         session.Send("tap Picked Up");
         session.Send("tap Next");
