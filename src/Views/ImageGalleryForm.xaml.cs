@@ -174,7 +174,7 @@ public partial class ImageGalleryForm : ContentPage
             return;
         }
 
-        // Step 2: Show loading overlay
+        // Show loading overlay
         await App.LoadingOverlay.ShowUntilDone(async () =>
         {
             AddPhotoButton.IsEnabled = false;
@@ -200,7 +200,7 @@ public partial class ImageGalleryForm : ContentPage
             // decode
             using (SKBitmap bitmap = SKBitmap.Decode(fileBytes))
             {
-                // Method 1: Maintain aspect ratio with letterboxing/pillarboxing
+                // Fit the photo inside the bounds, keeping its aspect ratio
                 var resizedImage = Utils.LetterBoxSize(new Size(bitmap.Width, bitmap.Height), bestSize);
 
                 using (SKBitmap resizedBitmap = new((int)resizedImage.Width, (int)resizedImage.Height))

@@ -2,11 +2,11 @@ using Xunit;
 
 namespace MauiRouteApp.Tests;
 
-/// <summary>Jobs 1 to 4, driven through the phone stand-in against the route server stand-in.</summary>
-public class StartAndSignInJobsTests
+/// <summary>Start, sign-in, the route summary and the route details, driven through the phone stand-in against the route server stand-in.</summary>
+public class StartAndSignInSessionTests
 {
     [Fact]
-    public void Job1_StartShowsSignInAndReplaysTheSavedQueue()
+    public void StartShowsSignInAndReplaysTheSavedQueue()
     {
         using var session = Session.OnRouteDetails();
         session.Send("offline");
@@ -24,7 +24,7 @@ public class StartAndSignInJobsTests
     }
 
     [Fact]
-    public void Job2_SignInFetchesTheRouteAndOpensTheSummary()
+    public void SignInFetchesTheRouteAndOpensTheSummary()
     {
         using var session = new Session();
         session.Send("deny location");
@@ -37,7 +37,7 @@ public class StartAndSignInJobsTests
     }
 
     [Fact]
-    public void Job2_RefusedSignInShowsTheErrorAndStays()
+    public void RefusedSignInShowsTheErrorAndStays()
     {
         using var session = new Session("--refuse-sign-in");
         Assert.Contains("ALERT: Error | access_denied", session.Send("tap Sign In"));
@@ -48,7 +48,7 @@ public class StartAndSignInJobsTests
     }
 
     [Fact]
-    public void Job3_SummaryShowsTheRouteAndLogOutReturnsToSignIn()
+    public void SummaryShowsTheRouteAndLogOutReturnsToSignIn()
     {
         using var session = new Session();
         session.Send("tap Sign In");
@@ -66,7 +66,7 @@ public class StartAndSignInJobsTests
     }
 
     [Fact]
-    public void Job3_DriverWithoutARouteSeesNoRoute()
+    public void DriverWithoutARouteSeesNoRoute()
     {
         using var session = new Session("--sign-in 1002,mlopez,Maria,Lopez");
         session.Send("tap Sign In");
@@ -77,7 +77,7 @@ public class StartAndSignInJobsTests
     }
 
     [Fact]
-    public void Job4_DetailsListTheStopsBetweenTheMarkersAndDialThePhone()
+    public void DetailsListTheStopsBetweenTheMarkersAndDialThePhone()
     {
         using var session = Session.OnRouteDetails();
         var details = session.Send("show");

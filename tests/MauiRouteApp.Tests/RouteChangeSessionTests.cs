@@ -3,11 +3,11 @@ using Xunit;
 
 namespace MauiRouteApp.Tests;
 
-/// <summary>Jobs 11 to 15, driven through the phone stand-in against the route server stand-in.</summary>
-public class RouteChangeJobsTests
+/// <summary>Postponing, cancelling and uncancelling a stop, arriving home, and a route changed on the server, driven through the phone stand-in against the route server stand-in.</summary>
+public class RouteChangeSessionTests
 {
     [Fact]
-    public void Job11_PostponeAsksToConfirmAndForAReasonThenShowsTheBanner()
+    public void PostponeAsksToConfirmAndForAReasonThenShowsTheBanner()
     {
         using var session = Session.OnRouteDetails();
         session.Send("tap Postpone");
@@ -28,7 +28,7 @@ public class RouteChangeJobsTests
     }
 
     [Fact]
-    public void Job12_CancelAsksForAReasonThenShowsTheCancelledBanner()
+    public void CancelAsksForAReasonThenShowsTheCancelledBanner()
     {
         using var session = Session.OnRouteDetails();
         Assert.Contains("PROMPT: Confirm Cancel Stop", session.Send("tap Cancel Stop"));
@@ -48,7 +48,7 @@ public class RouteChangeJobsTests
     }
 
     [Fact]
-    public void Job13_UncancelBringsTheStopBack()
+    public void UncancelBringsTheStopBack()
     {
         using var session = Session.OnRouteDetails();
         session.Send("tap Cancel Stop");
@@ -63,7 +63,7 @@ public class RouteChangeJobsTests
     }
 
     [Fact]
-    public void Job14_ArrivingHomeEndsTheRouteAndSignsOut()
+    public void ArrivingHomeEndsTheRouteAndSignsOut()
     {
         using var session = Session.OnRouteDetails();
         for (int i = 0; i < 4; i++)
@@ -86,7 +86,7 @@ public class RouteChangeJobsTests
     }
 
     [Fact]
-    public void Job15_RouteChangedOnTheServerStopsTheDepartureAndRefreshesTheRoute()
+    public void RouteChangedOnTheServerStopsTheDepartureAndRefreshesTheRoute()
     {
         using var session = Session.OnRouteDetails();
         var routes = JObject.Parse(File.ReadAllText(session.RoutesFile));

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace MauiRouteApp.Tests;
 
-/// <summary>Jobs 5 to 10, driven through the phone stand-in against the route server stand-in.</summary>
-public class StopVisitJobsTests
+/// <summary>A stop visit: heading to it, arriving, reporting its items, photos, payment and signature, completing and editing it, driven through the phone stand-in against the route server stand-in.</summary>
+public class StopVisitSessionTests
 {
     private static Session AtFirstStop(Action<Session> beforeSignIn = null)
     {
@@ -20,7 +20,7 @@ public class StopVisitJobsTests
     private static JToken FirstStop(Session session) => session.ServerRoute["stops"]![0]!;
 
     [Fact]
-    public void Job5_HeadToChecksTheVersionDepartsAndStartsTracking()
+    public void HeadToChecksTheVersionDepartsAndStartsTracking()
     {
         using var session = Session.OnRouteDetails();
         session.Send("gps 39.95 -82.9 10");
@@ -40,7 +40,7 @@ public class StopVisitJobsTests
     }
 
     [Fact]
-    public void Job5_HeadingHomeWithUnfinishedStopsIsRefused()
+    public void HeadingHomeWithUnfinishedStopsIsRefused()
     {
         using var session = Session.OnRouteDetails();
 
@@ -52,7 +52,7 @@ public class StopVisitJobsTests
     }
 
     [Fact]
-    public void Job6_ArriveConfirmsAndOpensTheStopDetails()
+    public void ArriveConfirmsAndOpensTheStopDetails()
     {
         using var session = Session.OnRouteDetails();
         session.Send("tap Head To");
@@ -70,7 +70,7 @@ public class StopVisitJobsTests
     }
 
     [Fact]
-    public void Job7_ReportingEveryRowEnablesNextToTheSignatureScreen()
+    public void ReportingEveryRowEnablesNextToTheSignatureScreen()
     {
         using var session = AtFirstStop();
 
@@ -89,7 +89,7 @@ public class StopVisitJobsTests
     }
 
     [Fact]
-    public void Job8_PhotosAreShrunkStoredCountedAndDeleted()
+    public void PhotosAreShrunkStoredCountedAndDeleted()
     {
         using var session = AtFirstStop();
         var picture = session.Picture(1000, 500);
@@ -114,7 +114,7 @@ public class StopVisitJobsTests
     }
 
     [Fact]
-    public void Job9_CompletionSendsTheStopSignatureAndPhotos()
+    public void CompletionSendsTheStopSignatureAndPhotos()
     {
         using var session = AtFirstStop(s =>
         {
@@ -159,7 +159,7 @@ public class StopVisitJobsTests
     }
 
     [Fact]
-    public void Job9_NoPaymentCompletesThoughTheAmountEntryIsUnreadable()
+    public void NoPaymentCompletesThoughTheAmountEntryIsUnreadable()
     {
         using var session = AtFirstStop();
         session.Send("tap Delivered");
@@ -176,7 +176,7 @@ public class StopVisitJobsTests
     }
 
     [Fact]
-    public void Job10_EditingAStopCompletesItAndReturnsTwoScreens()
+    public void EditingAStopCompletesItAndReturnsTwoScreens()
     {
         using var session = Session.OnRouteDetails();
 

@@ -3,11 +3,11 @@ using Xunit;
 
 namespace MauiRouteApp.Tests;
 
-/// <summary>Jobs 16 to 18, driven through the phone stand-in against the route server stand-in.</summary>
-public class OfflineJobsTests
+/// <summary>The offline queue and its replay, track points and the unsynced-changes badge, driven through the phone stand-in against the route server stand-in.</summary>
+public class OfflineSessionTests
 {
     [Fact]
-    public void Job16_OfflineWorkIsQueuedAndReplayedInPriorityOrder()
+    public void OfflineWorkIsQueuedAndReplayedInPriorityOrder()
     {
         using var session = Session.OnRouteDetails();
         session.Send("tap Head To");
@@ -56,7 +56,7 @@ public class OfflineJobsTests
     }
 
     [Fact]
-    public void Job17_PositionFixesBecomeTrackPointsOnTheServer()
+    public void PositionFixesBecomeTrackPointsOnTheServer()
     {
         using var session = Session.OnRouteDetails();
         session.Send("tap Head To");
@@ -72,7 +72,7 @@ public class OfflineJobsTests
     }
 
     [Fact]
-    public void Job18_BadgeShowsTheQueueAndTellsOfIt()
+    public void BadgeShowsTheQueueAndTellsOfIt()
     {
         using var session = Session.OnRouteDetails();
         Assert.Contains("toolbar: [icon shield_check_light]", session.Send("show"));
