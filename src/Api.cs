@@ -22,7 +22,7 @@ namespace MauiRouteApp
     public static class Api
     {
         public const string ProductionServerAddress = "https://dev.routeserver.example";
-        public static string ServerAddress { get; set; } = "https://dev.routeserver.example";
+        public static string ServerAddress { get; set; } = ProductionServerAddress;
 
         private static bool _isProcessingQueue;
         private static bool _isThrottlingRequests;

@@ -562,7 +562,7 @@ public partial class App : Application
             case UploadStopCompleteSignatureRequest:
                 // File uploads are queued at priority 200, above track points (100) and everything
                 // else (0), so photos and signatures are sent before other queued work.
-                queue.Enqueue(requestToQueue, 200); /* PRIORITY 200: FILE UPLOADS !!IMPORTANT */
+                queue.Enqueue(requestToQueue, RequestPriority.High); /* PRIORITY 200: FILE UPLOADS !!IMPORTANT */
                 break;
             case DeleteOrderItemPhotosRequest deleteOrderItemPhotosRequest:
                 {
@@ -590,7 +590,7 @@ public partial class App : Application
                     {
                         queue.Enqueue(
                             requestToQueue,
-                            200); /* PRIORITY 200: FILE DELETES !!IMPORTANT */
+                            RequestPriority.High); /* PRIORITY 200: FILE DELETES !!IMPORTANT */
                     }
 
                     break;
@@ -618,11 +618,11 @@ public partial class App : Application
                     }
 
                     queue.Enqueue(requestToQueue,
-                        100); /* PRIORITY 100: TRACK POINT UPDATES, TO BE BATCHED IF NEED BE !!IMPORTANT */
+                        RequestPriority.Medium); /* PRIORITY 100: TRACK POINT UPDATES, TO BE BATCHED IF NEED BE !!IMPORTANT */
                     break;
                 }
             default:
-                queue.Enqueue(requestToQueue, 0);
+                queue.Enqueue(requestToQueue, RequestPriority.Low);
                 break;
         }
     }
@@ -1011,7 +1011,7 @@ public partial class App : Application
 
     public static async void HandleDestinationFormArrive(object sender, EventArgs e)
     {
-        await (CurrentRoute.currentStop_id == "c08f7465-526d-406e-8a4d-86c92faaa621" ? ArriveAtHome() : ArriveAtStop());
+        await (CurrentRoute.currentStop_id == Constants.endingStopID ? ArriveAtHome() : ArriveAtStop());
     }
 
     private async void HandleShowDetailsButtonClicked(object sender, EventArgs e)
@@ -1083,7 +1083,7 @@ public partial class App : Application
         System.Console.WriteLine("stop description:" + e.StopId);
 
         // Heading home is blocked while any stop is unfinished.
-        if (e.StopId == "c08f7465-526d-406e-8a4d-86c92faaa621" && !CurrentRoute.AllStopsFinished)
+        if (e.StopId == Constants.endingStopID && !CurrentRoute.AllStopsFinished)
         {
             await DisplayAlert("Unfinished Route",
                 "You have stops to go back to. Mark them cancelled if you're unable to go to them today.",
@@ -1113,13 +1113,13 @@ public partial class App : Application
 
             var siteId = CurrentRoute.site_id;
             var routeId = CurrentRoute._id;
-            var fromStopId = fromStop?._id ?? "629aba5b-cb36-4492-989a-e49d9b0eb4a3";
-            var toStopId = toStop?._id ?? "c08f7465-526d-406e-8a4d-86c92faaa621";
+            var fromStopId = fromStop?._id ?? Constants.startingStopID;
+            var toStopId = toStop?._id ?? Constants.endingStopID;
             var stopName = toStop?.customerName ?? "Home";
             var osName = DeviceInfo.Current.Platform.ToString();
 
-            var response = await Api.HeadToStop(now, fromStop?._id ?? "629aba5b-cb36-4492-989a-e49d9b0eb4a3",
-                CurrentRoute._id, toStop?._id ?? "c08f7465-526d-406e-8a4d-86c92faaa621");
+            var response = await Api.HeadToStop(now, fromStop?._id ?? Constants.startingStopID,
+                CurrentRoute._id, toStop?._id ?? Constants.endingStopID);
 
             if (!response.IsQueued)
             {
@@ -1133,7 +1133,7 @@ public partial class App : Application
 
             // Departing from the start marker logs a route start; arriving at the home marker logs
             // a route end.
-            if (fromStopId == "629aba5b-cb36-4492-989a-e49d9b0eb4a3")
+            if (fromStopId == Constants.startingStopID)
             {
                 LogFirebaseEvent("routeStarted", new Dictionary<string, object>
                 {
@@ -1144,7 +1144,7 @@ public partial class App : Application
                 });
             }
 
-            if (toStopId == "c08f7465-526d-406e-8a4d-86c92faaa621")
+            if (toStopId == Constants.endingStopID)
             {
                 LogFirebaseEvent("routeEnded", new Dictionary<string, object>
                 {
@@ -1155,7 +1155,7 @@ public partial class App : Application
                 });
             }
 
-            if (toStopId != "c08f7465-526d-406e-8a4d-86c92faaa621")
+            if (toStopId != Constants.endingStopID)
             {
                 LogFirebaseEvent("headedToStop", new Dictionary<string, object>
                 {
@@ -1509,15 +1509,15 @@ public partial class App : Application
                 var typeName = item.GetValue("__type").ToString();
                 Type type = Type.GetType(typeName);
                 var requestToEnqueue = (Request)JsonConvert.DeserializeObject(item.ToString(), type);
-                int priority = 0; /* PRIORITY 0: ALL OTHER UPDATES */
+                int priority = RequestPriority.Low; /* PRIORITY 0: ALL OTHER UPDATES */
                 switch (requestToEnqueue.Command)
                 {
                     case Command.submitTrackPoints:
-                        priority = 100; /* PRIORITY 100: TRACK POINT UPDATES, TO BE BATCHED IF NEED BE !!IMPORTANT */
+                        priority = RequestPriority.Medium; /* PRIORITY 100: TRACK POINT UPDATES, TO BE BATCHED IF NEED BE !!IMPORTANT */
                         break;
                     case Command.uploadOrderItemPhoto: /* PRIORITY 200: FILE UPLOADS !!IMPORTANT */
                     case Command.uploadStopCompleteSignature: /* PRIORITY 200: FILE UPLOADS !!IMPORTANT */
-                        priority = 200;
+                        priority = RequestPriority.High;
                         break;
                     default:
                         break;

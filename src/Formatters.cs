@@ -193,7 +193,7 @@ namespace MauiRouteApp
 		public static string FormatTime(long raw, bool withAmPm = true)
 		{
 			// 999999999999999 is treated as "no time" and shown as empty.
-			if (raw == 999999999999999)
+			if (raw == Constants.nullTimestamp)
 				return "";
 
 			try
@@ -216,7 +216,7 @@ namespace MauiRouteApp
 		public static string FormatTimestamp(string localeCode, long raw)
 		{
 			// Zero and 999999999999999 both mean "no timestamp".
-			if (raw == 0 || raw == 999999999999999)
+			if (raw == 0 || raw == Constants.nullTimestamp)
 				return "";
 
 			var locale = Locales.GetLocale(localeCode);

@@ -21,7 +21,7 @@ namespace MauiRouteApp
         /// <summary>
         /// Sentinel meaning "no timestamp" (same value as Constants.nullTimestamp).
         /// </summary>
-        public const long TimestampPositiveInfinity = 999999999999999;
+        public const long TimestampPositiveInfinity = Constants.nullTimestamp;
 
         public enum LogLevel { Info, Warning, Error }
 

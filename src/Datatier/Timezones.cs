@@ -46,10 +46,9 @@ public static class Timezones {
 
 		//Summer time runs from the last Sunday in March @ 2am to the last Sunday in October @ 2am.
 		Dst greenwichMeanDst = new();
-		// -1 means the last Sunday of the month, so GMT summer time runs from late March to late
-		// October.
-		greenwichMeanDst.StartDstDate = DstDate.FromSunday(Months.March, 2, 0, -1);
-		greenwichMeanDst.EndDstDate = DstDate.FromSunday(Months.October, 2, 0, -1);
+		// GMT summer time runs from late March to late October.
+		greenwichMeanDst.StartDstDate = DstDate.FromSunday(Months.March, 2, 0, DstSunday.Last);
+		greenwichMeanDst.EndDstDate = DstDate.FromSunday(Months.October, 2, 0, DstSunday.Last);
 		greenwichMeanDst.AdjustmentMilliseconds = Utils.TimePartsToMilliseconds(1);
 
 		//Alaskan Standard Time - UTC-09:00
@@ -126,7 +125,7 @@ public static class Timezones {
 
 		// The current zone is set after the table is filled; the setter rejects codes missing from
 		// it.
-		SetCurrentTimezoneCode("ET");
+		SetCurrentTimezoneCode(TimezoneCode.Et);
 	}
 
 	public static Timezone GetCurrentTimezone() => GetTimezone(_currentTimezoneCode);

@@ -1,4 +1,5 @@
 using MauiRouteApp.Datatier;
+using MauiRouteApp.Datatier.Maindefs;
 
 namespace MauiRouteApp.Views;
 
@@ -19,7 +20,7 @@ public partial class DestinationForm : ContentPage
         var route = App.CurrentRoute;
         if (route == null) return;
 
-        if (route.currentStop_id == "c08f7465-526d-406e-8a4d-86c92faaa621")
+        if (route.currentStop_id == Constants.endingStopID)
         {
             DestinationNameLabel.Text = "Home";
             DestinationAddressLabel.Text = Formatters.FormatAddress(route.startingAddress, twoLine: true, localeCode: Locales.GetCurrentLocaleCode());

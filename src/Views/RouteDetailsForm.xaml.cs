@@ -107,8 +107,8 @@ namespace MauiRouteApp.Views
             Console.WriteLine($"Initial stops count: {stops.Count}");
 
             // Add the start and end stops
-            stops.Insert(0, new Stop { _id = "629aba5b-cb36-4492-989a-e49d9b0eb4a3" });
-            stops.Add(new Stop { _id = "c08f7465-526d-406e-8a4d-86c92faaa621" });
+            stops.Insert(0, new Stop { _id = Constants.startingStopID });
+            stops.Add(new Stop { _id = Constants.endingStopID });
             Console.WriteLine($"Stops count after adding starting and ending stops: {stops.Count}");
 
             // Store the stops
@@ -196,17 +196,17 @@ namespace MauiRouteApp.Views
 
         public bool IsStart
         {
-            get { return _stop._id == "629aba5b-cb36-4492-989a-e49d9b0eb4a3"; }
+            get { return _stop._id == Constants.startingStopID; }
         }
 
         public bool IsEnd
         {
-            get { return _stop._id == "c08f7465-526d-406e-8a4d-86c92faaa621"; }
+            get { return _stop._id == Constants.endingStopID; }
         }
 
         public bool IsLunch
         {
-            get { return _stop._id == "fb2daf18-8d4f-4c7a-9c1e-0ffaf976c520"; }
+            get { return _stop._id == Constants.lunchStopID; }
         }
 
         public bool IsStop

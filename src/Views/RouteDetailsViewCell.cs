@@ -401,9 +401,9 @@ public partial class RouteDetailsViewCell : ContentView
             _stopId = stop._id;
             // First, last and current stop are recognised by comparing the stop id to fixed string
             // constants. A stop with any other id is treated as an ordinary stop with orders.
-            var isLastStop = (stop._id == "c08f7465-526d-406e-8a4d-86c92faaa621");
-            var isFirstStop = (stop._id == "629aba5b-cb36-4492-989a-e49d9b0eb4a3");
-            var isCurrentStop = (stop._id == "fb2daf18-8d4f-4c7a-9c1e-0ffaf976c520");
+            var isLastStop = (stop._id == Datatier.Maindefs.Constants.endingStopID);
+            var isFirstStop = (stop._id == Datatier.Maindefs.Constants.startingStopID);
+            var isCurrentStop = (stop._id == Datatier.Maindefs.Constants.lunchStopID);
             // The starting and ending entries show only an address, so their order section is
             // hidden. Every other stop shows either its orders or a "No order available" line.
             bool showOrders = (!isFirstStop && !isLastStop);

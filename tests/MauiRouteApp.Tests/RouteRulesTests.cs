@@ -31,7 +31,7 @@ public class RouteRulesTests
         route.stops[0].actualCompleteTimestamp = 3;
         Assert.Equal(RouteState.awaitingDeparture, route.State);
 
-        route.currentStop_id = "c08f7465-526d-406e-8a4d-86c92faaa621";
+        route.currentStop_id = Constants.endingStopID;
         Assert.Equal(RouteState.awaitingArrival, route.State);
 
         route.status = RouteStatus.finished;

@@ -98,8 +98,8 @@ public class SignInAppRulesTests
             Assert.Equal("HC#", Buttons(postponed, 1));
             Assert.Equal("U#", Buttons(cancelled, 2));
             Assert.Equal("#", Buttons(later, 4));
-            Assert.Equal("", Buttons(new Stop { _id = "629aba5b-cb36-4492-989a-e49d9b0eb4a3" }, 0));
-            Assert.Equal("H", Buttons(new Stop { _id = "c08f7465-526d-406e-8a4d-86c92faaa621" }, 5));
+            Assert.Equal("", Buttons(new Stop { _id = Constants.startingStopID }, 0));
+            Assert.Equal("H", Buttons(new Stop { _id = Constants.endingStopID }, 5));
         }
         finally
         {

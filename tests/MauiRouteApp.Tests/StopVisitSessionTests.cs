@@ -66,7 +66,7 @@ public class StopVisitSessionTests
         Assert.Contains("label: Front bumper cover", screen);
         Assert.Contains("label: 0 of 2 tasks complete", screen);
         Assert.Contains("arriveStop                   stop=0a190e04", session.ServerLog);
-        Assert.NotEqual(999999999999999L, (long)FirstStop(session)["actualArrivalTimestamp"]);
+        Assert.NotEqual(Datatier.Maindefs.Constants.nullTimestamp, (long)FirstStop(session)["actualArrivalTimestamp"]);
     }
 
     [Fact]

@@ -30,7 +30,7 @@ namespace MauiRouteApp.Datatier.Maindefs {
         /// Only compares with the unset marker. CurrentStop can still be null if no stop has this
         /// id.
         /// </summary>
-        public bool HasCurrentStop => this.currentStop_id != "99999999-9999-9999-9999-999999999999";
+        public bool HasCurrentStop => this.currentStop_id != Constants.nullID;
         public bool IsStarted => status == RouteStatus.started;
         public bool IsFinished => status == RouteStatus.finished;
         public Stop PreviousStop => GetStopById(this.previousStop_id);
@@ -49,7 +49,7 @@ namespace MauiRouteApp.Datatier.Maindefs {
                 if (currentStop != null && (currentStop.IsFinished || currentStop.isPostponed || currentStop.isCanceled)) return RouteState.awaitingDeparture;
                 if (currentStop != null && currentStop.HasArrived) return RouteState.awaitingCompletion;
                 // This fixed id counts as awaiting arrival even when no stop in the list has it.
-                if (this.currentStop_id == "c08f7465-526d-406e-8a4d-86c92faaa621" || (currentStop != null && currentStop.IsEnroute)) return RouteState.awaitingArrival;
+                if (this.currentStop_id == Constants.endingStopID || (currentStop != null && currentStop.IsEnroute)) return RouteState.awaitingArrival;
 
                 // Reached when the route is started but the current stop is missing or has no
                 // drive start, arrival or finish.
@@ -122,43 +122,43 @@ namespace MauiRouteApp.Datatier.Maindefs {
         /// Ids use this all-nines value and timestamps use 999999999999999 to mean unset. The Has
         /// and Is checks compare against them.
         /// </summary>
-        public string _id = "99999999-9999-9999-9999-999999999999";
-        public string site_id = "99999999-9999-9999-9999-999999999999";
-        public string truck_id = "99999999-9999-9999-9999-999999999999";
-        public string driver_id = "99999999-9999-9999-9999-999999999999";
-        public long actualDriveHomeArrivalTimestamp = 999999999999999L;
+        public string _id = Constants.nullID;
+        public string site_id = Constants.nullID;
+        public string truck_id = Constants.nullID;
+        public string driver_id = Constants.nullID;
+        public long actualDriveHomeArrivalTimestamp = Constants.nullTimestamp;
         public long actualDriveHomeDurationMinutes;
-        public long actualDriveHomeStartTimestamp = 999999999999999L;
+        public long actualDriveHomeStartTimestamp = Constants.nullTimestamp;
         public long actualLoadingDurationMinutes;
-        public long actualLoadingTimestamp = 999999999999999L;
-        public long actualStartTimestamp = 999999999999999L;
+        public long actualLoadingTimestamp = Constants.nullTimestamp;
+        public long actualStartTimestamp = Constants.nullTimestamp;
         public string calculationErrorMessage = "";
         public long costPerDeliveryPercentOfSales;
         public long costPerStop;
         public string currentLat = "";
         public string currentLng = "";
-        public string currentStop_id = "99999999-9999-9999-9999-999999999999";
+        public string currentStop_id = Constants.nullID;
         public string date = "";
         public long driveHomeMiles;
         public long driveHomeTimeMinutes;
         public List<string> driveHomePolylines = [];
-        public long expectedDriveHomeArrivalTimestamp = 999999999999999L;
-        public long expectedDriveHomeStartTimestamp = 999999999999999L;
+        public long expectedDriveHomeArrivalTimestamp = Constants.nullTimestamp;
+        public long expectedDriveHomeStartTimestamp = Constants.nullTimestamp;
         public long expectedDriveHomeDurationMinutes;
         public long expectedLoadingDurationMinutes;
-        public long expectedLoadingTimestamp = 999999999999999L;
-        public long expectedStartTimestamp = 999999999999999L;
+        public long expectedLoadingTimestamp = Constants.nullTimestamp;
+        public long expectedStartTimestamp = Constants.nullTimestamp;
         public long fuelCost;
         public long fuelEfficiency;
         public bool isPendingCalculation = true;
         public bool isUserModified;
         public long lunchDurationMinutes;
         public long lunchHoursFromStart;
-        public string lunchBeforeStop_id = "99999999-9999-9999-9999-999999999999";
+        public string lunchBeforeStop_id = Constants.nullID;
         public Address loadingAddress = new Address();
         public string mobileVersion = "";
         public string overviewPolyline = "";
-        public string previousStop_id = "99999999-9999-9999-9999-999999999999";
+        public string previousStop_id = Constants.nullID;
         public RouteStatus status;
         public Address startingAddress = new Address();
         public List<Stop> stops = [];

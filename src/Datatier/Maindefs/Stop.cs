@@ -8,25 +8,25 @@ namespace MauiRouteApp.Datatier.Maindefs {
     /// A timestamp equal to 999999999999999 means that event has not happened yet.
     /// </summary>
     public class Stop {
-        public long actualArrivalTimestamp = 999999999999999L;
-        public long actualCompleteTimestamp = 999999999999999L;
+        public long actualArrivalTimestamp = Constants.nullTimestamp;
+        public long actualCompleteTimestamp = Constants.nullTimestamp;
         public long actualDriveDurationMinutes;
-        public long actualDriveStartTimestamp = 999999999999999L;
-        public long actualDepartureTimestamp = 999999999999999L;
+        public long actualDriveStartTimestamp = Constants.nullTimestamp;
+        public long actualDepartureTimestamp = Constants.nullTimestamp;
         public long actualOnSiteMinutes;
         public string cancelReason = "";
-        public long cancelledTimestamp = 999999999999999L;
-        public string customerAddress_id = "99999999-9999-9999-9999-999999999999";
+        public long cancelledTimestamp = Constants.nullTimestamp;
+        public string customerAddress_id = Constants.nullID;
         public Address customerAddress = new();
         public string customerName = "";
         public string customerPhone = "";
-        public long expectedArrivalTimestamp = 999999999999999L;
+        public long expectedArrivalTimestamp = Constants.nullTimestamp;
         public long expectedDriveDurationMinutes;
-        public long expectedDriveStartTimestamp = 999999999999999L;
-        public long expectedDepartureTimestamp = 999999999999999L;
+        public long expectedDriveStartTimestamp = Constants.nullTimestamp;
+        public long expectedDepartureTimestamp = Constants.nullTimestamp;
         public long expectedOnSiteMinutes;
         public long paymentAmount;
-        public string _id = "99999999-9999-9999-9999-999999999999";
+        public string _id = Constants.nullID;
         public bool isCanceled;
         public bool isDisabled;
         public bool isLocked;
@@ -36,11 +36,11 @@ namespace MauiRouteApp.Datatier.Maindefs {
         public PaymentKind paymentKind = PaymentKind.none;
         public string paymentReferenceNumber = "";
         public string postponeReason = "";
-        public long postponedTimestamp = 999999999999999L;
-        public string route_id = "99999999-9999-9999-9999-999999999999";
+        public long postponedTimestamp = Constants.nullTimestamp;
+        public string route_id = Constants.nullID;
         public string signatureName = "";
         public long sortOrder = 1;
-        public string siteCustomer_id = "99999999-9999-9999-9999-999999999999";
+        public string siteCustomer_id = Constants.nullID;
         public long totalCODAmount;
         public long totalCost;
         public long totalDeliveries;
@@ -57,10 +57,10 @@ namespace MauiRouteApp.Datatier.Maindefs {
         /// </summary>
         public void ClearActualTimestamps()
         {
-            this.actualArrivalTimestamp = 999999999999999L;
-            this.actualDepartureTimestamp = 999999999999999L;
-            this.actualCompleteTimestamp = 999999999999999L;
-            this.actualDriveStartTimestamp = 999999999999999L;
+            this.actualArrivalTimestamp = Constants.nullTimestamp;
+            this.actualDepartureTimestamp = Constants.nullTimestamp;
+            this.actualCompleteTimestamp = Constants.nullTimestamp;
+            this.actualDriveStartTimestamp = Constants.nullTimestamp;
         }
 
         /// <summary>
@@ -83,14 +83,14 @@ namespace MauiRouteApp.Datatier.Maindefs {
 
         public List<string> GetCompletedOrderItemIds() => orders.SelectMany(order => order.orderItems, (order, orderItem) => new { order, orderItem }).Where(a => a.orderItem.isComplete).Select(a => a.orderItem._id).ToList();
         public Order GetOrderById(string id) => this.orders.FirstOrDefault(order => order._id == id);
-        public bool HasArrived => this.actualArrivalTimestamp != 999999999999999L;
-        public bool HasDeparted => this.actualDepartureTimestamp != 999999999999999L;
-        public bool HasCompleted => this.actualCompleteTimestamp != 999999999999999L;
-        public bool IsEnroute => this.actualDriveStartTimestamp != 999999999999999L;
+        public bool HasArrived => this.actualArrivalTimestamp != Constants.nullTimestamp;
+        public bool HasDeparted => this.actualDepartureTimestamp != Constants.nullTimestamp;
+        public bool HasCompleted => this.actualCompleteTimestamp != Constants.nullTimestamp;
+        public bool IsEnroute => this.actualDriveStartTimestamp != Constants.nullTimestamp;
         /// <summary>
         /// Needs both arrival and completion. HasCompleted alone does not imply arrival.
         /// </summary>
-        public bool IsFinished => this.actualArrivalTimestamp != 999999999999999L && this.actualCompleteTimestamp != 999999999999999L;
+        public bool IsFinished => this.actualArrivalTimestamp != Constants.nullTimestamp && this.actualCompleteTimestamp != Constants.nullTimestamp;
         /// <summary>
         /// Computed from the orders, so it can differ from the stored totalCODAmount.
         /// </summary>

@@ -4,7 +4,7 @@ namespace MauiRouteApp.Datatier.Maindefs {
         /// <summary>
         /// One version string per app and platform, left empty until set.
         /// </summary>
-        public string _id = "99999999-9999-9999-9999-999999999999";
+        public string _id = Constants.nullID;
         public string ezQualityAndroidVersion = "";
         public string ezQualityIOSVersion = "";
         public string cylaTroAndroidVersion = "";

@@ -8,15 +8,15 @@ namespace MauiRouteApp.Datatier.Maindefs {
         public long accuracy;
         public long altitude;
         public long bearing;
-        public string _id = "99999999-9999-9999-9999-999999999999";
-        public string stop_id = "99999999-9999-9999-9999-999999999999";
-        public string route_id = "99999999-9999-9999-9999-999999999999";
-        public string truck_id = "99999999-9999-9999-9999-999999999999";
-        public string driver_id = "99999999-9999-9999-9999-999999999999";
-        public long clientTimestamp = 999999999999999L;
+        public string _id = Constants.nullID;
+        public string stop_id = Constants.nullID;
+        public string route_id = Constants.nullID;
+        public string truck_id = Constants.nullID;
+        public string driver_id = Constants.nullID;
+        public long clientTimestamp = Constants.nullTimestamp;
         public string lat = "";
         public string lng = "";
-        public long serverTimestamp = 999999999999999L;
+        public long serverTimestamp = Constants.nullTimestamp;
         public long speed;
         public bool wasQueued;
     }

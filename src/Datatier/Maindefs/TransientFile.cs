@@ -22,7 +22,7 @@ namespace MauiRouteApp.Datatier.Maindefs {
 
     public class OrderItemPhoto : TransientFile
     {
-        public string OrderItemId = "99999999-9999-9999-9999-999999999999";
+        public string OrderItemId = Constants.nullID;
     }
 
 }

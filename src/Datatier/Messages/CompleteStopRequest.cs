@@ -22,7 +22,7 @@ public class CompleteStopRequest : Request {
 	public string paymentReferenceNumber = "";
 	public PaymentKind paymentKind = PaymentKind.none;
 	public string signatureName = "";
-	public string? stop_id = "99999999-9999-9999-9999-999999999999";//setting default to MAX Guid value for cross platform storage
+	public string? stop_id = Constants.nullID;//setting default to the null id for cross platform storage
 }
 
 public class CompleteStopResponse : NotificationResponse {

@@ -10,7 +10,7 @@ public class DeleteOrderItemPhotosRequest : Request {
 	/// <summary>
 	/// All-nines GUID default is sent when no item id is set.
 	/// </summary>
-	public string orderItem_id = "99999999-9999-9999-9999-999999999999";
+	public string orderItem_id = Constants.nullID;
 	/// <summary>
 	/// Starts empty, so a request with no ids can be sent.
 	/// </summary>

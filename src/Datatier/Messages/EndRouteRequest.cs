@@ -12,7 +12,7 @@ public class EndRouteRequest : Request {
 	/// All-nines GUID default unless a route id is assigned; the timestamp defaults to positive
 	/// infinity.
 	/// </summary>
-	public string route_id = "99999999-9999-9999-9999-999999999999";
+	public string route_id = Constants.nullID;
 	public long clientTimestamp = Utils.TimestampPositiveInfinity;
 }
 

@@ -9,7 +9,7 @@ public class GetRouteForDriverRequest : Request {
 	/// <summary>
 	/// Same driver fields as the array variant; only the command and the response shape differ.
 	/// </summary>
-	public string driver_id = "99999999-9999-9999-9999-999999999999";
+	public string driver_id = Constants.nullID;
 	public string mobileVersion = "";
 }
 
@@ -21,7 +21,7 @@ public class GetRouteForDriverArrayRequest : Request {
 		Command = Command.getRouteForDriverAsArray;
 		ResponseType = typeof(GetRouteForDriverArrayResponse);
 	}
-	public string driver_id = "99999999-9999-9999-9999-999999999999";
+	public string driver_id = Constants.nullID;
 	public string mobileVersion = "";
 }
 

@@ -10,7 +10,7 @@ public class GetRouteVersionRequest : Request {
 	/// <summary>
 	/// All-nines GUID default until a real route id is assigned.
 	/// </summary>
-	public string route_id = "99999999-9999-9999-9999-999999999999";
+	public string route_id = Constants.nullID;
 }
 
 public class GetRouteVersionResponse : Response {

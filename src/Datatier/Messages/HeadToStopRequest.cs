@@ -13,9 +13,9 @@ public class HeadToStopRequest : Request {
 	/// set.
 	/// </summary>
 	public long clientTimestamp = Utils.TimestampPositiveInfinity;
-	public string fromStop_id = "99999999-9999-9999-9999-999999999999";
-	public string route_id = "99999999-9999-9999-9999-999999999999";
-	public string toStop_id = "99999999-9999-9999-9999-999999999999";
+	public string fromStop_id = Constants.nullID;
+	public string route_id = Constants.nullID;
+	public string toStop_id = Constants.nullID;
 }
 
 public class HeadToStopResponse : NotificationResponse {

@@ -11,7 +11,7 @@ public class StartRouteRequest : Request {
 	/// <summary>
 	/// All-nines GUID default; positive-infinity timestamp until the caller sets it.
 	/// </summary>
-	public string route_id = "99999999-9999-9999-9999-999999999999";
+	public string route_id = Constants.nullID;
 	public long clientTimestamp = Utils.TimestampPositiveInfinity;
 }
 

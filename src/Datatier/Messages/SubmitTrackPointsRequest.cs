@@ -9,7 +9,7 @@ public class SubmitTrackPointsRequest : Request {
 		Command = Command.submitTrackPoints;
 		ResponseType = typeof(SubmitTrackPointsResponse);
 	}
-	public string route_id = "99999999-9999-9999-9999-999999999999";
+	public string route_id = Constants.nullID;
 	/// <summary>
 	/// Starts empty, so sending with no points still produces a list.
 	/// </summary>
