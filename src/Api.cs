@@ -728,9 +728,8 @@ namespace MauiRouteApp
                         }
                     }
 
-                    var requestTask = request;
                     var responseMessage = await httpClient.PostAsync(requestUrl, requestContent);
-                    var response = await ProcessResponseMessage(requestTask, responseMessage);
+                    var response = await ProcessResponseMessage(request, responseMessage);
 
                     // Local files are deleted only after a successful response, so a failed upload
                     // can still find its file when it is replayed.

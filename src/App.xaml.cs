@@ -125,7 +125,7 @@ public partial class App : Application
             {
                 try
                 {
-                    var location = await geolocationTracker.GetLocationAsync();
+                    await geolocationTracker.GetLocationAsync();
                 }
                 catch (Exception ex)
                 {
@@ -161,8 +161,7 @@ public partial class App : Application
 				return;
 			}
 
-            var newStatus = await Permissions.RequestAsync<Permissions.LocationAlways>();
-            status = newStatus;
+            status = await Permissions.RequestAsync<Permissions.LocationAlways>();
         }
         if (status == PermissionStatus.Granted) // if we have permission
         {
@@ -568,7 +567,7 @@ public partial class App : Application
                 {
                     // Collects every photo id already named by a pending delete request, so the
                     // same id is never queued for deletion twice.
-                    var uploadOrderItemPhotoRequestFileIds = queue
+                    var pendingDeletePhotoFileIds = queue
                         .Where(req => req.Command == Command.deleteOrderItemPhotos)
                         .Cast<DeleteOrderItemPhotosRequest>()
                         .SelectMany(req => req.photoFile_ids).Distinct();
@@ -578,7 +577,7 @@ public partial class App : Application
                     // request's own list.
                     foreach (var photoId in photoIdsToDelete)
                     {
-                        if (uploadOrderItemPhotoRequestFileIds.Contains(photoId))
+                        if (pendingDeletePhotoFileIds.Contains(photoId))
                         {
                             deleteOrderItemPhotosRequest.photoFile_ids.Remove(photoId);
                         }
@@ -660,9 +659,9 @@ public partial class App : Application
                 break;
 
             case DeleteOrderItemPhotosRequest req:
-                OrderItem orderIem = CurrentRoute.GetOrderItemById(req.orderItem_id);
+                OrderItem orderItem = CurrentRoute.GetOrderItemById(req.orderItem_id);
                 // The item or photos may already be gone locally, so a missing item is skipped.
-                orderIem?.TransientFileStore.DeleteMany(req.photoFile_ids); // may already be deleted!!
+                orderItem?.TransientFileStore.DeleteMany(req.photoFile_ids); // may already be deleted!!
                 break;
         }
 
@@ -1076,7 +1075,6 @@ public partial class App : Application
 
     public async Task HandleDetailsFormHeadToStop(object sender, RouteDetailsForm.StopIdEventArgs e)
     {
-        Route route = CurrentRoute;
         Stop fromStop = CurrentRoute.PreviousStop;
         Stop toStop = CurrentRoute.GetStopById(e.StopId);
         string message = $"Please confirm that you'd like to continue to {toStop?.customerName ?? "Home"}.";
@@ -1339,9 +1337,9 @@ public partial class App : Application
             message += "\n\nERROR: " + Api.FailedQueuedRequestErrorMessage;
         }
         var title = unsyncedChangesCount > 0 ? "Unsynced Changes" : "All Changes Synced";
-        var okText = unsyncedChangesCount > 0 ? message : "No changes to sync.";
+        var alertMessage = unsyncedChangesCount > 0 ? message : "No changes to sync.";
 
-        await Application.Current.MainPage.DisplayAlert(title, okText, buttonText);
+        await Application.Current.MainPage.DisplayAlert(title, alertMessage, buttonText);
     }
 
     private static bool IsLoginForm(object form)
@@ -1479,7 +1477,6 @@ public partial class App : Application
     /// </summary>
     private static async Task LoadRequestQueue()
     {
-        CrossStorage crossStorage = new();
         var requestQueueJson = await CrossStorage.LocalMachine.GetString("Api.RequestQueue", () => "");
         if (requestQueueJson.Length == 0) { return; }
         // The queue is cleared before loading so restored requests are not added on top of ones

@@ -174,13 +174,13 @@ namespace MauiRouteApp
 
                     var jArray = (JArray)jToken;
 
-                    foreach (JObject jObject2 in jArray)
+                    foreach (JObject itemObject in jArray)
                     {
                         // Each element names its concrete type through "__type" written by ToJson,
                         // so subclasses of T round-trip.
-                        var type = Type.GetType(jObject2.GetValue("__type").ToString());
+                        var type = Type.GetType(itemObject.GetValue("__type").ToString());
 
-                        var item = (T)JsonConvert.DeserializeObject(jObject2.ToString(), type);
+                        var item = (T)JsonConvert.DeserializeObject(itemObject.ToString(), type);
 
                         _priorityDictionary[item] = priority;
 
@@ -300,16 +300,16 @@ namespace MauiRouteApp
 
                 foreach (var item in _linkedList)
                 {
-                    var jObject2 = JObject.FromObject(item);
+                    var itemObject = JObject.FromObject(item);
 
-                    jObject2.AddFirst(new JProperty("__type", item.GetType().AssemblyQualifiedName));
+                    itemObject.AddFirst(new JProperty("__type", item.GetType().AssemblyQualifiedName));
 
                     var priority = _priorityDictionary[item].ToString();
 
                     if (!jObject.ContainsKey(priority))
                         jObject[priority] = new JArray();
 
-                    ((JArray)jObject[priority]).Add(jObject2);
+                    ((JArray)jObject[priority]).Add(itemObject);
                 }
 
                 return jObject.ToString(Formatting.None);

@@ -114,8 +114,7 @@ namespace MauiRouteApp
                     }
                     if (location != null)
                     {
-                        Location currentLocation = location;
-                        LocationUpdated?.Invoke(new GeolocationLocationChangedEventArgs(currentLocation));
+                        LocationUpdated?.Invoke(new GeolocationLocationChangedEventArgs(location));
                     }
 
                     await Task.Delay(15000);

@@ -189,9 +189,9 @@ namespace MauiRouteApp
                 easing = Easing.Linear;
             // Rotates from the current angle to 360 over length milliseconds, updating about every
             // 16 ms.
-            Animation animation = new Animation((o) =>
+            Animation animation = new Animation((angle) =>
             {
-                element.Rotation = o;
+                element.Rotation = angle;
             }, element.Rotation, 360, null, null);
 
             animation.Commit(element, "RotateForever", 16, length, easing, (n, b) =>
