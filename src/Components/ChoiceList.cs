@@ -59,7 +59,7 @@ namespace MauiRouteApp.Components
             StackLayout stackLayoutOverlay = new StackLayout();
             stackLayoutOverlay.GestureRecognizers.Add(new TapGestureRecognizer
             {
-                Command = new Command(HandleSelectedItemsEntryFocused)
+                Command = new Command(HandleOverlayTapped)
             });
             grid.Children.Add(stackLayoutOverlay);
 
@@ -129,7 +129,7 @@ namespace MauiRouteApp.Components
             ChoiceSelected?.Invoke(this, new ChoiceSelectedEventArgs() { Choice = changedChoice });
         }
 
-        private void HandleSelectedItemsEntryFocused()
+        private void HandleOverlayTapped()
         {
             // Queued on the main thread because the dialog is UI work and the tap command does not
             // await it.

@@ -49,11 +49,7 @@ namespace MauiRouteApp.Components
 					_viewCells.Add(cell);
 					return cell;
 				}),
-				GroupHeaderTemplate = new DataTemplate(() =>
-				{
-					var cell = new ChoiceListDialogHeaderViewCell();
-					return cell;
-				})
+				GroupHeaderTemplate = new DataTemplate(() => new ChoiceListDialogHeaderViewCell())
 			};
 
 			_choicesListView.ItemTapped += (sender, e) =>
@@ -159,13 +155,13 @@ namespace MauiRouteApp.Components
 		{
 			if (_showOptions.IsMultiSelect) return;
 
-			var sel = sender as ChoiceListDialogChoice;
-			if (sel == null || !sel.Selected) return;
+			var changedChoice = sender as ChoiceListDialogChoice;
+			if (changedChoice == null || !changedChoice.Selected) return;
 
 			// Clearing the others raises PropertyChanged again, which returns early because they
 			// are no longer selected.
 			foreach (var choice in _choices)
-				if (choice != sel)
+				if (choice != changedChoice)
 					choice.Selected = false;
 		}
 

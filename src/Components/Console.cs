@@ -169,12 +169,12 @@ namespace MauiRouteApp.Components
 				Log ("Variable '" + args[0] + "' does not exist.");
 			});
 			AddCommand ("list", (args)=> {
-				var keys = new List<string> ();
-				foreach (var key in _varDictionary) {
-					keys.Add (key.Key + " = " + key.Value);
+				var lines = new List<string> ();
+				foreach (var variable in _varDictionary) {
+					lines.Add (variable.Key + " = " + variable.Value);
 				}
 				// With no variables this logs an empty line.
-				Log (String.Join ("\n", keys.ToArray ()));
+				Log (String.Join ("\n", lines.ToArray ()));
 			});
 			AddCommand ("set", (args)=> {
 				if(args.Count != 2) {
@@ -246,8 +246,7 @@ namespace MauiRouteApp.Components
 				Log ("Invalid command '" + name + "'.");
 				return;
 			}
-			var action = _commands [name];
-			action (args);
+			_commands [name] (args);
 		}
 
 		class ConsoleListViewItem {

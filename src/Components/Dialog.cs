@@ -33,11 +33,11 @@ public abstract class Dialog : ScrollView
 
 	protected Dialog()
 	{
-		var m = Utils.IsLargeDevice() ? 20 : 10;
+		var margin = Utils.IsLargeDevice() ? 20 : 10;
 		
 		_titleLabel = new Label
 		{
-			Margin = new Thickness(m, m, m, 5),
+			Margin = new Thickness(margin, margin, margin, 5),
 			TextColor = Microsoft.Maui.Graphics.Colors.Black,
 			FontSize = Utils.IsLargeDevice() ? 20 : 16,
 			VerticalTextAlignment = TextAlignment.Center,
@@ -46,7 +46,7 @@ public abstract class Dialog : ScrollView
 		
 		_contentView = new ContentView
 		{
-			Margin = new Thickness(m, 5, m, 0)
+			Margin = new Thickness(margin, 5, margin, 0)
 		};
 
 		_negativeLabel = new Label
@@ -129,8 +129,8 @@ public abstract class Dialog : ScrollView
 		{
 			_negativeLabel.HorizontalOptions = LayoutOptions.Start;
 			_positiveLabel.HorizontalOptions = LayoutOptions.End;
-			_negativeLabel.Margin = new Thickness(m, m, m, m);
-			_positiveLabel.Margin = new Thickness(m, m, m, m);
+			_negativeLabel.Margin = new Thickness(margin, margin, margin, margin);
+			_positiveLabel.Margin = new Thickness(margin, margin, margin, margin);
 			_titleLabel.HorizontalTextAlignment = TextAlignment.Start;
 			Frame.CornerRadius = 3;
 			Frame.HasShadow = true;
@@ -142,8 +142,8 @@ public abstract class Dialog : ScrollView
 			_positiveLabelContainer.BackgroundColor = Colors.IOSWhite;
 			_negativeLabel.HorizontalOptions = LayoutOptions.Center;
 			_positiveLabel.HorizontalOptions = LayoutOptions.Center;
-			_negativeLabel.Margin = new Thickness(0, m, 0, m);
-			_positiveLabel.Margin = new Thickness(0, m, 0, m);
+			_negativeLabel.Margin = new Thickness(0, margin, 0, margin);
+			_positiveLabel.Margin = new Thickness(0, margin, 0, margin);
 			_titleLabel.HorizontalTextAlignment = TextAlignment.Center;
 			Frame.CornerRadius = 10;
 			Frame.HasShadow = false;

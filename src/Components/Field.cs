@@ -36,21 +36,21 @@ public class Field<T> where T : View
 		Init(parent, parent, Vtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
 	}
 	
-	public Field(ICollection<View> labelParent, ICollection<View> viewableEditableParent, View headerComponent, string viewablePlaceholderText, T editableComponent)
+	public Field(ICollection<View> headerParent, ICollection<View> viewableEditableParent, View headerComponent, string viewablePlaceholderText, T editableComponent)
 	{
-		Init(labelParent, viewableEditableParent, headerComponent, viewablePlaceholderText, editableComponent);
+		Init(headerParent, viewableEditableParent, headerComponent, viewablePlaceholderText, editableComponent);
 	}
 	
-	public Field(ICollection<View> labelParent, ICollection<View> viewableEditableParent, string labelText, string viewablePlaceholderText, T editableComponent)
+	public Field(ICollection<View> headerParent, ICollection<View> viewableEditableParent, string labelText, string viewablePlaceholderText, T editableComponent)
 	{
-		Init(labelParent, viewableEditableParent, Vtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
+		Init(headerParent, viewableEditableParent, Vtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
 	}
 
 	/// <summary>
 	/// A null viewablePlaceholderText creates no read-only label. A null editableComponent adds no
 	/// editor.
 	/// </summary>
-	void Init(Grid parent, Point labelPoint, Point viewableEditablePoint, View headerComponent, string viewablePlaceholderText, T editableComponent)
+	void Init(Grid parent, Point headerPoint, Point viewableEditablePoint, View headerComponent, string viewablePlaceholderText, T editableComponent)
 	{
 		var fontSize = Vtils.StandardLabelFontSize();
 
@@ -61,9 +61,9 @@ public class Field<T> where T : View
 		if (HeaderComponent is Label headerComponentLabel) headerComponentLabel.FontSize = fontSize;
 		if (ViewableComponent != null) ViewableComponent.FontSize = fontSize;
 		
-		// The header goes in the grid cell at labelPoint (X column, Y row).
-		Grid.SetRow(headerComponent, (int)labelPoint.Y);
-		Grid.SetColumn(headerComponent, (int)labelPoint.X);
+		// The header goes in the grid cell at headerPoint (X column, Y row).
+		Grid.SetRow(headerComponent, (int)headerPoint.Y);
+		Grid.SetColumn(headerComponent, (int)headerPoint.X);
 		// This dereferences parent before the null checks below, so a null parent throws here.
 		parent.Children.Add(headerComponent);
 
@@ -86,7 +86,7 @@ public class Field<T> where T : View
 	/// Header, label and editor are appended in that order. A null collection skips the parts that
 	/// belong to it.
 	/// </summary>
-	void Init(ICollection<View> labelParent, ICollection<View> viewableEditableParent, View headerComponent, string viewablePlaceholderText, T editableComponent)
+	void Init(ICollection<View> headerParent, ICollection<View> viewableEditableParent, View headerComponent, string viewablePlaceholderText, T editableComponent)
 	{
 		var fontSize = Vtils.StandardLabelFontSize();
 
@@ -97,7 +97,7 @@ public class Field<T> where T : View
 		if (HeaderComponent is Label headerComponentLabel) headerComponentLabel.FontSize = fontSize;
 		if (ViewableComponent != null) ViewableComponent.FontSize = fontSize;
 		
-		if (labelParent != null) labelParent.Add(HeaderComponent);
+		if (headerParent != null) headerParent.Add(HeaderComponent);
 
 		if (viewableEditableParent != null && ViewableComponent != null)
 		{

@@ -122,7 +122,7 @@ internal class SplitButton : ContentView
     {
         // Takes the first merged dictionary only; both color keys must live there, or the indexer
         // throws KeyNotFoundException when the control is constructed.
-        Colors = Application.Current.Resources.MergedDictionaries.FirstOrDefault() as ResourceDictionary;
+        Colors = Application.Current.Resources.MergedDictionaries.FirstOrDefault();
         var primaryPurpleColor = Colors["buttonPrimary"] as Color;
         var whiteColor = Colors["White"] as Color;
 

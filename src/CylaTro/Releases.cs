@@ -78,8 +78,8 @@ namespace CylaTro
         public static double PixelsToInches(double pixels) =>
             Math.Round(pixels / 160);
 
-        public static double InchesToPixels(double pixels) =>
-            Math.Round(pixels * 160);
+        public static double InchesToPixels(double inches) =>
+            Math.Round(inches * 160);
     }
 
     #endregion

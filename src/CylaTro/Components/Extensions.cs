@@ -33,7 +33,7 @@ namespace CylaTro.Components
                         UnfocusChildren(absLayout.Children);
 
                     else if (control is Microsoft.Maui.Controls.Compatibility.RelativeLayout relativeLayout)
-                        UnfocusChildren((IList<View>)relativeLayout.Children);
+                        UnfocusChildren(relativeLayout.Children);
 
                     else if (control is Microsoft.Maui.Controls.Grid grid)
                         UnfocusChildren(grid.Children);
