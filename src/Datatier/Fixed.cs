@@ -70,7 +70,7 @@ public static class Fixed {
 		return "";
 	}
 
-	public static string Format(long f, int maxDecimals) => Format(Unscale(f), maxDecimals);
+	public static string Format(long f, int decimalCount) => Format(Unscale(f), decimalCount);
 	#endregion
 
 	/// <summary>

@@ -37,12 +37,12 @@ public static class Timezones {
 
 	static Timezones() {
 		//Monthly date change for spring forward DST = 2nd Sunday in March @ 2am. Time changes from UTC-5 to UTC-4.
-		Dst centralEasternDst = new();
+		Dst northAmericanDst = new();
 		// The second Sunday of March at 2:00 starts DST and the first Sunday of November ends it,
 		// with a one-hour shift; every North American zone with DST shares this one object.
-		centralEasternDst.StartDstDate = DstDate.FromSunday(Months.March, 2, 0, DstSunday.Second);
-		centralEasternDst.EndDstDate = DstDate.FromSunday(Months.November, 2, 0, DstSunday.First);
-		centralEasternDst.AdjustmentMilliseconds = Utils.TimePartsToMilliseconds(1);
+		northAmericanDst.StartDstDate = DstDate.FromSunday(Months.March, 2, 0, DstSunday.Second);
+		northAmericanDst.EndDstDate = DstDate.FromSunday(Months.November, 2, 0, DstSunday.First);
+		northAmericanDst.AdjustmentMilliseconds = Utils.TimePartsToMilliseconds(1);
 
 		//Summer time runs from the last Sunday in March @ 2am to the last Sunday in October @ 2am.
 		Dst greenwichMeanDst = new();
@@ -54,7 +54,7 @@ public static class Timezones {
 		//Alaskan Standard Time - UTC-09:00
 		_timezones[TimezoneCode.Akt] = new Timezone(TimezoneCode.Akt, "Alaskan");
 		_timezones[TimezoneCode.Akt].UtcOffsetMilliseconds = Utils.TimePartsToMilliseconds(-9);
-		_timezones[TimezoneCode.Akt].Dst = centralEasternDst;
+		_timezones[TimezoneCode.Akt].Dst = northAmericanDst;
 
 		//Alaskan Standard Time - UTC-09:00
 		_timezones[TimezoneCode.AktNo] = new Timezone(TimezoneCode.AktNo, "Alaskan (No DST)");
@@ -63,7 +63,7 @@ public static class Timezones {
 		//Atlantic Standard Time - UTC-04:00
 		_timezones[TimezoneCode.At] = new Timezone(TimezoneCode.At, "Atlantic");
 		_timezones[TimezoneCode.At].UtcOffsetMilliseconds = Utils.TimePartsToMilliseconds(-4);
-		_timezones[TimezoneCode.At].Dst = centralEasternDst;
+		_timezones[TimezoneCode.At].Dst = northAmericanDst;
 
 		//Atlantic Standard Time - UTC-04:00
 		_timezones[TimezoneCode.AtNo] = new Timezone(TimezoneCode.AtNo, "Atlantic  (No DST)");
@@ -72,7 +72,7 @@ public static class Timezones {
 		//Central Standard Time - UTC-06:00
 		_timezones[TimezoneCode.Ct] = new Timezone(TimezoneCode.Ct, "Central");
 		_timezones[TimezoneCode.Ct].UtcOffsetMilliseconds = Utils.TimePartsToMilliseconds(-6);
-		_timezones[TimezoneCode.Ct].Dst = centralEasternDst;
+		_timezones[TimezoneCode.Ct].Dst = northAmericanDst;
 
 		//Central Standard Time - UTC-06:00
 		_timezones[TimezoneCode.CtNo] = new Timezone(TimezoneCode.CtNo, "Central  (No DST)");
@@ -81,7 +81,7 @@ public static class Timezones {
 		//Eastern Standard Time - UTC-05:00
 		_timezones[TimezoneCode.Et] = new Timezone(TimezoneCode.Et, "Eastern");
 		_timezones[TimezoneCode.Et].UtcOffsetMilliseconds = Utils.TimePartsToMilliseconds(-5);
-		_timezones[TimezoneCode.Et].Dst = centralEasternDst;
+		_timezones[TimezoneCode.Et].Dst = northAmericanDst;
 
 		//Eastern Standard Time - UTC-05:00
 		_timezones[TimezoneCode.EtNo] = new Timezone(TimezoneCode.EtNo, "Eastern (No DST)");
@@ -95,7 +95,7 @@ public static class Timezones {
 		//Mountain Standard Time - UTC-07:00
 		_timezones[TimezoneCode.Mt] = new Timezone(TimezoneCode.Mt, "Mountain");
 		_timezones[TimezoneCode.Mt].UtcOffsetMilliseconds = Utils.TimePartsToMilliseconds(-7);
-		_timezones[TimezoneCode.Mt].Dst = centralEasternDst;
+		_timezones[TimezoneCode.Mt].Dst = northAmericanDst;
 
 		//Mountain Standard Time - UTC-07:00
 		_timezones[TimezoneCode.MtNo] = new Timezone(TimezoneCode.MtNo, "Mountain (No DST)");
@@ -104,7 +104,7 @@ public static class Timezones {
 		//Newfoundland Standard Time - UTC-03:30
 		_timezones[TimezoneCode.Nt] = new Timezone(TimezoneCode.Nt, "Newfoundland");
 		_timezones[TimezoneCode.Nt].UtcOffsetMilliseconds = Utils.TimePartsToMilliseconds(-3, -30);
-		_timezones[TimezoneCode.Nt].Dst = centralEasternDst;
+		_timezones[TimezoneCode.Nt].Dst = northAmericanDst;
 
 		//Newfoundland Standard Time - UTC-03:30
 		_timezones[TimezoneCode.NtNo] = new Timezone(TimezoneCode.NtNo, "Newfoundland (No DST)");
@@ -113,7 +113,7 @@ public static class Timezones {
 		//Pacific Standard Time - UTC-08:00
 		_timezones[TimezoneCode.Pt] = new Timezone(TimezoneCode.Pt, "Pacific");
 		_timezones[TimezoneCode.Pt].UtcOffsetMilliseconds = Utils.TimePartsToMilliseconds(-8);
-		_timezones[TimezoneCode.Pt].Dst = centralEasternDst;
+		_timezones[TimezoneCode.Pt].Dst = northAmericanDst;
 
 		//Pacific Standard Time - UTC-08:00
 		_timezones[TimezoneCode.PtNo] = new Timezone(TimezoneCode.PtNo, "Pacific (No DST)");
@@ -167,13 +167,13 @@ public static class Timezones {
 			var sundayCount = 0;
 			//Loop backwards because we need the last sunday of the month
 			for(var i = daysInMonth; i > 0; i--) {
-				var sundayTimestamp = new DateTime(year, month, i);
-				if(sundayTimestamp.DayOfWeek == DayOfWeek.Sunday)
+				var day = new DateTime(year, month, i);
+				if(day.DayOfWeek == DayOfWeek.Sunday)
 					sundayCount++;
 				// Counting backwards, a count of 1 stops at the last Sunday; which is negative
 				// here, hence Math.Abs.
 				if(sundayCount == Math.Abs(which))
-					return Utils.DateTimeToTimestamp(sundayTimestamp);
+					return Utils.DateTimeToTimestamp(day);
 			}
 			return Utils.TimestampPositiveInfinity;
 		};
@@ -184,11 +184,11 @@ public static class Timezones {
 			var sundayCount = 0;
 			//Loop forwards to find the nth sunday of the month
 			for(var i = 1; i <= daysInMonth; i++) {
-				var sundayTimestamp = new DateTime(year, month, i);
-				if(sundayTimestamp.DayOfWeek == DayOfWeek.Sunday)
+				var day = new DateTime(year, month, i);
+				if(day.DayOfWeek == DayOfWeek.Sunday)
 					sundayCount++;
 				if(sundayCount == Math.Abs(which))
-					return Utils.DateTimeToTimestamp(sundayTimestamp);
+					return Utils.DateTimeToTimestamp(day);
 			}
 			return Utils.TimestampPositiveInfinity;
 		};
@@ -231,11 +231,11 @@ public static class Timezones {
 		var year = Utils.TimestampToDateTime(timestamp).Year;
 		// The rules give wall-clock times: the start on standard time, the end on summer time.
 		var startTimestamp = GetTimestampFromDstDate(year, timezone.Dst!.StartDstDate) - timezone.UtcOffsetMilliseconds;
-		var endTimesamp = GetTimestampFromDstDate(year, timezone.Dst!.EndDstDate) - timezone.UtcOffsetMilliseconds - timezone.Dst!.AdjustmentMilliseconds;
+		var endTimestamp = GetTimestampFromDstDate(year, timezone.Dst!.EndDstDate) - timezone.UtcOffsetMilliseconds - timezone.Dst!.AdjustmentMilliseconds;
 		// A start after the end in the same year would make this always false, so rules must not
 		// span the new year.
 		return (startTimestamp <= timestamp &&
-			timestamp <= endTimesamp);
+			timestamp <= endTimestamp);
 	}
 
 	/// <summary>

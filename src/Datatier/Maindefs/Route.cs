@@ -72,10 +72,10 @@ namespace MauiRouteApp.Datatier.Maindefs {
         /// For example, two stops with three and one delivery items give 4. Pickup items are not
         /// counted.
         /// </summary>
-        public int TotalItemsToDeliver => this.stops.SelectMany(stop => stop.orders, (stop, order) => new { stop, order }).SelectMany(a => a.order.orderItems, (a, orderItem) => orderItem).Count(orderItem => orderItem.action == OrderItemAction.deliver);
+        public int TotalItemsToDeliver => this.stops.SelectMany(stop => stop.orders, (stop, order) => new { stop, order }).SelectMany(stopOrder => stopOrder.order.orderItems, (stopOrder, orderItem) => orderItem).Count(orderItem => orderItem.action == OrderItemAction.deliver);
 
         public int TotalItemsToPickup => this.stops.SelectMany(stop => stop.orders, (stop, order) => new { stop, order })
-            .SelectMany(a => a.order.orderItems, (a, orderItem) => orderItem)
+            .SelectMany(stopOrder => stopOrder.order.orderItems, (stopOrder, orderItem) => orderItem)
             .Count(orderItem => orderItem.action == OrderItemAction.pickup);
 
         public int TotalStopsWithDeliveries {

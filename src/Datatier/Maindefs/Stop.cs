@@ -81,7 +81,7 @@ namespace MauiRouteApp.Datatier.Maindefs {
             }
         }
 
-        public List<string> GetCompletedOrderItemIds() => orders.SelectMany(order => order.orderItems, (order, orderItem) => new { order, orderItem }).Where(a => a.orderItem.isComplete).Select(a => a.orderItem._id).ToList();
+        public List<string> GetCompletedOrderItemIds() => orders.SelectMany(order => order.orderItems, (order, orderItem) => new { order, orderItem }).Where(orderAndItem => orderAndItem.orderItem.isComplete).Select(orderAndItem => orderAndItem.orderItem._id).ToList();
         public Order GetOrderById(string id) => this.orders.FirstOrDefault(order => order._id == id);
         public bool HasArrived => this.actualArrivalTimestamp != Constants.nullTimestamp;
         public bool HasDeparted => this.actualDepartureTimestamp != Constants.nullTimestamp;
