@@ -1,6 +1,5 @@
 using MauiRouteApp.Datatier.Maindefs;
 using SkiaSharp;
-using System.Collections;
 
 namespace MauiRouteApp.Views;
 
@@ -195,15 +194,15 @@ public partial class ImageGalleryForm : ContentPage
 
             // Target bounds for the shrunk photo; LetterBoxSize fits the original aspect ratio
             // inside 800x600.
-            Size bestSize = new(800, 600);
+            Size maxSize = new(800, 600);
 
             // decode
             using (SKBitmap bitmap = SKBitmap.Decode(fileBytes))
             {
                 // Fit the photo inside the bounds, keeping its aspect ratio
-                var resizedImage = Utils.LetterBoxSize(new Size(bitmap.Width, bitmap.Height), bestSize);
+                var fittedSize = Utils.LetterBoxSize(new Size(bitmap.Width, bitmap.Height), maxSize);
 
-                using (SKBitmap resizedBitmap = new((int)resizedImage.Width, (int)resizedImage.Height))
+                using (SKBitmap resizedBitmap = new((int)fittedSize.Width, (int)fittedSize.Height))
                 {
 
                     // Draw the resized bitmap
@@ -214,7 +213,7 @@ public partial class ImageGalleryForm : ContentPage
                         canvas.DrawBitmap(
                             bitmap,
                             new SKRect(0, 0, bitmap.Width, bitmap.Height),
-                            new SKRect(0, 0, (int)resizedImage.Width, (int)resizedImage.Height)
+                            new SKRect(0, 0, (int)fittedSize.Width, (int)fittedSize.Height)
                         );
 
                         // Create the encoded image
@@ -280,7 +279,7 @@ public partial class ImageGalleryForm : ContentPage
     {
         get
         {
-            var items = _carousel.ItemsSource as IEnumerable;
+            var items = _carousel.ItemsSource;
             int count = items.Cast<object>().Count();
             return count - 1;
         }

@@ -99,7 +99,7 @@ namespace MauiRouteApp.Views
             else
                 requiredVersionString = response.systemSettings.cylaTroIOSVersion;
 
-            Version requiredVersion = Utils.ParseVersion(App.Version);
+            Version appVersion = Utils.ParseVersion(App.Version);
 
         }
 
@@ -114,8 +114,7 @@ namespace MauiRouteApp.Views
     {
         public RequestQueueBadgeToolbarItem()
         {
-            int queueCount = Api.RequestQueue.Count;
-            UpdateImageForQueueCount(queueCount);
+            UpdateImageForQueueCount(Api.RequestQueue.Count);
 
             Api.ProcessQueueChanged += HandleApiProcessQueueChanged;
             Api.IsThrottlingRequestsChanged += HandleApiThrottlingRequestsChanged;
@@ -160,8 +159,7 @@ namespace MauiRouteApp.Views
             // main thread, so the update is posted there and the count is read when it runs.
             MainThread.BeginInvokeOnMainThread(async () =>
             {
-                int queueCount = requestQueue.Count;
-                UpdateImageForQueueCount(queueCount);
+                UpdateImageForQueueCount(requestQueue.Count);
             });
             // Returns false at once without waiting for the UI update to finish.
             return Task.FromResult(false);

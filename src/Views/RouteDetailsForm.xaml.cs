@@ -129,7 +129,7 @@ namespace MauiRouteApp.Views
 
             int finishedCount = route.TotalStopsFinished;
             int postponedCount = route.TotalStopsPostponed;
-            int stopsCount = (int)route.TotalStops;
+            int stopsCount = route.TotalStops;
 
             Console.WriteLine($"Finished count: {finishedCount}, Postponed count: {postponedCount}, Total count: {stopsCount}");
 

@@ -135,10 +135,7 @@ public partial class RouteDetailsViewCell : ContentView
     {
         try
         {
-            var currentStopId = _stopId;
-            // The stop id is written to the shared route state before App is called, because
-            // App.HandleUncancelStopButtonClickedAsync takes no id and reads it from there.
-            App.CurrentRoute.currentStop_id = currentStopId;
+            App.CurrentRoute.currentStop_id = _stopId;
 
             await LoadingIndicator.ShowUntilDone(async () =>
             {
@@ -159,8 +156,7 @@ public partial class RouteDetailsViewCell : ContentView
             // keeps its state.
             try
             {
-                var currentStopId = _stopId;
-                App.CurrentRoute.currentStop_id = currentStopId;
+                App.CurrentRoute.currentStop_id = _stopId;
                 await App.PostponeStop(_stopId);
             }
             catch (Exception)
@@ -211,8 +207,9 @@ public partial class RouteDetailsViewCell : ContentView
 
     private async void HandleUncancelStopButtonClicked(object sender, EventArgs e)
     {
-        var currentStopId = _stopId;
-        App.CurrentRoute.currentStop_id = currentStopId;
+        // The stop id is written to the shared route state before App is called, because
+        // App.HandleUncancelStopButtonClickedAsync takes no id and reads it from there.
+        App.CurrentRoute.currentStop_id = _stopId;
 
         await LoadingIndicator.ShowUntilDone(async () =>
         {
@@ -223,8 +220,7 @@ public partial class RouteDetailsViewCell : ContentView
     {
         await LoadingIndicator.ShowUntilDone(async () =>
         {
-            var currentStopId = _stopId;
-            App.CurrentRoute.currentStop_id = currentStopId;
+            App.CurrentRoute.currentStop_id = _stopId;
 
             await App.HandleUncancelStopButtonClickedAsync();
 
@@ -374,7 +370,7 @@ public partial class RouteDetailsViewCell : ContentView
             individualDetails.Add(customerAddress);
         
         if (!string.IsNullOrWhiteSpace(customerPhone))
-            individualDetails.Add(customerPhone.ToString());
+            individualDetails.Add(customerPhone);
         
 
        if (!string.IsNullOrWhiteSpace(order?.invoiceNumber))
@@ -399,11 +395,11 @@ public partial class RouteDetailsViewCell : ContentView
             // stop it was last given. It is set before the first/last checks so the handlers still
             // get an id even if a later step throws.
             _stopId = stop._id;
-            // First, last and current stop are recognised by comparing the stop id to fixed string
-            // constants. A stop with any other id is treated as an ordinary stop with orders.
+            // First, last and lunch stop are recognised by comparing the stop id to the fixed ids in
+            // Constants. A stop with any other id is treated as an ordinary stop with orders.
             var isLastStop = (stop._id == Datatier.Maindefs.Constants.endingStopID);
             var isFirstStop = (stop._id == Datatier.Maindefs.Constants.startingStopID);
-            var isCurrentStop = (stop._id == Datatier.Maindefs.Constants.lunchStopID);
+            var isLunchStop = (stop._id == Datatier.Maindefs.Constants.lunchStopID);
             // The starting and ending entries show only an address, so their order section is
             // hidden. Every other stop shows either its orders or a "No order available" line.
             bool showOrders = (!isFirstStop && !isLastStop);

@@ -59,7 +59,7 @@ public partial class RouteSummaryForm : ContentPage
     /// This only hides the value labels; their text is left unchanged. Update shows them again when
     /// a route appears later.
     /// </summary>
-    private void ClearLabels()
+    private void HideValueLabels()
     {
         DateFieldLabel.IsVisible = false;
         TotalStopsFieldLabel.IsVisible = false;
@@ -96,7 +96,7 @@ public partial class RouteSummaryForm : ContentPage
                     NoRouteLabel.IsVisible = true;
                     RouteDataSection.IsVisible = false;
                     ShowDetailsButton.IsVisible = false;
-                    ClearLabels();
+                    HideValueLabels();
                 }
                 else
                 {
@@ -135,14 +135,13 @@ public partial class RouteSummaryForm : ContentPage
 
     private async void LogOutButton_Pressed(object sender, EventArgs e)
     {
-        // The pattern variable shadows the LogOutButton field, so every use below refers to the
-        // sender. Any other sender type does nothing.
-        if (sender is Button LogOutButton)
+        // Any other sender type does nothing.
+        if (sender is Button pressedButton)
         {
             Console.WriteLine("LogOutButton clicked");
             // The button stays disabled while logout runs, so a second tap cannot start another
             // logout.
-            LogOutButton.IsEnabled = false;
+            pressedButton.IsEnabled = false;
             try
             {
                 await LoadingIndicator.ShowUntilDone(async () =>
@@ -158,7 +157,7 @@ public partial class RouteSummaryForm : ContentPage
             }
             finally
             {
-                LogOutButton.IsEnabled = true;
+                pressedButton.IsEnabled = true;
             } 
             // Navigation runs after the finally block, so the page is left even when logout threw.
             // It moves up two levels in the shell stack.

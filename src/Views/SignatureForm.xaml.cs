@@ -331,10 +331,10 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
                 var size = _signaturePad.Bounds.Size;
                 // Renders the whole canvas at the pad's current laid-out size.
                 using Stream signatureStream = await _signaturePad.GetImageStream(size.Width, size.Height, DrawingViewOutputOption.FullCanvas);
-                if (signatureStream is Stream stream)
+                if (signatureStream != null)
                 {
                     // Copy to byte array before we exit this method or the stream will be disposed
-                    long length = stream.Length;
+                    long length = signatureStream.Length;
                     // The buffer length is taken from the stream, so the bytes passed on match the
                     // rendered image size.
                     byte[] streamBytes = new byte[length];
@@ -351,7 +351,7 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
 
                 } else
                 {
-                    // Handle the case where ImageSource is not a StreamImageSource
+                    // GetImageStream gave no stream
                     throw new InvalidOperationException("ImageSource is not a StreamImageSource.");
                 }
                 
@@ -395,10 +395,10 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
                 var lines = _signaturePad.Lines;
                 var size = _signaturePad.Bounds.Size;
                 using Stream signatureStream = await _signaturePad.GetImageStream(size.Width, size.Height, DrawingViewOutputOption.FullCanvas);
-                if (signatureStream is Stream stream)
+                if (signatureStream != null)
                 {
                     // Copy to byte array before we exit this method or the stream will be disposed
-                    long length = stream.Length;
+                    long length = signatureStream.Length;
                     byte[] streamBytes = new byte[length];
                     await signatureStream.ReadAsync(streamBytes, 0, streamBytes.Length);
                 
@@ -413,7 +413,7 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
 
                 } else
                 {
-                    // Handle the case where ImageSource is not a StreamImageSource
+                    // GetImageStream gave no stream
                     throw new InvalidOperationException("ImageSource is not a StreamImageSource.");
                 }
                 

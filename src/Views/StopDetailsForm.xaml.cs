@@ -69,11 +69,11 @@ public partial class StopDetailsForm : ContentPage, IQueryAttributable
 	{   
 		isSubsequentViewing = true;
 		await App.PersistCurrentRoute();
-		var p = new Dictionary<string, object>
+		var navigationArgs = new Dictionary<string, object>
 		{
 			["isEditing"] = _isEditing
 		};
-		Shell.Current.GoToAsync (nameof (SignatureForm), p);
+		Shell.Current.GoToAsync (nameof (SignatureForm), navigationArgs);
 	}
 
     private async Task HandleSignatureButtonClickedAsync()
@@ -84,11 +84,11 @@ public partial class StopDetailsForm : ContentPage, IQueryAttributable
 			// is saved.
 			isSubsequentViewing = true;
 			await App.PersistCurrentRoute();
-            var p = new Dictionary<string, object>
+            var navigationArgs = new Dictionary<string, object>
             {
                 ["isEditing"] = _isEditing
             };
-            await Shell.Current.GoToAsync(nameof(SignatureForm), p);
+            await Shell.Current.GoToAsync(nameof(SignatureForm), navigationArgs);
         });
     }
 
@@ -144,8 +144,8 @@ public partial class StopDetailsForm : ContentPage, IQueryAttributable
         // Only a boolean value changes _isEditing and rebuilds the rows with it. A missing or
         // non-boolean value leaves it as it was.
         if (query.ContainsKey("isEditing") &&
-            query.TryGetValue("isEditing", out var o) &&
-            o is bool isEditingBoolean)
+            query.TryGetValue("isEditing", out var editingValue) &&
+            editingValue is bool isEditingBoolean)
         {
 			_isEditing = isEditingBoolean;
 			Update();

@@ -94,19 +94,19 @@ public class StopDetailsOrderItemAndOrder : BindableObject
         {
             // An action that is neither deliver nor pickup gives an empty string, so the negative
             // text becomes just "Not ".
-            string ret = "";
+            string doneText = "";
             switch (OrderItem.action)
             {
                 case OrderItemAction.deliver:
-                    ret = "Delivered";
+                    doneText = "Delivered";
                     break;
                 case OrderItemAction.pickup:
-                    ret = "Picked Up";
+                    doneText = "Picked Up";
                     break;
                 default:
                     break;
             }
-            return ret;
+            return doneText;
         }
     }
 

@@ -75,7 +75,7 @@ public partial class StopDetailsViewCell : ContentView
             return;
         }
 
-        Order actualOrder = stop.orders.Find(obj => obj._id == order._id);
+        Order actualOrder = stop.orders.Find(stopOrder => stopOrder._id == order._id);
         if (actualOrder == null)
         {
             System.Console.WriteLine("Actual order not found");
@@ -87,16 +87,16 @@ public partial class StopDetailsViewCell : ContentView
     {
         if (sender is Microsoft.Maui.Controls.ImageButton imageButton)
         {
-            var slice = BindingContext as StopDetailsOrderItemAndOrder;
-            if (slice != null)
+            var stopDetailCellContext = BindingContext as StopDetailsOrderItemAndOrder;
+            if (stopDetailCellContext != null)
             {
                 ImageGalleryForm gallery = new ImageGalleryForm
                 {
-                    Images = slice.Images
+                    Images = stopDetailCellContext.Images
                 };
                 gallery.DeletePhoto += Gallery_DeletePhoto;
                 gallery.ImagesChanged += Gallery_ImagesChanged;
-                gallery.orderItem = slice.OrderItem;
+                gallery.orderItem = stopDetailCellContext.OrderItem;
 
                 var galleryNavPage = new NavigationPage(gallery);
                 galleryNavPage.BarBackgroundColor = ColorsExtensions.FromResource("DarkBackgroundGray", null);
@@ -112,15 +112,15 @@ public partial class StopDetailsViewCell : ContentView
     /// </summary>
     private async Task OnTakeAPhotoImageButtonTappedAsync()
     {
-        if (BindingContext is StopDetailsOrderItemAndOrder slice)
+        if (BindingContext is StopDetailsOrderItemAndOrder stopDetailCellContext)
         {
             ImageGalleryForm gallery = new ImageGalleryForm
             {
-                Images = slice.Images
+                Images = stopDetailCellContext.Images
             };
             gallery.DeletePhoto += Gallery_DeletePhoto;
             gallery.ImagesChanged += Gallery_ImagesChanged;
-            gallery.orderItem = slice.OrderItem;
+            gallery.orderItem = stopDetailCellContext.OrderItem;
 
             var galleryNavPage = new NavigationPage(gallery);
             galleryNavPage.BarBackgroundColor = ColorsExtensions.FromResource("DarkBackgroundGray", null);
