@@ -168,27 +168,27 @@ class RouteStore
         foreach (var stop in Stops(route))
         {
             stop["route_id"] = route["_id"];
-            long cod = 0, si = 0, sd = 0, sp = 0;
+            long cod = 0, stopInvoices = 0, stopDeliveries = 0, stopPickups = 0;
             foreach (var order in Orders(stop))
             {
                 order["stop_id"] = stop["_id"];
                 cod += (long?)order["codAmount"] ?? 0;
-                if (!string.IsNullOrEmpty((string)order["invoiceNumber"])) si++;
+                if (!string.IsNullOrEmpty((string)order["invoiceNumber"])) stopInvoices++;
                 foreach (var item in (order["orderItems"] as JArray ?? new JArray()).OfType<JObject>())
                 {
                     item["order_id"] = order["_id"];
                     item["photoFile_ids"] ??= new JArray();
                     var action = EnumValue(item["action"], ItemActions);
-                    if (action == 1) sd++;
-                    if (action == 2) sp++;
+                    if (action == 1) stopDeliveries++;
+                    if (action == 2) stopPickups++;
                 }
             }
             stop["totalCODAmount"] = cod;
-            stop["totalInvoices"] = si;
-            stop["totalDeliveries"] = sd;
-            stop["totalPickups"] = sp;
-            invoices += si; deliveries += sd; pickups += sp;
-            if (sp > 0) stopsWithPickups++;
+            stop["totalInvoices"] = stopInvoices;
+            stop["totalDeliveries"] = stopDeliveries;
+            stop["totalPickups"] = stopPickups;
+            invoices += stopInvoices; deliveries += stopDeliveries; pickups += stopPickups;
+            if (stopPickups > 0) stopsWithPickups++;
         }
         route["totalInvoices"] = invoices;
         route["totalDeliveries"] = deliveries;
@@ -314,18 +314,18 @@ class RouteStore
             return repeat;
         }
         JObject route = null;
-        var a = new JObject { ["code"] = 0, ["responseID"] = Guid.NewGuid().ToString(), ["ok"] = true, ["message"] = "" };
-        string error = Apply(command, req, file, driver, a, ref route);
+        var answer = new JObject { ["code"] = 0, ["responseID"] = Guid.NewGuid().ToString(), ["ok"] = true, ["message"] = "" };
+        string error = Apply(command, req, file, driver, answer, ref route);
         if (error != null)
         {
-            a["ok"] = false;
-            a["message"] = error;
-            a["code"] = command == "" || !Commands.Contains(command) ? 400 : 404;
+            answer["ok"] = false;
+            answer["message"] = error;
+            answer["code"] = command == "" || !Commands.Contains(command) ? 400 : 404;
         }
-        if (NotificationAnswers.Contains(command)) a["notifications"] = new JArray();
-        if (VersionAnswers.Contains(command)) a["routeVersion"] = route?["version"] ?? 0;
+        if (NotificationAnswers.Contains(command)) answer["notifications"] = new JArray();
+        if (VersionAnswers.Contains(command)) answer["routeVersion"] = route?["version"] ?? 0;
         Log(command == "" ? "(no command)" : command, target, error == null ? "ok" : "error: " + error);
-        var json = a.ToString(Formatting.None);
+        var json = answer.ToString(Formatting.None);
         if (error == null && !command.StartsWith("get"))
         {
             if (requestId != "") _answered[requestId] = json;
@@ -337,7 +337,7 @@ class RouteStore
     IEnumerable<JObject> DriverRoutes(string driver) => _routes.Where(r => (string)r["driver_id"] == driver);
 
     /// <summary>Applies one command; returns null on success or the message of the failure.</summary>
-    string Apply(string command, JObject req, byte[] file, string driver, JObject a, ref JObject route)
+    string Apply(string command, JObject req, byte[] file, string driver, JObject answer, ref JObject route)
     {
         JObject stop = null, item = null;
         // Looks up the route, stop or order item the request names, among the routes of this driver.
@@ -370,17 +370,17 @@ class RouteStore
                 if (ById(_drivers.OfType<JObject>(), driver) == null) return "Unknown driver " + driver;
                 // Published or started routes only: a new route is not yet given out, a finished one no longer.
                 var active = DriverRoutes(driver).Where(r => EnumValue(r["status"], RouteStatuses) is 1 or 2).ToList();
-                if (command == "getRouteForDriver") a["route"] = active.FirstOrDefault()?.DeepClone() ?? JValue.CreateNull();
-                else a["routes"] = new JArray(active.Select(r => r.DeepClone()));
+                if (command == "getRouteForDriver") answer["route"] = active.FirstOrDefault()?.DeepClone() ?? JValue.CreateNull();
+                else answer["routes"] = new JArray(active.Select(r => r.DeepClone()));
                 return null;
             }
             case "getRoute":
                 if ((err = Lookup(ref route, ref stop, ref item, "route_id")) != null) return err;
-                a["route"] = route.DeepClone();
+                answer["route"] = route.DeepClone();
                 return null;
             case "getRouteVersion":
                 if ((err = Lookup(ref route, ref stop, ref item, "route_id")) != null) return err;
-                a["version"] = route["version"];
+                answer["version"] = route["version"];
                 return null;
             case "startRoute":
                 if ((err = Lookup(ref route, ref stop, ref item, "route_id")) != null) return err;
@@ -500,7 +500,7 @@ class RouteStore
                 var ext = file.Length > 3 && file[0] == 0x89 && file[1] == 'P' ? ".png" : ".jpg";
                 File.WriteAllBytes(Path.Combine(_dataDir, "photos", fileId + ext), file);
                 ((JArray)(item["photoFile_ids"] ??= new JArray())).Add(fileId);
-                a["file_id"] = fileId;
+                answer["file_id"] = fileId;
                 return null;
             }
             case "deleteOrderItemPhotos":

@@ -17,14 +17,14 @@ namespace MauiRouteApp.Tests;
 public class OfflineRulesTests
 {
     private const string RouteId = "7d530131-41cf-43a0-8921-e622c702cb84";
-    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+    private const BindingFlags NonPublicStatic = BindingFlags.NonPublic | BindingFlags.Static;
     private readonly AppFixture _app;
 
     public OfflineRulesTests(AppFixture app) => _app = app;
 
-    private static object Invoke(string method, params object[] args) => typeof(App).GetMethod(method, Private)!.Invoke(null, args);
+    private static object Invoke(string method, params object[] args) => typeof(App).GetMethod(method, NonPublicStatic)!.Invoke(null, args);
 
-    private static FieldInfo Field(string name) => typeof(App).GetField(name, Private)!;
+    private static FieldInfo Field(string name) => typeof(App).GetField(name, NonPublicStatic)!;
 
     /// <summary>Holds replay (Syncing off) so queued requests stay where the test can see them.</summary>
     private void HoldReplay() => _app.Phone.Call(async () => Api.Syncing = false);
@@ -247,7 +247,7 @@ public class OfflineRulesTests
     [Fact]
     public async Task TrackingOutlastsAFailedReadAndUpdateStopsListeningAtItsFirstFix()
     {
-        static void Install(IGeolocation g) => typeof(Geolocation).GetMethod("SetDefault", Private)!.Invoke(null, new object[] { g });
+        static void Install(IGeolocation g) => typeof(Geolocation).GetMethod("SetDefault", NonPublicStatic)!.Invoke(null, new object[] { g });
         var device = Geolocation.Default;
         var gps = new SwitchedGeolocation();
         Install(gps);
