@@ -185,8 +185,8 @@ namespace MauiRouteApp
                     IsProcessingQueue = true;
 
                     // The request goes back through the same Make*Request path as a live call.
-                    // Replayed requests are expected to carry their own options (or the defaults),
-                    // not the Queue flag of the original call.
+                    // Replayed requests go with the default options, not the Queue flag of the
+                    // original call.
                     Response response = request is FormRequest formRequest
                         ? await MakeFormRequest(formRequest)
                         : await MakeJsonRequest(request);

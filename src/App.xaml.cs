@@ -1497,7 +1497,8 @@ public partial class App : Application
         }
 
         // Fallback: each item carries its concrete type name in "__type", and priorities are
-        // reassigned with the same 200/100/0 scheme used when enqueuing live requests.
+        // reassigned by command: uploads 200, track points 100, everything else (photo deletes
+        // too) 0.
         try
         {
             foreach (var jItem in JArray.Parse(requestQueueJson))
@@ -1660,7 +1661,7 @@ public partial class App : Application
     private static async Task ShowCurrentFormBasedOnRouteState()
     {
         var geolocationTracker = GeolocationTracker;
-        // Determine which page to navigate to based on the route state
+        // Start location tracking according to the route state
         switch (CurrentRoute.State)
         {
             case RouteState.started:

@@ -124,8 +124,8 @@ namespace MauiRouteApp
 
         /// <summary>
         /// Completes queued Peek waiters up to and including the first Dequeue waiter; later
-        /// waiters stay queued. Results are set after leaving the lock so continuations never run
-        /// inside it.
+        /// waiters stay queued. Results are set after this method's own lock block, but Enqueue
+        /// still holds the lock then, so continuations that run synchronously run inside it.
         /// </summary>
         private bool FlushActionQueueItemQueue(T item)
         {

@@ -30,8 +30,8 @@ namespace MauiRouteApp.Components
 			_commandEntry = new Entry { HorizontalOptions = LayoutOptions.FillAndExpand };
 			_commandEntry.Completed += (sender, e) => {
 				Device.BeginInvokeOnMainThread (()=>{
-					// Splitting on single spaces means repeated spaces yield empty arguments: "set
-					// a b" gives ["", "a", "b"], so set sees three arguments and rejects them. An
+					// Splitting on single spaces means repeated spaces yield empty arguments: "set  a b"
+					// (two spaces) gives ["", "a", "b"], so set sees three arguments and rejects them. An
 					// empty entry yields [""], which reports an invalid command "".
 					var breakdown = new List<string> ((_commandEntry.Text ?? "").Trim ().Split (' '));
 					if (breakdown.Count == 0) {

@@ -228,8 +228,8 @@ public abstract class Dialog : ScrollView
 		_negativeLabelContainer.IsVisible = cancelAdded;
 		_positiveLabelContainer.IsVisible = acceptAdded;
 
-		// Because && binds tighter than |, this means cancelAdded | (acceptAdded && iOS). On
-		// Android, a cancel button alone still gives the outline colour.
+		// Because | binds tighter than &&, this means (cancelAdded | acceptAdded) && iOS: only iOS
+		// gives the outline colour, and only when a button is shown.
 		_buttonGrid.BackgroundColor = cancelAdded | acceptAdded && DeviceInfo.Platform == DevicePlatform.iOS
 			? Colors.IOSOutline
 			: Microsoft.Maui.Graphics.Colors.Transparent;

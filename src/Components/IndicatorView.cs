@@ -36,8 +36,8 @@ public class IndicatorView : ContentView {
 	}
 
 	/// <summary>
-	/// Write-only. A font set here stays on the label, because a null or empty name is never
-	/// written over it.
+	/// Write-only; sets the label's font through LabelSetCustomFont. IndicatorViewCell sets it only
+	/// for an indicator that names a font, and otherwise clears the label's font itself.
 	/// </summary>
 	public string FontName {
 		set => this._label.LabelSetCustomFont(value);

@@ -7,7 +7,7 @@ namespace MauiRouteApp.Views
 {
     // wrapper to provide public Name property allowing binding
     // to use PaymentKind in Picker or Button:
-    // Selected item is PaymentKindWrapper.Name bound to property.
+    // the picker shows Name and binds its selected item to the wrapper.
     public class PaymentKindWrapper
     {
         public PaymentKind paymentKind;

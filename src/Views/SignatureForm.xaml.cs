@@ -104,7 +104,7 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
     private bool hasDeliveries => (App.CurrentRoute.SelectedStop.totalDeliveries > 0);
     
     /// <summary>
-    /// The ISO currency symbol such as "$"
+    /// The currency symbol such as "$"
     /// </summary>
     public string CurrencySymbol { get; set; } = "$";
 
@@ -196,7 +196,7 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
 
     
     /// <summary>
-    /// Used for handling the initial rendering mode of the form
+    /// Takes the "isEditing" flag, which is passed on in the complete event's IsEditing
     /// </summary>
     /// <param name="query">query provided by the router</param>
     void IQueryAttributable.ApplyQueryAttributes(IDictionary<string, object> query)
@@ -441,7 +441,7 @@ public partial class SignatureForm : ContentPage, IQueryAttributable
 
         var nullValidationErrors = new List<string>();
 
-        // Both a missing selection and a wrapper without a kind count as no payment type.
+        // A missing selection counts as no payment type.
         if (SelectedPaymentKind?.paymentKind == null) {
             nullValidationErrors.Add("Payment Type");
         }

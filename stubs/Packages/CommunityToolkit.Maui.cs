@@ -154,8 +154,8 @@ namespace CommunityToolkit.Maui.Views
         }
 
         /// <summary>
-        /// Renders the lines to a PNG of the desired size (a size of 0 or less takes the canvas
-        /// size). FullCanvas scales the whole canvas on the view's background (white when none);
+        /// Renders the lines to a PNG of the desired size (a size of 0 or less takes the size of
+        /// what is rendered: the canvas, or the lines' box). FullCanvas scales the whole canvas on the view's background (white when none);
         /// Lines scales the lines' bounding box on a transparent background.
         /// </summary>
         public Task<Stream> GetImageStream(double desiredWidth, double desiredHeight, DrawingViewOutputOption option)

@@ -24,8 +24,8 @@ namespace CylaTro.Components
                 {
                     control.Unfocus();
 
-                    // Only one level of the listed layouts is walked: children of a nested layout
-                    // are unfocused but their own children are not.
+                    // StackLayout, AbsoluteLayout and Grid children (IList<IView>) are walked to any
+                    // depth; a RelativeLayout's children (IList<View>) are only unfocused.
                     if (control is Microsoft.Maui.Controls.StackLayout stackLayout)
                         UnfocusChildren(stackLayout.Children);
 

@@ -2,7 +2,7 @@ namespace MauiRouteApp.Datatier.Maindefs {
     public class SystemSettings
     {
         /// <summary>
-        /// One version string per app and platform, left empty until set.
+        /// The id, then one version string per app and platform, left empty until set.
         /// </summary>
         public string _id = Constants.nullID;
         public string ezQualityAndroidVersion = "";

@@ -96,7 +96,7 @@ public class ImageService : IImageService
 
     ImageOrientation GetImageOrientation(Stream stream)
     {
-        // Rotate picture to required orientation.
+        // Read the EXIF orientation tag.
         var exif = new ExifInterface(stream);
         
         // Check out image orientation.
@@ -105,7 +105,7 @@ public class ImageService : IImageService
         // numbers must equal the EXIF orientation codes.
         var result = string.IsNullOrEmpty(orientation) ? ImageOrientation.Undefined : (ImageOrientation)Enum.Parse(typeof(ImageOrientation), orientation);
 
-        // Clean exit interface
+        // Dispose the EXIF interface
         exif.Dispose();
         return result;
     }
